@@ -139,7 +139,7 @@ namespace Galsanix.UI
         enum Postschritt { Uebersicht, Verlauf, Neu }
 
         /// <summary>Die sechs Seiten in der Reihenfolge der Navigationsknöpfe.</summary>
-        static readonly (string ikon, string schluessel, Seite seite)[] NavPunkte =
+        static readonly (string Bild, string Schluessel, Seite Seite)[] NavPunkte =
         {
             ("schwerter", "ui.nav.play",    Seite.Spielen),
             ("karten",    "ui.nav.decks",   Seite.Decks),

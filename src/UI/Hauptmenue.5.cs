@@ -249,9 +249,9 @@ namespace Galsanix.UI
 
             void Knopf(string schluessel, System.Action tun, int platz, bool warnung)
             {
-                // Slot 0 sits at the right edge; each higher slot moves one button width plus a
-                // 16-unit gap to the left, e.g. slot 1 starts at 560 - (KnopfBreite + 16).
-                var knopf = Bauteile.Knopf(Texte.Hole(schluessel), tun, rechts - platz * (KnopfBreite + 16), oben,
+                // Slot 0 ends at the right edge; each higher slot moves one button width plus a
+                // 16-unit gap to the left, e.g. slot 1 ends at 560 - (KnopfBreite + 16).
+                var knopf = Bauteile.Knopf(Texte.Hole(schluessel), tun, rechts - KnopfBreite - platz * (KnopfBreite + 16), oben,
                     KnopfBreite, Bauteile.Knopfart.Leer);
                 if (warnung) knopf.AddToClassList("deck-knopf--warnung");
                 zeile.Add(knopf);

@@ -1,7 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using System.Text;
 using Galsanix.Cards;
 using Galsanix.Cards.Localization;
 using Galsanix.Engine;

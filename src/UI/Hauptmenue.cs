@@ -1064,6 +1064,8 @@ namespace Galsanix.UI
 
         private const float KnopfHoehe = 62f;
 
+        private const float KnopfBreite = 110f;
+
         private const float FeldHoehe = 64f;
 
         private void ZeigeAvatarwahl()
