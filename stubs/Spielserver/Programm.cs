@@ -110,7 +110,7 @@ namespace Galsanix.Spielserver
                 var karten = a.Rumpf["cardIds"]?.ToObject<List<string>>() ?? new List<string>();
                 string name = a.Text("name"), meister = a.Text("masterId");
                 long? id = a.Rumpf["id"]?.Type == JTokenType.Integer ? (long)a.Rumpf["id"] : (long?)null;
-                Deck deck = id.HasValue ? d.DeckVon(a.Konto.Id, id.Value) : null;
+                GespeichertesDeck deck = id.HasValue ? d.DeckVon(a.Konto.Id, id.Value) : null;
                 if (id.HasValue && deck == null) return Fehler("error.deck.notFound", 404);
                 if (!DeckValidator.Validate(new DeckList(name, meister, karten), BundledCards.Database, true).IsValid)
                     return Fehler("error.deck.invalid");
@@ -165,13 +165,13 @@ namespace Galsanix.Spielserver
             });
         }
 
-        private static Deck Geteilt(Spieldaten d, string code)
+        private static GespeichertesDeck Geteilt(Spieldaten d, string code)
         {
             string sauber = Spieldaten.Bereinige(code);
             return sauber.Length == 0 ? null : d.Decks.FirstOrDefault(x => x.TeilCode == sauber);
         }
 
-        private static DeckAntwort DeckDaten(Deck x) => new DeckAntwort
+        private static DeckAntwort DeckDaten(GespeichertesDeck x) => new DeckAntwort
         {
             Id = x.Id, Name = x.Name, MeisterId = x.MeisterId, KartenIds = x.KartenIds.ToList(),
         };
@@ -310,7 +310,7 @@ namespace Galsanix.Spielserver
 
         // ── Post ─────────────────────────────────────────────────────────────
 
-        private static bool Sichtbar(Nachricht n, long ich) =>
+        private static bool Sichtbar(Postnachricht n, long ich) =>
             n.Von == ich ? !n.WegBeimAbsender : n.An == ich && !n.WegBeimEmpfaenger;
 
         private static void MappePost(WebApplication app, Spieldaten daten)
@@ -367,7 +367,7 @@ namespace Galsanix.Spielserver
                 if (text.Length == 0) return Fehler("error.message.empty");
                 if (text.Length > 2000) return Fehler("error.message.tooLong");
                 if (Gesperrt(d, a.Konto.Id, k.Id)) return Fehler("error.message.blocked", 403);
-                d.Nachrichten.Add(new Nachricht
+                d.Nachrichten.Add(new Postnachricht
                 {
                     Von = a.Konto.Id, An = k.Id, Betreff = a.Text("subject").Trim(), Text = text, Zeit = DateTime.UtcNow,
                 });

@@ -27,7 +27,7 @@ namespace Galsanix.Spielserver
     }
 
     /// <summary>Ein gespeichertes Deck; es behält seinen Teilcode.</summary>
-    public sealed class Deck
+    public sealed class GespeichertesDeck
     {
         public long Id;
         public long KontoId;
@@ -37,8 +37,8 @@ namespace Galsanix.Spielserver
         public string TeilCode;
     }
 
-    /// <summary>Eine Nachricht; jede Seite löscht nur ihre Sicht.</summary>
-    public sealed class Nachricht
+    /// <summary>Eine Postnachricht; jede Seite löscht nur ihre Sicht.</summary>
+    public sealed class Postnachricht
     {
         public long Von;
         public long An;
@@ -61,7 +61,7 @@ namespace Galsanix.Spielserver
         public readonly object Sperre = new object();
         public readonly List<Konto> Konten = new List<Konto>();
         public readonly Dictionary<string, Konto> Tokens = new Dictionary<string, Konto>();
-        public readonly List<Deck> Decks = new List<Deck>();
+        public readonly List<GespeichertesDeck> Decks = new List<GespeichertesDeck>();
         /// <summary>Freundschaften, je Paar einmal als (kleinere Id, größere Id).</summary>
         public readonly HashSet<(long, long)> Freunde = new HashSet<(long, long)>();
         /// <summary>Offene Anfragen als (von, an).</summary>
@@ -69,7 +69,7 @@ namespace Galsanix.Spielserver
         /// <summary>Blockaden als (wer blockiert, wen).</summary>
         public readonly HashSet<(long, long)> Blockiert = new HashSet<(long, long)>();
         /// <summary>Alle Nachrichten, älteste zuerst.</summary>
-        public readonly List<Nachricht> Nachrichten = new List<Nachricht>();
+        public readonly List<Postnachricht> Nachrichten = new List<Postnachricht>();
 
         /// <summary>Offene Partie-Sockel je Konto; vom Sockel-Teil gepflegt.</summary>
         public readonly Dictionary<long, int> OffeneSockel = new Dictionary<long, int>();
@@ -104,7 +104,7 @@ namespace Galsanix.Spielserver
             k => string.Equals(k.Anzeigename, name?.Trim(), StringComparison.OrdinalIgnoreCase));
 
         /// <summary>Das eigene Deck mit dieser Id, sonst null.</summary>
-        public Deck DeckVon(long kontoId, long deckId) =>
+        public GespeichertesDeck DeckVon(long kontoId, long deckId) =>
             Decks.FirstOrDefault(d => d.Id == deckId && d.KontoId == kontoId);
 
         /// <summary><c>inMatch</c>, <c>online</c> (offener Sockel) oder <c>offline</c>.</summary>
@@ -156,9 +156,9 @@ namespace Galsanix.Spielserver
             return k;
         }
 
-        public Deck NeuesDeck(long kontoId, string name, string meisterId, List<string> kartenIds)
+        public GespeichertesDeck NeuesDeck(long kontoId, string name, string meisterId, List<string> kartenIds)
         {
-            var d = new Deck
+            var d = new GespeichertesDeck
             {
                 Id = _naechstesDeck++, KontoId = kontoId, Name = name, MeisterId = meisterId,
                 KartenIds = kartenIds,
