@@ -125,20 +125,22 @@ namespace UnityEngine
         {
             if (clip != null) Motor.PlayedClips.Add((clip.name, volume));
         }
-
-        public void Stop() { }
     }
 
     /// <summary>Assets by path; they come from files under Motor.ResourcesFolder, and none ship.</summary>
     public static class Resources
     {
+        static readonly Dictionary<(System.Type, string), Object> Loaded = new Dictionary<(System.Type, string), Object>();
+
+        /// <summary>The asset at the path (the same object each time), or null when no file is there.</summary>
         public static T Load<T>(string path) where T : Object
         {
-            var folder = Motor.ResourcesFolder;
-            var dir = Path.GetDirectoryName(Path.Combine(folder, path));
+            if (Loaded.TryGetValue((typeof(T), path), out var known)) return (T)known;
+            var dir = Path.GetDirectoryName(Path.Combine(Motor.ResourcesFolder, path));
             if (!Directory.Exists(dir) || Directory.GetFiles(dir, Path.GetFileName(path) + ".*").Length == 0) return null;
             var asset = (T)Activator.CreateInstance(typeof(T), true);
             asset.name = Path.GetFileName(path);
+            Loaded[(typeof(T), path)] = asset;
             return asset;
         }
     }

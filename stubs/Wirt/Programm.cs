@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.Linq;
+using System.Text;
 using System.Threading;
 using Galsanix.Netzwerk;
 using UnityEngine;
@@ -132,13 +133,10 @@ namespace Galsanix.Wirt
             }
         }
 
-        /// <summary>Druckt die sichtbaren Elemente der Szene, die bedienbaren nummeriert, dazu geöffnete Adressen und Klänge.</summary>
+        /// <summary>Druckt den Bildschirm, dazu geöffnete Adressen und gespielte Klänge.</summary>
         static void Zeige()
         {
-            _nummern = new List<VisualElement>();
-            Console.WriteLine($"──── {Motor.Scene} ────");
-            if (Motor.SceneBehaviour == null) Console.WriteLine($"[Szene {Motor.Scene} ist noch nicht da]");
-            else Zeige(Motor.Root);
+            Console.Write(Bildschirm());
             foreach (var url in Motor.OpenedUrls.Skip(_urls)) Console.WriteLine($"→ öffnet {url}");
             foreach (var (klang, laut) in Motor.PlayedClips.Skip(_klaenge))
                 Console.WriteLine($"♪ {klang} (Lautstärke {laut.ToString("0.00", CultureInfo.InvariantCulture)})");
@@ -147,7 +145,17 @@ namespace Galsanix.Wirt
             Console.Out.Flush();
         }
 
-        static void Zeige(VisualElement el)
+        /// <summary>Die sichtbaren Elemente der Szene als Text, die bedienbaren nummeriert.</summary>
+        public static string Bildschirm()
+        {
+            _nummern = new List<VisualElement>();
+            var text = new StringBuilder($"──── {Motor.Scene} ────\n");
+            if (Motor.SceneBehaviour == null) text.AppendLine($"[Szene {Motor.Scene} ist noch nicht da]");
+            else if (Motor.Root != null) Schreibe(Motor.Root, text);
+            return text.ToString();
+        }
+
+        static void Schreibe(VisualElement el, StringBuilder ausgabe)
         {
             if (el.style.display.value == DisplayStyle.None) return;
             var text = Beschreibe(el);
@@ -159,8 +167,8 @@ namespace Galsanix.Wirt
                 if (string.IsNullOrEmpty(text)) text = el.tooltip ?? "(" + el.classes.FirstOrDefault() + ")";
             }
             if (!string.IsNullOrEmpty(text))
-                Console.WriteLine(prefix + " " + text + (el.enabledInHierarchy ? "" : "  (gesperrt)"));
-            for (int i = 0; i < el.childCount; i++) Zeige(el[i]);
+                ausgabe.AppendLine(prefix + " " + text + (el.enabledInHierarchy ? "" : "  (gesperrt)"));
+            for (int i = 0; i < el.childCount; i++) Schreibe(el[i], ausgabe);
         }
 
         /// <summary>Eine Zeile für das Element: Text, Feld mit Wert, Schalter, Regler, Auswahl.</summary>
