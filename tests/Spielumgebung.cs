@@ -100,7 +100,7 @@ namespace Galsanix.Tests
         }
 
         /// <summary>Die Texte eines Elements: Text, Beschriftung, Platzhalter, Tooltip.</summary>
-        public static IEnumerable<string> Texte(VisualElement e)
+        public static IEnumerable<string> TexteVon(VisualElement e)
         {
             if (e is TextElement t) yield return t.text;
             if (e is TextField f) { yield return f.label; yield return f.textEdition.placeholder; }
@@ -112,13 +112,13 @@ namespace Galsanix.Tests
 
         /// <summary>Das erste gezeigte Element mit genau diesem Text; null wenn keins.</summary>
         public T Finde<T>(string text) where T : VisualElement =>
-            Sichtbare().OfType<T>().FirstOrDefault(e => Texte(e).Contains(text));
+            Sichtbare().OfType<T>().FirstOrDefault(e => TexteVon(e).Contains(text));
 
         public VisualElement Finde(string text) => Finde<VisualElement>(text);
 
         /// <summary>Ob ein gezeigtes Element diesen Text enthält.</summary>
         public bool Zeigt(string text) =>
-            Sichtbare().Any(e => Texte(e).Any(x => x != null && x.Contains(text)));
+            Sichtbare().Any(e => TexteVon(e).Any(x => x != null && x.Contains(text)));
 
         /// <summary>Das erste gezeigte Element mit der Klasse; null wenn keins.</summary>
         public VisualElement Klasse(string klasse) => Alle(klasse).FirstOrDefault();
