@@ -22,9 +22,9 @@ namespace UnityEngine.UIElements
 
     public enum DisplayStyle { Flex, None }
 
-    public enum ScrollerVisibility { Auto, Visible, Hidden }
+    public enum ScrollerVisibility { Auto, Hidden }
 
-    public enum ScrollViewMode { Vertical, Horizontal, VerticalAndHorizontal }
+    public enum ScrollViewMode { Vertical }
 
     /// <summary>A node of the screen: children, classes, inline style, callbacks, scheduled items.</summary>
     public class VisualElement : IEventHandler, IVisualElementScheduler
