@@ -168,6 +168,17 @@ namespace Galsanix.Tests
             Bilder();
         }
 
+        /// <summary>Meldet sich am Login-Bildschirm an, wie ein Spieler, und wartet auf das Menü.</summary>
+        public void MeldeAn(string login, string passwort)
+        {
+            Lade("Login");
+            Tippe(Galsanix.UI.Texte.Hole("ui.account"), login);
+            Tippe(Galsanix.UI.Texte.Hole("ui.password"), passwort);
+            Klicke(Galsanix.UI.Texte.Hole("ui.login"));
+            Assert.True(Warte(() => Szene == "Hauptmenue"), Bildschirm());
+            Beruhige();
+        }
+
         /// <summary>Der Bildschirm, wie der Wirt ihn druckt (für Fehlermeldungen).</summary>
         public string Bildschirm() => Programm.Bildschirm();
 
