@@ -280,6 +280,14 @@ namespace Galsanix.Spielserver
                 return "error.forge.runeAlreadyActive";
             if (!Zahle(s, 2))
                 return "error.notEnoughMana";
+            // The three shards are used up: to the graveyard, off any creature they were on.
+            foreach (var sp in splitter)
+            {
+                s.Splitter.Remove(sp);
+                s.Friedhof.Add(sp);
+                foreach (var k in s.Kreaturen.Where(k => k.Splitter.Remove(sp.Id)))
+                    k.Angriff--;
+            }
             s.Runen.Add(rune);
             Melde(GameEventKind.RuneForged, seite, BundledCards.Database.HighRuneOf(rune)?.Id);
             return null;
