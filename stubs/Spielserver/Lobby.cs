@@ -265,7 +265,7 @@ namespace Galsanix.Spielserver
                 Fehler(gast, "error.match.notPairing");
                 return;
             }
-            Deck deck;
+            GespeichertesDeck deck;
             bool fehlt;
             lock (_daten.Sperre)
             {
@@ -438,7 +438,7 @@ namespace Galsanix.Spielserver
         {
             /// <summary>The two guests; the second is null in practice.</summary>
             public Gast[] Seiten;
-            public readonly Deck[] Decks = new Deck[2];
+            public readonly GespeichertesDeck[] Decks = new GespeichertesDeck[2];
             /// <summary>A quick match, which moves the ratings.</summary>
             public bool Gewertet;
             public Partie Partie;

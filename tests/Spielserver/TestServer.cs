@@ -19,9 +19,9 @@ namespace Galsanix.Tests.Spielserver
         public Spieldaten Daten;
         private readonly HttpClient _http = new HttpClient();
 
-        public static async Task<TestServer> Starte()
+        public static async Task<TestServer> Starte(params string[] weitere)
         {
-            var s = new TestServer { App = Programm.Baue(new[] { "--urls", "http://127.0.0.1:0" }) };
+            var s = new TestServer { App = Programm.Baue(new[] { "--urls", "http://127.0.0.1:0" }.Concat(weitere).ToArray()) };
             await s.App.StartAsync();
             s.Daten = s.App.Services.GetRequiredService<Spieldaten>();
             s._http.BaseAddress = new Uri(s.App.Urls.First());
