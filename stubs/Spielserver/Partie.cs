@@ -269,6 +269,8 @@ namespace Galsanix.Spielserver
             var ids = a.ShardIds ?? new List<int>();
             if (!Enum.TryParse<Rune>(a.Rune, out var rune) || ids.Count != 3)
                 return "error.forge.needThreeShards";
+            if (s.Runen.Contains(rune))
+                return "error.forge.runeAlreadyActive";
             if (ids.Distinct().Count() != 3)
                 return "error.forge.duplicateShard";
             var splitter = ids.Select(id => s.Splitter.FirstOrDefault(k => k.Id == id)).ToList();
@@ -276,8 +278,6 @@ namespace Galsanix.Spielserver
                 return "error.forge.shardNotYours";
             if (splitter.Any(k => RuneVon(k.KartenId) != rune))
                 return "error.forge.wrongRune";
-            if (s.Runen.Contains(rune))
-                return "error.forge.runeAlreadyActive";
             if (!Zahle(s, 2))
                 return "error.notEnoughMana";
             // The three shards are used up: to the graveyard, off any creature they were on.
