@@ -173,6 +173,7 @@ namespace Galsanix.Spielserver
 
                 case "closeTable":
                     SchliesseTische(gast);
+                    Sende(gast, new ServerMessage { Type = "tableClosed" });
                     return;
 
                 case "invite":

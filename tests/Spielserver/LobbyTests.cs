@@ -104,6 +104,7 @@ namespace Galsanix.Tests.Spielserver
         private static async Task Paare(Sockel a, Sockel b)
         {
             await a.Sende(new ClientMessage { Type = "queue", Practice = false });
+            await a.Erwarte("queued");
             await b.Sende(new ClientMessage { Type = "queue", Practice = false });
             await a.Erwarte("matchFound");
             await b.Erwarte("matchFound");
@@ -278,6 +279,7 @@ namespace Galsanix.Tests.Spielserver
             await lena.Sende("createTable");
             string lenasCode = (await lena.Erwarte("tableCreated")).Code;
             await lena.Sende("closeTable");
+            await lena.Erwarte("tableClosed");
             await finn.Sende(new ClientMessage { Type = "joinTable", Code = lenasCode });
             Assert.Equal("error.table.unknownCode", await finn.Fehler());
             await finn.Sende(new ClientMessage { Type = "joinTable", Code = code.Replace("-", " ").ToLowerInvariant() });
