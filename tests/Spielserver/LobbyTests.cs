@@ -167,7 +167,7 @@ namespace Galsanix.Tests.Spielserver
         [Fact]
         public async Task DeckwahlPruefungenUndDeckFrist()
         {
-            await using var s = await TestServer.Starte("--Lobby:DeckFristMs", "2000");
+            await using var s = await TestServer.Starte("--Lobby:DeckFristMs", "3000");
             await using var mara = await Melde(s, "Mara", "Runenfeuer2024");
             await using var finn = await Melde(s, "Finn", "Shardstorm2024");
             await Paare(mara, finn);
