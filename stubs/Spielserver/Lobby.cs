@@ -36,6 +36,8 @@ namespace Galsanix.Spielserver
         private readonly object _sperre = new object();
         private readonly Spieldaten _daten;
         private readonly TimeSpan _deckFrist;
+        /// <summary>The seed of every match (setting <c>Lobby:Seed</c>), else a random one each.</summary>
+        private int? _seed;
         private readonly List<Gast> _gaeste = new List<Gast>();
         private readonly List<Gast> _schlange = new List<Gast>();
         /// <summary>Open tables by their plain code.</summary>
@@ -49,12 +51,14 @@ namespace Galsanix.Spielserver
 
         /// <summary>
         /// Maps <c>/api/match</c>. The time to choose decks is 60 s, or the setting
-        /// <c>Lobby:DeckFristMs</c> in milliseconds.
+        /// <c>Lobby:DeckFristMs</c> in milliseconds; <c>Lobby:Seed</c> fixes the matches' seed.
         /// </summary>
         public static void Verbinde(WebApplication app)
         {
             int ms = int.TryParse(app.Configuration["Lobby:DeckFristMs"], out int wert) ? wert : 60000;
             var lobby = new Lobby(app.Services.GetRequiredService<Spieldaten>(), TimeSpan.FromMilliseconds(ms));
+            if (int.TryParse(app.Configuration["Lobby:Seed"], out int seed))
+                lobby._seed = seed;
             lobby._daten.Melde = (kontoId, typ) =>
             {
                 lock (lobby._sperre)
@@ -298,7 +302,7 @@ namespace Galsanix.Spielserver
             p.Frist.Cancel();
             var namen = p.Seiten.Select(g => g?.Konto.Anzeigename ?? UebungsName).ToArray();
             p.Partie = new Partie(namen, p.Decks.Select(d => d.MeisterId).ToArray(),
-                p.Decks.Select(d => (IList<string>)d.KartenIds.ToList()).ToArray(), Random.Shared.Next(), p.Seiten[1] == null);
+                p.Decks.Select(d => (IList<string>)d.KartenIds.ToList()).ToArray(), _seed ?? Random.Shared.Next(), p.Seiten[1] == null);
             lock (_daten.Sperre)
             {
                 foreach (var g in p.Seiten.Where(g => g != null))
