@@ -1,8 +1,18 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net.WebSockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using Galsanix.Cards;
+using Galsanix.Netzwerk;
+using Galsanix.Protocol.Messages;
+using Galsanix.Protocol.Views;
 using Galsanix.Tests.Spielserver;
 using Galsanix.UI;
+using Newtonsoft.Json;
+using UnityEngine.UIElements;
 using Xunit;
 
 namespace Galsanix.Tests
@@ -40,9 +50,9 @@ namespace Galsanix.Tests
         public static (List<string> Eigen, List<string> Fremd, int Erster) Mischung(IList<string> karten, int seed)
         {
             var zufall = new Random(seed);
-            List<string> Mische()
+            List<string> Mische(IList<string> liste)
             {
-                var d = karten.ToList();
+                var d = liste.ToList();
                 for (int i = d.Count - 1; i > 0; i--)
                 {
                     int j = zufall.Next(i + 1);
@@ -50,18 +60,73 @@ namespace Galsanix.Tests
                 }
                 return d;
             }
-            var eigen = Mische();
-            var fremd = Mische();
+            var eigen = Mische(karten);
+            var fremd = Mische(karten);
             return (eigen, fremd, zufall.Next(2));
         }
 
         /// <summary>Der erste Seed, dessen Mischung passt.</summary>
-        public static int FindeSeed(IList<string> karten, Func<List<string>, int, bool> passt) =>
-            Enumerable.Range(1, 1000000).First(s =>
+        public static int FindeSeed(IList<string> karten, Func<List<string>, List<string>, int, bool> passt) =>
+            Enumerable.Range(1, 2000000).First(s =>
             {
                 var m = Mischung(karten, s);
-                return passt(m.Eigen, m.Erster);
+                return passt(m.Eigen, m.Fremd, m.Erster);
             });
+
+        /// <summary>Ein Deck aus je drei dieser Karten.</summary>
+        public static List<string> JeDrei(params string[] ids) => ids.SelectMany(id => Enumerable.Repeat(id, 3)).ToList();
+
+        /// <summary>Der Kartenname in der Sprache der Sitzung.</summary>
+        public static string Name(string id) => BundledCards.Catalog(Sitzung.Sprache).NameOf(BundledCards.Database.Get(id));
+
+        /// <summary>Alle Texte eines Elements und seiner Kinder.</summary>
+        public static string Text(VisualElement e) =>
+            string.Join(" ", Spielumgebung.TexteVon(e).Where(t => !string.IsNullOrEmpty(t))
+                .Concat(Enumerable.Range(0, e.childCount).Select(i => Text(e[i]))));
+
+        /// <summary>Die Namen der Handkarten, von links.</summary>
+        public static List<string> Hand(Spielumgebung u) =>
+            u.Alle("handkarte").Select(e => Enumerable.Range(0, e.childCount).Select(i => e[i]).OfType<Label>().First().text).ToList();
+
+        /// <summary>Wartet auf die Bedingung, sonst ein Fehler mit dem Bildschirm.</summary>
+        public static void Bis(Spielumgebung u, Func<bool> bedingung) => Assert.True(u.Warte(bedingung), u.Bildschirm());
+
+        /// <summary>Öffnet die (nicht geliehene) Handkarte und klickt den Knopf der Überlagerung.</summary>
+        public static void Spiele(Spielumgebung u, string kartenId, string knopf)
+        {
+            Bis(u, () => Hauptphase(u) && Hand(u).Contains(Name(kartenId)));
+            u.Klicke(u.Alle("handkarte").First(e => !e.ClassListContains("handkarte--geliehen") && Text(e).StartsWith(Name(kartenId))));
+            u.Klicke(knopf);
+        }
+
+        /// <summary>
+        /// Beendet den eigenen Zug ohne Angriff, fängt nichts ab, legt über dem Handlimit die ersten
+        /// Karten ab (außer <paramref name="behalte"/>), bis wieder die eigene Hauptphase oder das
+        /// Nähren da ist.
+        /// </summary>
+        public static void BeendeZug(Spielumgebung u, params string[] behalte)
+        {
+            u.Klicke(Texte.Hole("ui.stateToCombat"));
+            Bis(u, () => u.Finde<Button>(Texte.Hole("ui.stateNoAttack")) != null);
+            u.Klicke(Texte.Hole("ui.stateNoAttack"));
+            var namen = behalte.Select(Name).ToList();
+            Bis(u, () =>
+            {
+                if (u.Finde<Button>(Texte.Hole("ui.blockNone")) is { } nichts && nichts.enabledInHierarchy)
+                    u.Klicke(nichts);
+                else if (u.Zeigt(Texte.Hole("prompt.handLimitDiscard")))
+                {
+                    var weg = u.Alle("handkarte").Where(e => !namen.Any(n => Text(e).StartsWith(n))).ToList();
+                    for (int i = 0; i < Hand(u).Count - 7; i++)
+                        u.Klicke(weg[i]);
+                    u.Klicke(Texte.Hole("ui.confirm"));
+                }
+                return Hauptphase(u) || u.Zeigt(Texte.Hole("prompt.nourish"));
+            });
+        }
+
+        /// <summary>Die eigene Hauptphase: der Zustandskreis führt zum Kampf.</summary>
+        public static bool Hauptphase(Spielumgebung u) => u.Finde<Button>(Texte.Hole("ui.stateToCombat")) is { } k && k.enabledInHierarchy;
 
         /// <summary>Meldet sich an und lädt das Brett mit dem Deck, bis es die erste Ansicht zeigt.</summary>
         public static void Betrete(Spielumgebung u, string login, string passwort, long deck, bool gegenKi = true)
@@ -71,6 +136,62 @@ namespace Galsanix.Tests
             Spielbrett.GegenKi = gegenKi;
             u.Lade("Spielbrett");
             Assert.True(u.Warte(() => HatAnsicht(u)), u.Bildschirm());
+        }
+    }
+
+    /// <summary>
+    /// Die andere Seite einer Schnellsuche ohne Brett: ein Sockel, der sich anmeldet, anstellt, das
+    /// Deck wählt und jede eigene Entscheidung mit dem Zug der Strategie beantwortet.
+    /// </summary>
+    public sealed class Gegenseite : IAsyncDisposable
+    {
+        private readonly ClientWebSocket _sockel = new ClientWebSocket();
+        private Task _leser;
+        /// <summary>Die letzte Ansicht.</summary>
+        public volatile GameView Ansicht;
+
+        public static async Task<Gegenseite> Starte(TestServer server, string login, string passwort, long deck, Func<GameView, ActionMessage> strategie)
+        {
+            var g = new Gegenseite();
+            string token = await server.Anmelden(login, passwort);
+            await g._sockel.ConnectAsync(new Uri(server.App.Urls.First().Replace("http", "ws") + "/api/match"), CancellationToken.None);
+            await g.Sende(new ClientMessage { Type = "auth", Token = token });
+            await g.Sende(new ClientMessage { Type = "queue", Practice = false });
+            g._leser = Task.Run(async () =>
+            {
+                var puffer = new byte[1 << 16];
+                while (g._sockel.State == WebSocketState.Open)
+                {
+                    int n = 0;
+                    WebSocketReceiveResult teil;
+                    do
+                    {
+                        teil = await g._sockel.ReceiveAsync(new ArraySegment<byte>(puffer, n, puffer.Length - n), CancellationToken.None);
+                        n += teil.Count;
+                    } while (!teil.EndOfMessage);
+                    if (teil.MessageType == WebSocketMessageType.Close)
+                        return;
+                    var m = JsonConvert.DeserializeObject<ServerMessage>(Encoding.UTF8.GetString(puffer, 0, n));
+                    if (m.Type == "matchFound")
+                        await g.Sende(new ClientMessage { Type = "selectDeck", DeckId = deck });
+                    if (m.Type != "state")
+                        continue;
+                    g.Ansicht = m.View;
+                    if (m.View.Pending is { IsYours: true })
+                        await g.Sende(new ClientMessage { Type = "action", Action = strategie(m.View) });
+                }
+            });
+            return g;
+        }
+
+        private Task Sende(ClientMessage m) =>
+            _sockel.SendAsync(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(m)), WebSocketMessageType.Text, true, CancellationToken.None);
+
+        public async ValueTask DisposeAsync()
+        {
+            try { await _sockel.CloseAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None); }
+            catch (WebSocketException) { }
+            _sockel.Dispose();
         }
     }
 }
