@@ -95,8 +95,17 @@ namespace Galsanix.Tests
         public static void Spiele(Spielumgebung u, string kartenId, string knopf)
         {
             Bis(u, () => Hauptphase(u) && Hand(u).Contains(Name(kartenId)));
-            u.Klicke(u.Alle("handkarte").First(e => !e.ClassListContains("handkarte--geliehen") && Text(e).StartsWith(Name(kartenId))));
+            int vorher = Hand(u).Count;
+            // Ein verblassendes Stück zeichnet das Brett nach 700 ms neu und schließt dabei die Karte.
+            Bis(u, () =>
+            {
+                if (u.Finde<Button>(knopf) == null)
+                    u.Klicke(u.Alle("handkarte").First(e => !e.ClassListContains("handkarte--geliehen") && Text(e).StartsWith(Name(kartenId))));
+                return u.Finde<Button>(knopf) != null;
+            });
             u.Klicke(knopf);
+            if (knopf != Texte.Hole("ui.shardAttach"))
+                Bis(u, () => Hand(u).Count < vorher);
         }
 
         /// <summary>
@@ -106,6 +115,7 @@ namespace Galsanix.Tests
         /// </summary>
         public static void BeendeZug(Spielumgebung u, params string[] behalte)
         {
+            Bis(u, () => Hauptphase(u));
             u.Klicke(Texte.Hole("ui.stateToCombat"));
             Bis(u, () => u.Finde<Button>(Texte.Hole("ui.stateNoAttack")) != null);
             u.Klicke(Texte.Hole("ui.stateNoAttack"));

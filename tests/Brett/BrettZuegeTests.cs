@@ -110,5 +110,165 @@ namespace Galsanix.Tests
             Assert.Contains("3 / 2", Text(Kreatur(u, "glutwolf")));
             Assert.Equal("1 / 3", Mana(u));
         }
+        [Fact]
+        public async Task Schmieden_Runenring_Wahnsinn_Naehren_zahlen_und_lassen()
+        {
+            var (s, u, finn, e, _) = await Schnellsuche((e, f) => Anzahl(e, "feuersplitter", 6) >= 1 && Anzahl(e, "feuersplitter", 7) == 3
+                && Anzahl(e, "erdsplitter", 9) >= 1 && Anzahl(e, "erdsplitter", 10) == 3, Still);
+            await using var _s = s;
+            using var _u = u;
+            await using var _f = finn;
+            string feuer = H("ui.rune.Fire"), erde = H("ui.rune.Earth");
+            Spiele(u, "feuersplitter", H("ui.shardPlaceBare"));
+            BeendeZug(u);
+            Spiele(u, "feuersplitter", H("ui.shardPlaceBare"));
+            Spiele(u, "feuersplitter", H("ui.shardPlaceBare"));
+            BeendeZug(u);
+            // Drei Feuersplitter: die Gemme schmiedet, der Runenring leuchtet.
+            Bis(u, () => u.Alle("gemme--schmiedbar").Count == 1);
+            u.Klicke(u.Klasse("gemme--schmiedbar"));
+            Bis(u, () => u.Zeigt(H("ui.runeActive", feuer)));
+            Assert.Equal("1 / 3", Mana(u));
+            BeendeZug(u);
+            u.Klicke(H("ui.nourishPay", feuer));
+            Bis(u, () => u.Zeigt(H("ui.runeNourished", feuer)) && Mana(u) == "3 / 4");
+            Spiele(u, "erdsplitter", H("ui.shardPlaceBare"));
+            BeendeZug(u);
+            u.Klicke(H("ui.nourishPay", feuer));
+            Spiele(u, "erdsplitter", H("ui.shardPlaceBare"));
+            Spiele(u, "erdsplitter", H("ui.shardPlaceBare"));
+            BeendeZug(u);
+            u.Klicke(H("ui.nourishPay", feuer));
+            Bis(u, () => u.Alle("gemme--schmiedbar").Count == 1);
+            u.Klicke(u.Klasse("gemme--schmiedbar"));
+            // Zwei Runen: der Wahnsinnsmarker zeigt 2 × 1.
+            Bis(u, () => u.Zeigt(H("ui.runeActive", erde)) && u.Alle("wahnsinn-zahl").Any(z => ((Label)z).text == "−2"));
+            BeendeZug(u);
+            Bis(u, () => u.Zeigt(H("ui.nourishLet", erde)));
+            u.Klicke(H("ui.nourishPay", feuer));
+            Bis(u, () => u.Finde<Button>(H("ui.nourishPay", feuer)) == null && u.Zeigt(H("ui.nourishLet", erde)));
+            u.Klicke(H("ui.nourishLet", erde));
+            Bis(u, () => Hauptphase(u) && u.Alle("wahnsinn-zahl").Count == 0);
+            Assert.True(u.Warte(() => !u.Zeigt(H("ui.runeActive", erde))), u.Bildschirm());
+            Assert.True(u.Zeigt(H("ui.runeNourished", feuer)));
+        }
+
+        [Fact]
+        public async Task Gu_auf_Kreatur_und_Ardai_mit_Reihenfolge()
+        {
+            var (s, u, e) = await Uebung((e, f) => Anzahl(e, "runenfunke", 8) >= 2 && (f.Take(7).Contains("glutwolf") || f.Take(7).Contains("wandersoeldner"))
+                && e[9] != e[10]);
+            await using var _s = s;
+            using var _u = u;
+            u.Klicke(H("ui.mulliganKeep"));
+            BeendeZug(u);
+            BeendeZug(u);
+            Bis(u, () => u.Alle("feldkarte").Count == 1);
+            Spiele(u, "runenfunke", "Gu (1)");
+            u.Klicke(u.Klasse("feldkarte"));
+            u.Klicke(H("ui.confirm"));
+            Bis(u, () => Hauptphase(u) && u.Alle("feldkarte").Count == 0);
+
+            // Ardai: die obersten drei; eine auf die Hand, die dritte zuoberst zurück.
+            int vorher = Hand(u).Count;
+            Spiele(u, "runenfunke", "Ardai (2)");
+            Bis(u, () => u.Alle("gezeigte-karte").Count == 3);
+            u.Klicke(u.Alle("gezeigte-karte").First(k => Text(k).StartsWith(Name(e[8]))));
+            u.Klicke(H("ui.confirm"));
+            Bis(u, () => u.Alle("gezeigte-karte").Count == 2);
+            Assert.Equal(Name(e[8]), Hand(u).Last());
+            u.Klicke(u.Alle("gezeigte-karte").Last());
+            Assert.Contains("1", Text(u.Alle("gezeigte-karte").Last()));
+            u.Klicke(H("ui.confirm"));
+            Bis(u, () => Hauptphase(u));
+            Assert.Equal(vorher, Hand(u).Count);
+            BeendeZug(u);
+            Assert.Equal(Name(e[10]), Hand(u)[vorher]);
+        }
+
+        [Fact]
+        public async Task Vae_unter_das_Deck_und_aus_dem_Friedhof()
+        {
+            var (s, u, e) = await Uebung((e, f) => Anzahl(e, "runenfunke", 8) >= 2 && e[8] != e[9]);
+            await using var _s = s;
+            using var _u = u;
+            u.Klicke(H("ui.mulliganKeep"));
+            BeendeZug(u);
+            BeendeZug(u);
+            Spiele(u, "runenfunke", "Vae (3)");
+            Bis(u, () => u.Alle("gezeigte-karte").Count == 3);
+            u.Klicke(u.Alle("gezeigte-karte").First());
+            u.Klicke(H("ui.confirm"));
+            // Eigener Friedhof leer, der Gegner ohne Splitter und Runen: der Zauber endet.
+            Bis(u, () => Hauptphase(u));
+            int vorher = Hand(u).Count;
+            BeendeZug(u, "runenfunke");
+            Assert.Equal(Name(e[9]), Hand(u)[vorher]);
+
+            Spiele(u, "runenfunke", "Vae (3)");
+            Bis(u, () => u.Alle("gezeigte-karte").Count == 3);
+            u.Klicke(H("ui.confirm"));
+            Bis(u, () => u.Alle("auswahl-knopf").Count == 1);
+            u.Klicke(u.Alle("auswahl-knopf").Single(k => Text(k) == Name("runenfunke")));
+            u.Klicke(H("ui.confirm"));
+            Bis(u, () => Hauptphase(u) && Hand(u).Contains(Name("runenfunke")));
+        }
+
+        /// <summary>
+        /// Finn legt drei Feuersplitter und schmiedet; nach dem Verblassen spielt er die geliehene
+        /// Karte (Gu ohne Ziel) und legt einen Erdsplitter.
+        /// </summary>
+        private static ActionMessage Schmied(GameView v)
+        {
+            var du = v.You;
+            if (v.Pending.Kind != "MainPhaseDecision")
+                return Still(v);
+            bool geschmiedet = du.Graveyard.Any(k => k.CardId == "feuersplitter");
+            var feuer = du.Shards.Where(k => k.CardId == "feuersplitter").Select(k => k.InstanceId).ToList();
+            CardView Karte(string id) => du.Hand.FirstOrDefault(k => k.CardId == id && !k.Borrowed);
+            if (!geschmiedet && feuer.Count == 3 && du.AvailableMana >= 2)
+                return new ActionMessage { Kind = "forge", Rune = "Fire", ShardIds = feuer };
+            if (!geschmiedet && Karte("feuersplitter") is { } f && du.AvailableMana >= 1)
+                return new ActionMessage { Kind = "placeShard", CardId = f.InstanceId };
+            if (du.Hand.FirstOrDefault(k => k.Borrowed) is { } b && du.AvailableMana >= 2)
+                return new ActionMessage { Kind = "castSpell", CardId = b.InstanceId, Form = "gu" };
+            if (geschmiedet && du.Runes.Count == 0 && du.Shards.Count == 0 && Karte("erdsplitter") is { } erd && du.AvailableMana >= 2)
+                return new ActionMessage { Kind = "placeShard", CardId = erd.InstanceId };
+            return new ActionMessage { Kind = "endMain" };
+        }
+
+        [Fact]
+        public async Task Vae_gegnerische_Rune_und_gegnerischer_Splitter()
+        {
+            var (s, u, finn, e, f) = await Schnellsuche((e, f) => Anzahl(f, "feuersplitter", 7) == 3 && Anzahl(f, "erdsplitter", 9) >= 1
+                && Anzahl(e, "runenfunke", 10) >= 2 && e.Take(6).Any(k => k.EndsWith("splitter")), Schmied);
+            await using var _s = s;
+            using var _u = u;
+            await using var _f = finn;
+            string feuer = H("ui.rune.Fire");
+            Spiele(u, e.Take(6).First(k => k.EndsWith("splitter")), H("ui.shardManaStone"));
+            BeendeZug(u, "runenfunke");
+            BeendeZug(u, "runenfunke");
+            BeendeZug(u, "runenfunke");
+            Bis(u, () => u.Zeigt(H("ui.runeActive", feuer)));
+            Spiele(u, "runenfunke", "Vae (3)");
+            Bis(u, () => u.Alle("gezeigte-karte").Count == 3);
+            u.Klicke(H("ui.confirm"));
+            Bis(u, () => u.Alle("auswahl-knopf").Count == 1);
+            u.Klicke(u.Alle("auswahl-knopf").Single(k => Text(k) == feuer));
+            u.Klicke(H("ui.confirm"));
+            Bis(u, () => Hauptphase(u) && !u.Zeigt(H("ui.runeActive", feuer)));
+            BeendeZug(u, "runenfunke");
+
+            Bis(u, () => u.Alle("splitter-zahl").Any(z => ((Label)z).text == "1"));
+            Spiele(u, "runenfunke", "Vae (3)");
+            Bis(u, () => u.Alle("gezeigte-karte").Count == 3);
+            u.Klicke(H("ui.confirm"));
+            string ziel = H("ui.enemyShard", Name("erdsplitter"));
+            Bis(u, () => u.Alle("auswahl-knopf").Count == 1);
+            u.Klicke(u.Alle("auswahl-knopf").Single(k => Text(k) == ziel));
+            u.Klicke(H("ui.confirm"));
+            Bis(u, () => Hauptphase(u) && u.Alle("splitter-zahl").Count == 0);
+        }
     }
 }
