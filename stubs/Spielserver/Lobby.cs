@@ -134,14 +134,7 @@ namespace Galsanix.Spielserver
                         Paare(gast, null, false);
                         return;
                     }
-                    var anderer = _schlange.FirstOrDefault(g => g.Konto.Id != gast.Konto.Id);
-                    if (anderer == null)
-                    {
-                        _schlange.Add(gast);
-                        return;
-                    }
-                    _schlange.Remove(anderer);
-                    Paare(anderer, gast, true);
+                    StelleAn(gast);
                     return;
 
                 case "leaveQueue":
@@ -225,6 +218,19 @@ namespace Galsanix.Spielserver
             return true;
         }
 
+        /// <summary>Pairs the guest with the first other one in the queue, or queues it.</summary>
+        private void StelleAn(Gast gast)
+        {
+            var anderer = _schlange.FirstOrDefault(g => g.Konto.Id != gast.Konto.Id);
+            if (anderer == null)
+            {
+                _schlange.Add(gast);
+                return;
+            }
+            _schlange.Remove(anderer);
+            Paare(anderer, gast, true);
+        }
+
         /// <summary>Pairs two guests (the second null for practice) and starts the deck timeout.</summary>
         private void Paare(Gast a, Gast b, bool gewertet)
         {
@@ -247,15 +253,21 @@ namespace Galsanix.Spielserver
             });
         }
 
-        /// <summary>Dissolves a pairing before its match; the other sides get matchCancelled.</summary>
-        private static void Loese(Paarung p, string grund, Gast ausser)
+        /// <summary>
+        /// Dissolves a pairing before its match; the other sides get matchCancelled. When the
+        /// opponent of a quick match left, the other side goes back into the queue ("still searching").
+        /// </summary>
+        private void Loese(Paarung p, string grund, Gast ausser)
         {
             p.Frist.Cancel();
             foreach (var g in p.Seiten.Where(g => g != null))
             {
                 g.Paarung = null;
-                if (g != ausser)
-                    Sende(g, new ServerMessage { Type = "matchCancelled", Error = grund });
+                if (g == ausser)
+                    continue;
+                Sende(g, new ServerMessage { Type = "matchCancelled", Error = grund });
+                if (p.Gewertet && ausser != null)
+                    StelleAn(g);
             }
         }
 

@@ -159,7 +159,10 @@ namespace Galsanix.Tests.Spielserver
             await mara.Sende(new ClientMessage { Type = "selectDeck", DeckId = DeckVon(s, "Mara") });
             Assert.Equal("error.match.notPairing", await mara.Fehler());
 
-            await Paare(mara, finn);
+            // Mara went back into the queue: Finn's next search pairs them.
+            await finn.Sende(new ClientMessage { Type = "queue", Practice = false });
+            await mara.Erwarte("matchFound");
+            await finn.Erwarte("matchFound");
             await finn.DisposeAsync();
             Assert.Equal("error.match.opponentLeft", (await mara.Erwarte("matchCancelled")).Error);
         }
