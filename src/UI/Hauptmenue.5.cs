@@ -365,9 +365,9 @@ namespace Galsanix.UI
                 yield break;
             }
 
+            yield return HoleFreundeNach(false);
             _freundeMeldung.RemoveFromClassList("seiten-meldung--fehler");
             _freundeMeldung.text = Texte.Hole("ui.requestSent", antwort.Daten.Anzeigename);
-            yield return HoleFreundeNach(false);
         }
 
         void Handle(long kontoId, string was)
