@@ -16,7 +16,7 @@ namespace Galsanix.Tests.Spielserver
     public class LobbyTests
     {
         /// <summary>One client socket; incoming messages are queued in order.</summary>
-        private sealed class Sockel : IAsyncDisposable
+        internal sealed class Sockel : IAsyncDisposable
         {
             private readonly ClientWebSocket _ws = new ClientWebSocket();
             private readonly Channel<ServerMessage> _ein = Channel.CreateUnbounded<ServerMessage>();
@@ -88,8 +88,15 @@ namespace Galsanix.Tests.Spielserver
 
             public async ValueTask DisposeAsync()
             {
-                if (_ws.State == WebSocketState.Open)
-                    await _ws.CloseAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None);
+                // A server that is already gone must not hide the test's own failure.
+                try
+                {
+                    if (_ws.State == WebSocketState.Open)
+                        await _ws.CloseAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None);
+                }
+                catch (WebSocketException)
+                {
+                }
                 _ws.Dispose();
             }
         }
