@@ -216,9 +216,16 @@ namespace UnityEngine.UIElements
         public static implicit operator StyleEnum<T>(T v) => new StyleEnum<T> { value = v };
     }
 
+    /// <summary>A background image; it keeps its texture so a test can tell which picture an element shows.</summary>
     public struct StyleBackground
     {
-        public StyleBackground(Texture2D v) { }
+        public StyleBackground(Texture2D v) { value = new Background { texture = v }; }
+        public Background value;
+    }
+
+    public struct Background
+    {
+        public Texture2D texture;
     }
 
     public sealed class StyleSheet : Object { }
