@@ -66,7 +66,7 @@ namespace Galsanix.Tests
         }
 
         [Fact]
-        public async Task KartenRein_RausSpeichernVerlassenLoeschen()
+        public async Task KartenReinRausSpeichernVerlassenLoeschen()
         {
             await using var server = await TestServer.Starte();
             var mara = server.Daten.KontoMitName("Mara");
