@@ -1298,9 +1298,10 @@ namespace Galsanix.UI
                         break;
                 }
             }
-            // Announcements are rebuilt directly, because the board was already drawn before these
-            // events were collected.
+            // Announcements and the ticker are rebuilt directly, because the board was already drawn
+            // before these events were collected.
             BaueAnsagen();
+            BaueTicker();
             SpieleTreffer();
             ZeigeGrosseKarten();
         }
@@ -1766,6 +1767,8 @@ namespace Galsanix.UI
         /// </summary>
         private void BaueTicker()
         {
+            foreach (var alt in _buehne.Query<VisualElement>(className: "ticker").ToList())
+                alt.RemoveFromHierarchy();
             if (!Einstellungen.TickerAn)
                 return;
             if (_verlauf.Count == 0)
