@@ -303,6 +303,8 @@ namespace Galsanix.Spielserver
             var namen = p.Seiten.Select(g => g?.Konto.Anzeigename ?? UebungsName).ToArray();
             p.Partie = new Partie(namen, p.Decks.Select(d => d.MeisterId).ToArray(),
                 p.Decks.Select(d => (IList<string>)d.KartenIds.ToList()).ToArray(), _seed ?? Random.Shared.Next(), p.Seiten[1] == null);
+            // In practice the player sees the view after each of its own and the opponent's steps.
+            p.Partie.VorUebungsschritt = () => SendeStand(p);
             lock (_daten.Sperre)
             {
                 foreach (var g in p.Seiten.Where(g => g != null))

@@ -51,6 +51,9 @@ namespace Galsanix.Spielserver
             SpieleUebung();
         }
 
+        /// <summary>Called before each step of the practice opponent, so each accepted step can send its view.</summary>
+        public Action VorUebungsschritt;
+
         /// <summary>True once the match is over.</summary>
         public bool Vorbei { get; private set; }
 
@@ -682,6 +685,7 @@ namespace Galsanix.Spielserver
         {
             for (int n = 0; _uebung && n < 500 && !Vorbei && IstDran(1); n++)
             {
+                VorUebungsschritt?.Invoke();
                 if (FuehreAus(1, Uebungsgegner.Waehle(Ansicht(1, false))) != null)
                     break;
             }

@@ -210,8 +210,9 @@ namespace Galsanix.Tests.Spielserver
             Assert.Equal("inMatch", s.Daten.Zustand(Id(s, "Mara")));
 
             await mara.Handle(new ActionMessage { Kind = "mulligan" });
-            ansicht = (await mara.Erwarte("state")).View;
-            Assert.True(ansicht.Pending.IsYours);
+            // A state after each step, the practice opponent's too, up to the player's turn.
+            do ansicht = (await mara.Erwarte("state")).View;
+            while (!ansicht.Pending.IsYours);
             Assert.Equal("MainPhaseDecision", ansicht.Pending.Kind);
             await mara.Handle(new ActionMessage { Kind = "mulligan" });
             Assert.Equal("error.noPendingDecision", (await mara.Naechste()).Error);
