@@ -16,7 +16,7 @@ namespace Galsanix.Tests.Spielserver
     public class LobbyTests
     {
         /// <summary>One client socket; incoming messages are queued in order.</summary>
-        private sealed class Sockel : IAsyncDisposable
+        internal sealed class Sockel : IAsyncDisposable
         {
             private readonly ClientWebSocket _ws = new ClientWebSocket();
             private readonly Channel<ServerMessage> _ein = Channel.CreateUnbounded<ServerMessage>();
