@@ -138,14 +138,7 @@ namespace Galsanix.Spielserver
                         Paare(gast, null, false);
                         return;
                     }
-                    var anderer = _schlange.FirstOrDefault(g => g.Konto.Id != gast.Konto.Id);
-                    if (anderer == null)
-                    {
-                        _schlange.Add(gast);
-                        return;
-                    }
-                    _schlange.Remove(anderer);
-                    Paare(anderer, gast, true);
+                    StelleAn(gast);
                     return;
 
                 case "leaveQueue":
@@ -229,6 +222,19 @@ namespace Galsanix.Spielserver
             return true;
         }
 
+        /// <summary>Pairs the guest with the first other one in the queue, or queues it.</summary>
+        private void StelleAn(Gast gast)
+        {
+            var anderer = _schlange.FirstOrDefault(g => g.Konto.Id != gast.Konto.Id);
+            if (anderer == null)
+            {
+                _schlange.Add(gast);
+                return;
+            }
+            _schlange.Remove(anderer);
+            Paare(anderer, gast, true);
+        }
+
         /// <summary>Pairs two guests (the second null for practice) and starts the deck timeout.</summary>
         private void Paare(Gast a, Gast b, bool gewertet)
         {
@@ -251,15 +257,21 @@ namespace Galsanix.Spielserver
             });
         }
 
-        /// <summary>Dissolves a pairing before its match; the other sides get matchCancelled.</summary>
-        private static void Loese(Paarung p, string grund, Gast ausser)
+        /// <summary>
+        /// Dissolves a pairing before its match; the other sides get matchCancelled. When the
+        /// opponent of a quick match left, the other side goes back into the queue ("still searching").
+        /// </summary>
+        private void Loese(Paarung p, string grund, Gast ausser)
         {
             p.Frist.Cancel();
             foreach (var g in p.Seiten.Where(g => g != null))
             {
                 g.Paarung = null;
-                if (g != ausser)
-                    Sende(g, new ServerMessage { Type = "matchCancelled", Error = grund });
+                if (g == ausser)
+                    continue;
+                Sende(g, new ServerMessage { Type = "matchCancelled", Error = grund });
+                if (p.Gewertet && ausser != null)
+                    StelleAn(g);
             }
         }
 
@@ -303,6 +315,8 @@ namespace Galsanix.Spielserver
             var namen = p.Seiten.Select(g => g?.Konto.Anzeigename ?? UebungsName).ToArray();
             p.Partie = new Partie(namen, p.Decks.Select(d => d.MeisterId).ToArray(),
                 p.Decks.Select(d => (IList<string>)d.KartenIds.ToList()).ToArray(), _seed ?? Random.Shared.Next(), p.Seiten[1] == null);
+            // In practice the player sees the view after each of its own and the opponent's steps.
+            p.Partie.VorUebungsschritt = () => SendeStand(p);
             lock (_daten.Sperre)
             {
                 foreach (var g in p.Seiten.Where(g => g != null))

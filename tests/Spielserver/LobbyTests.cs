@@ -16,7 +16,7 @@ namespace Galsanix.Tests.Spielserver
     public class LobbyTests
     {
         /// <summary>One client socket; incoming messages are queued in order.</summary>
-        private sealed class Sockel : IAsyncDisposable
+        internal sealed class Sockel : IAsyncDisposable
         {
             private readonly ClientWebSocket _ws = new ClientWebSocket();
             private readonly Channel<ServerMessage> _ein = Channel.CreateUnbounded<ServerMessage>();
@@ -88,8 +88,15 @@ namespace Galsanix.Tests.Spielserver
 
             public async ValueTask DisposeAsync()
             {
-                if (_ws.State == WebSocketState.Open)
-                    await _ws.CloseAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None);
+                // A server that is already gone must not hide the test's own failure.
+                try
+                {
+                    if (_ws.State == WebSocketState.Open)
+                        await _ws.CloseAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None);
+                }
+                catch (WebSocketException)
+                {
+                }
                 _ws.Dispose();
             }
         }
@@ -159,7 +166,10 @@ namespace Galsanix.Tests.Spielserver
             await mara.Sende(new ClientMessage { Type = "selectDeck", DeckId = DeckVon(s, "Mara") });
             Assert.Equal("error.match.notPairing", await mara.Fehler());
 
-            await Paare(mara, finn);
+            // Mara went back into the queue: Finn's next search pairs them.
+            await finn.Sende(new ClientMessage { Type = "queue", Practice = false });
+            await mara.Erwarte("matchFound");
+            await finn.Erwarte("matchFound");
             await finn.DisposeAsync();
             Assert.Equal("error.match.opponentLeft", (await mara.Erwarte("matchCancelled")).Error);
         }
@@ -210,8 +220,9 @@ namespace Galsanix.Tests.Spielserver
             Assert.Equal("inMatch", s.Daten.Zustand(Id(s, "Mara")));
 
             await mara.Handle(new ActionMessage { Kind = "mulligan" });
-            ansicht = (await mara.Erwarte("state")).View;
-            Assert.True(ansicht.Pending.IsYours);
+            // A state after each step, the practice opponent's too, up to the player's turn.
+            do ansicht = (await mara.Erwarte("state")).View;
+            while (!ansicht.Pending.IsYours);
             Assert.Equal("MainPhaseDecision", ansicht.Pending.Kind);
             await mara.Handle(new ActionMessage { Kind = "mulligan" });
             Assert.Equal("error.noPendingDecision", (await mara.Naechste()).Error);
