@@ -19,8 +19,9 @@ namespace Galsanix.Netzwerk
         private readonly ClientWebSocket _sockel = new ClientWebSocket();
         private readonly CancellationTokenSource _ende = new CancellationTokenSource();
         private readonly LinkedList<ServerMessage> _eingang = new LinkedList<ServerMessage>();
-        private readonly SemaphoreSlim _senden = new SemaphoreSlim(1, 1);
         private Task _verbunden = Task.CompletedTask;
+        /// <summary>Die letzte Sendung: jede folgt der vorigen, so bleibt die Reihenfolge.</summary>
+        private Task _gesendet = Task.CompletedTask;
         private string _trennung;
         private bool _getrenntGemeldet;
         private volatile bool _offen;
@@ -113,23 +114,20 @@ namespace Galsanix.Netzwerk
         private void Sende(ClientMessage nachricht)
         {
             var daten = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(nachricht));
-            Task.Run(async () =>
+            lock (_eingang) _gesendet = _gesendet.ContinueWith(_ => SendeJetzt(daten)).Unwrap();
+        }
+
+        private async Task SendeJetzt(byte[] daten)
+        {
+            try
             {
-                await _senden.WaitAsync();
-                try
-                {
-                    await _verbunden;
-                    await _sockel.SendAsync(daten, WebSocketMessageType.Text, true, _ende.Token);
-                }
-                catch (Exception) when (_ende.IsCancellationRequested || _sockel.State != WebSocketState.Open)
-                {
-                    // The receiving side reports the break.
-                }
-                finally
-                {
-                    _senden.Release();
-                }
-            });
+                await _verbunden;
+                await _sockel.SendAsync(daten, WebSocketMessageType.Text, true, _ende.Token);
+            }
+            catch (Exception) when (_ende.IsCancellationRequested || _sockel.State != WebSocketState.Open)
+            {
+                // The receiving side reports the break.
+            }
         }
 
         private async Task Empfange()
