@@ -134,7 +134,7 @@ namespace Galsanix.Tests
             KlickeKnopf(u, "ui.editDeck");
             Assert.Equal("error.match.opponentLeft", (await finn.Erwarte("matchCancelled")).Error);
             Assert.True(u.Sichtbare().OfType<TextField>().Any(f => f.value == "Zweites"), u.Bildschirm());
-            Assert.False(u.Zeigt(T("ui.joinTitle")));
+            Assert.False(u.Zeigt(T("ui.joinTitle")), u.Bildschirm());
 
             // Finn went back into the queue, so Mara's next search pairs them at once.
             Seite(u, 0);
