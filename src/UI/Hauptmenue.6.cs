@@ -52,7 +52,8 @@ namespace Galsanix.UI
                     ZeichneKopf();
                     break;
                 case "deckAccepted":
-                    ZeichneBeitritt();
+                    // Left already (e.g. "edit deck"): the late answer does not bring the window back.
+                    if (_gegnerGefunden) ZeichneBeitritt();
                     break;
                 case "matchCancelled":
                     _inWarteschlange = false;
