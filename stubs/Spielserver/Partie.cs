@@ -51,6 +51,13 @@ namespace Galsanix.Spielserver
             SpieleUebung();
         }
 
+        /// <summary>The side's hand, then its deck from the top: the shuffle a seed gives (tests choose seeds by it).</summary>
+        internal List<string> Reihenfolge(int seite) =>
+            _seiten[seite].Hand.Concat(_seiten[seite].Deck).Select(k => k.KartenId).ToList();
+
+        /// <summary>The side that begins.</summary>
+        internal int Erster => _erster;
+
         /// <summary>Called before each step of the practice opponent, so each accepted step can send its view.</summary>
         public Action VorUebungsschritt;
 

@@ -44,25 +44,13 @@ namespace Galsanix.Tests
         }
 
         /// <summary>
-        /// Die Mischung der Partie mit diesem Seed, wie Partie sie macht: das Deck der Seite 0 (die
-        /// ersten 5 sind die Hand, danach die Züge), das der Seite 1 (gleiche Karten) und wer beginnt.
+        /// Die Mischung der Partie mit diesem Seed: das Deck der Seite 0 (die ersten 5 sind die Hand,
+        /// danach die Züge), das der Seite 1 (gleiche Karten) und wer beginnt.
         /// </summary>
         public static (List<string> Eigen, List<string> Fremd, int Erster) Mischung(IList<string> karten, int seed)
         {
-            var zufall = new Random(seed);
-            List<string> Mische(IList<string> liste)
-            {
-                var d = liste.ToList();
-                for (int i = d.Count - 1; i > 0; i--)
-                {
-                    int j = zufall.Next(i + 1);
-                    (d[i], d[j]) = (d[j], d[i]);
-                }
-                return d;
-            }
-            var eigen = Mische(karten);
-            var fremd = Mische(karten);
-            return (eigen, fremd, zufall.Next(2));
+            var partie = new global::Galsanix.Spielserver.Partie(new[] { "", "" }, new[] { "", "" }, new[] { karten, karten }, seed);
+            return (partie.Reihenfolge(0), partie.Reihenfolge(1), partie.Erster);
         }
 
         /// <summary>Der erste Seed, dessen Mischung passt.</summary>
