@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net.WebSockets;
-using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Galsanix.Cards;
@@ -11,7 +9,6 @@ using Galsanix.Protocol.Messages;
 using Galsanix.Protocol.Views;
 using Galsanix.Tests.Spielserver;
 using Galsanix.UI;
-using Newtonsoft.Json;
 using UnityEngine.UIElements;
 using Xunit;
 
@@ -143,53 +140,30 @@ namespace Galsanix.Tests
     /// </summary>
     public sealed class Gegenseite : IAsyncDisposable
     {
-        private readonly ClientWebSocket _sockel = new ClientWebSocket();
-        private Task _leser;
+        private LobbyTests.Sockel _sockel;
         /// <summary>Die letzte Ansicht.</summary>
         public volatile GameView Ansicht;
 
         public static async Task<Gegenseite> Starte(TestServer server, string login, string passwort, long deck, Func<GameView, ActionMessage> strategie)
         {
-            var g = new Gegenseite();
-            string token = await server.Anmelden(login, passwort);
-            await g._sockel.ConnectAsync(new Uri(server.App.Urls.First().Replace("http", "ws") + "/api/match"), CancellationToken.None);
-            await g.Sende(new ClientMessage { Type = "auth", Token = token });
-            await g.Sende(new ClientMessage { Type = "queue", Practice = false });
-            g._leser = Task.Run(async () =>
+            var g = new Gegenseite { _sockel = await LobbyTests.Sockel.Oeffne(server, await server.Anmelden(login, passwort)) };
+            await g._sockel.Sende(new ClientMessage { Type = "queue", Practice = false });
+            _ = Task.Run(async () =>
             {
-                var puffer = new byte[1 << 16];
-                while (g._sockel.State == WebSocketState.Open)
+                for (var m = await g._sockel.Naechste(Timeout.Infinite); m != null; m = await g._sockel.Naechste(Timeout.Infinite))
                 {
-                    int n = 0;
-                    WebSocketReceiveResult teil;
-                    do
-                    {
-                        teil = await g._sockel.ReceiveAsync(new ArraySegment<byte>(puffer, n, puffer.Length - n), CancellationToken.None);
-                        n += teil.Count;
-                    } while (!teil.EndOfMessage);
-                    if (teil.MessageType == WebSocketMessageType.Close)
-                        return;
-                    var m = JsonConvert.DeserializeObject<ServerMessage>(Encoding.UTF8.GetString(puffer, 0, n));
                     if (m.Type == "matchFound")
-                        await g.Sende(new ClientMessage { Type = "selectDeck", DeckId = deck });
+                        await g._sockel.Sende(new ClientMessage { Type = "selectDeck", DeckId = deck });
                     if (m.Type != "state")
                         continue;
                     g.Ansicht = m.View;
                     if (m.View.Pending is { IsYours: true })
-                        await g.Sende(new ClientMessage { Type = "action", Action = strategie(m.View) });
+                        await g._sockel.Handle(strategie(m.View));
                 }
             });
             return g;
         }
 
-        private Task Sende(ClientMessage m) =>
-            _sockel.SendAsync(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(m)), WebSocketMessageType.Text, true, CancellationToken.None);
-
-        public async ValueTask DisposeAsync()
-        {
-            try { await _sockel.CloseAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None); }
-            catch (WebSocketException) { }
-            _sockel.Dispose();
-        }
+        public ValueTask DisposeAsync() => _sockel.DisposeAsync();
     }
 }

@@ -1,7 +1,5 @@
 using System;
 using System.Linq;
-using System.Net.WebSockets;
-using System.Text;
 using System.Threading.Tasks;
 using Galsanix.Tests.Spielserver;
 using Galsanix.UI;
@@ -130,10 +128,7 @@ namespace Galsanix.Tests
             Assert.False(u.Hole<Button>(T("ui.challenge")).enabledInHierarchy);
             Assert.Equal(2, u.Sichtbare().OfType<Label>().Count(l => l.text == T("ui.presence.offline")));
 
-            using var finn = new ClientWebSocket();
-            await finn.ConnectAsync(new Uri(s.App.Urls.First().Replace("http", "ws") + "/api/match"), default);
-            string auth = "{\"type\":\"auth\",\"token\":\"" + await s.Anmelden("Finn", FinnPw) + "\"}";
-            await finn.SendAsync(Encoding.UTF8.GetBytes(auth), WebSocketMessageType.Text, true, default);
+            await using var finn = await LobbyTests.Sockel.Oeffne(s, await s.Anmelden("Finn", FinnPw));
             Assert.True(u.Warte(() => { lock (s.Daten.Sperre) return s.Daten.Zustand(Id(s, "Finn")) == "online"; }));
             u.Klicke("✕");
             u.Klicke(T("ui.friends"));

@@ -40,9 +40,9 @@ namespace Galsanix.Tests.Spielserver
             public Task Handle(ActionMessage a) => Sende(new ClientMessage { Type = "action", Action = a });
 
             /// <summary>The next message; null when the server closed the socket.</summary>
-            public async Task<ServerMessage> Naechste()
+            public async Task<ServerMessage> Naechste(int fristMs = 5000)
             {
-                using var frist = new CancellationTokenSource(5000);
+                using var frist = new CancellationTokenSource(fristMs);
                 try { return await _ein.Reader.ReadAsync(frist.Token); }
                 catch (ChannelClosedException) { return null; }
             }
