@@ -19,11 +19,6 @@ using Newtonsoft.Json;
 
 namespace Galsanix.Spielserver
 {
-    public static partial class Programm
-    {
-        static partial void BindeSockel(WebApplication app) => Lobby.Verbinde(app);
-    }
-
     /// <summary>
     /// The lobby behind <c>/api/match</c>: one per app. Every message is handled under one lock;
     /// each socket has its own queue of outgoing messages.

@@ -18,7 +18,7 @@ using Newtonsoft.Json.Linq;
 namespace Galsanix.Spielserver
 {
     /// <summary>Baut und startet den Server.</summary>
-    public static partial class Programm
+    public static class Programm
     {
         private const int HoechstDecks = 20;
 
@@ -52,12 +52,9 @@ namespace Galsanix.Spielserver
             MappeProfil(app, daten);
             MappeFreunde(app, daten);
             MappePost(app, daten);
-            BindeSockel(app);
+            Lobby.Verbinde(app);
             return app;
         }
-
-        /// <summary>Der Sockel-Teil (/api/match) bindet sich hier ein.</summary>
-        static partial void BindeSockel(WebApplication app);
 
         // ── Auth ─────────────────────────────────────────────────────────────
 
