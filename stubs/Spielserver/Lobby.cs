@@ -45,13 +45,12 @@ namespace Galsanix.Spielserver
         }
 
         /// <summary>
-        /// Maps <c>/api/match</c>. The time to choose decks is 60 s, or the setting
-        /// <c>Lobby:DeckFristMs</c> in milliseconds; <c>Lobby:Seed</c> fixes the matches' seed.
+        /// Maps <c>/api/match</c>. The time to choose decks is 60 s; the setting <c>Lobby:Seed</c>
+        /// fixes the matches' seed.
         /// </summary>
         public static void Verbinde(WebApplication app)
         {
-            int ms = int.TryParse(app.Configuration["Lobby:DeckFristMs"], out int wert) ? wert : 60000;
-            var lobby = new Lobby(app.Services.GetRequiredService<Spieldaten>(), TimeSpan.FromMilliseconds(ms));
+            var lobby = new Lobby(app.Services.GetRequiredService<Spieldaten>(), TimeSpan.FromSeconds(60));
             if (int.TryParse(app.Configuration["Lobby:Seed"], out int seed))
                 lobby._seed = seed;
             lobby._daten.Melde = (kontoId, typ) =>

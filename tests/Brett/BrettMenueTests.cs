@@ -68,7 +68,7 @@ namespace Galsanix.Tests
             int vorher = s.Daten.KontoMitName("Mara").Wertung;
 
             // Finn, the other side, through the raw match socket: queued, his deck once paired.
-            await using var finn = await LobbyTests.Sockel.Oeffne(s, await s.Anmelden("Finn", "Shardstorm2024"));
+            await using var finn = await Sockel.Melde(s, "Finn", "Shardstorm2024");
             await finn.Sende(new ClientMessage { Type = "queue", Practice = false });
             await finn.Erwarte("queued");
             var finnsDeck = Task.Run(async () =>

@@ -140,13 +140,13 @@ namespace Galsanix.Tests
     /// </summary>
     public sealed class Gegenseite : IAsyncDisposable
     {
-        private LobbyTests.Sockel _sockel;
+        private Sockel _sockel;
         /// <summary>Die letzte Ansicht.</summary>
         public volatile GameView Ansicht;
 
         public static async Task<Gegenseite> Starte(TestServer server, string login, string passwort, long deck, Func<GameView, ActionMessage> strategie)
         {
-            var g = new Gegenseite { _sockel = await LobbyTests.Sockel.Oeffne(server, await server.Anmelden(login, passwort)) };
+            var g = new Gegenseite { _sockel = await Sockel.Melde(server, login, passwort) };
             await g._sockel.Sende(new ClientMessage { Type = "queue", Practice = false });
             _ = Task.Run(async () =>
             {

@@ -6,7 +6,6 @@ using Galsanix.UI;
 using UnityEngine;
 using UnityEngine.UIElements;
 using Xunit;
-using Sockel = Galsanix.Tests.Spielserver.LobbyTests.Sockel;
 
 namespace Galsanix.Tests
 {
@@ -31,7 +30,7 @@ namespace Galsanix.Tests
             return u;
         }
 
-        static async Task<Sockel> Finn(TestServer s) => await Sockel.Oeffne(s, await s.Anmelden("Finn", "Shardstorm2024"));
+        static Task<Sockel> Finn(TestServer s) => Sockel.Melde(s, "Finn", "Shardstorm2024");
 
         static Task Sende(Sockel k, string typ, string code = null) => k.Sende(new ClientMessage { Type = typ, Practice = false, Code = code });
 

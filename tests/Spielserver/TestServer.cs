@@ -8,7 +8,6 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Xunit;
 
 namespace Galsanix.Tests.Spielserver
 {
@@ -38,14 +37,6 @@ namespace Galsanix.Tests.Spielserver
             var antwort = await _http.SendAsync(anfrage);
             string text = await antwort.Content.ReadAsStringAsync();
             return ((int)antwort.StatusCode, text.Length > 0 ? JToken.Parse(text) : null);
-        }
-
-        /// <summary>Der Fehlerschlüssel einer Antwort.</summary>
-        public async Task<string> Fehler(string methode, string pfad, object rumpf = null, string token = null)
-        {
-            var (status, antwort) = await Rufe(methode, pfad, rumpf, token);
-            Assert.InRange(status, 400, 499);
-            return (string)antwort["error"];
         }
 
         public async Task<string> Anmelden(string login, string passwort)
