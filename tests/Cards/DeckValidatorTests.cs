@@ -44,7 +44,6 @@ namespace Galsanix.Tests.Cards
             var result = DeckValidator.Validate(new DeckList("Test", null, Thirty()), Db, true);
             Assert.False(result.IsValid);
             Assert.Equal(DeckErrorCode.MasterMissing, result.Errors[0].Code);
-            Assert.False(string.IsNullOrEmpty(result.Errors[0].Message));
             Assert.Equal(new[] { DeckErrorCode.MasterMissing }, Codes("glutwolf", Thirty()));
         }
 

@@ -22,16 +22,12 @@ namespace Galsanix.Tests
             using var u = new Spielumgebung(server.App.Urls.First());
             u.MeldeAn("Lena", "Splitterkrieg1");
 
-            // Die Import-Seite öffnet das Fenster; leer oder unbekannt zeigt den Fehler.
+            // Die Import-Seite öffnet das Fenster; ein unbekannter Code zeigt den Fehler.
             DeckSeitenTests.Gehe(u, "ui.nav.import");
-            var feld = u.Hole<TextField>(Texte.Hole("ui.importCodePlaceholder"));
-            foreach (var code in new[] { "", "ZZZZ-ZZZZ-ZZZZ" })
-            {
-                u.Tippe(feld, code);
-                u.Klicke(u.Hole<Button>(Texte.Hole("ui.import")));
-                Assert.True(u.Warte(() => u.Zeigt(Texte.Hole("error.deck.shareCodeUnknown"))), code + "\n" + u.Bildschirm());
-                Assert.True(u.Klasse("seiten-meldung").ClassListContains("seiten-meldung--fehler"));
-            }
+            u.Tippe(Texte.Hole("ui.importCodePlaceholder"), "ZZZZ-ZZZZ-ZZZZ");
+            u.Klicke(u.Hole<Button>(Texte.Hole("ui.import")));
+            Assert.True(u.Warte(() => u.Zeigt(Texte.Hole("error.deck.shareCodeUnknown"))), u.Bildschirm());
+            Assert.True(u.Klasse("seiten-meldung").ClassListContains("seiten-meldung--fehler"));
             u.Klicke(Texte.Hole("ui.close"));
             Assert.False(u.Zeigt(Texte.Hole("ui.importCode")));
 

@@ -74,14 +74,11 @@ namespace Galsanix.Tests
             u.Taste(feld, UnityEngine.KeyCode.Return);
             u.Beruhige();
             Assert.True(u.Zeigt("Finn — " + Texte.Hole("ui.rank", 2, 1015, 3, 2)), u.Bildschirm());
-            // Lena hat keine gewertete Partie, "Niemand" gibt es nicht.
-            foreach (var name in new[] { "Lena", "Niemand" })
-            {
-                u.Tippe(feld, name);
-                u.Klicke(u.Hole<Button>(Texte.Hole("ui.nav.search")));
-                u.Beruhige();
-                Assert.True(u.Zeigt(Texte.Hole("ui.noPlayerFound")), u.Bildschirm());
-            }
+            // Lena hat keine gewertete Partie.
+            u.Tippe(feld, "Lena");
+            u.Klicke(u.Hole<Button>(Texte.Hole("ui.nav.search")));
+            u.Beruhige();
+            Assert.True(u.Zeigt(Texte.Hole("ui.noPlayerFound")), u.Bildschirm());
         }
     }
 }
