@@ -127,7 +127,7 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>Assets by path; they come from files under Motor.ResourcesFolder, and none ship.</summary>
+    /// <summary>Assets by path; they come from files under Motor.ResourcesFolder (the game ships blank sounds there, no art).</summary>
     public static class Resources
     {
         static readonly Dictionary<(System.Type, string), Object> Loaded = new Dictionary<(System.Type, string), Object>();

@@ -49,7 +49,7 @@ namespace UnityEngine
             set { _prefsPath = value; PlayerPrefs.Reload(); }
         }
 
-        /// <summary>Where Resources.Load looks for files (none ship).</summary>
+        /// <summary>Where Resources.Load looks for files (the game's blank sounds are copied there).</summary>
         public static string ResourcesFolder { get; set; } = Path.Combine(AppContext.BaseDirectory, "Resources");
 
         /// <summary>Every URL Application.OpenURL was given.</summary>

@@ -13,7 +13,7 @@ using static Galsanix.Tests.BrettUmgebung;
 namespace Galsanix.Tests
 {
     /// <summary>
-    /// Die Züge auf dem Brett (Issue 7, erste Hälfte): Mulligan, Nähren, Kreatur, die drei
+    /// Die Züge auf dem Brett: Mulligan, Nähren, Kreatur, die drei
     /// Zauberformen mit ihrer Wahl, Splitter und Schmieden — in einer Übungspartie oder einer
     /// Schnellsuche gegen einen Sockel, mit festem Seed.
     /// </summary>
