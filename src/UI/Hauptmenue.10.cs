@@ -460,8 +460,15 @@ namespace Galsanix.UI
             _inhalt.RegisterCallback<ClickEvent>(e =>
             {
                 // Only a click on the empty overlay itself counts; clicks on child elements have a
-                // different target. In the deck builder this close is turned off.
-                if (e.target == _inhalt && !_imDeckbau) SchliesseUeberlagerung();
+                // different target. In the deck builder this close is turned off. A window with
+                // state of its own is closed as its close button does, so a late answer or a
+                // table left open on the server does not bring it back.
+                if (e.target != _inhalt || _imDeckbau) return;
+                if (_tischOffen) SchliesseTischfenster();
+                else if (_freundeOffen) SchliesseFreunde();
+                else if (_postOffen) SchliessePost();
+                else if (_profilOffen) SchliesseProfil();
+                else SchliesseUeberlagerung();
             });
             _buehne.Add(_inhalt);
         }

@@ -91,6 +91,13 @@ namespace Galsanix.Tests
             KlickeInZeile(u, "Finn", "ui.remove");
             Zeigt(u, T("ui.noFriends"));
             Assert.DoesNotContain("Lena", await Namen(s, finn, "friends"));
+
+            // A click beside the window closes it for good: the next request rings, the window stays shut.
+            u.Klicke(u.Klasse("inhalt"));
+            int klaenge = Motor.PlayedClips.Count(c => c.Clip == "add-freund");
+            await s.Rufe("POST", "/api/friends", new { displayName = "Lena" }, mara);
+            Assert.True(u.Warte(() => Motor.PlayedClips.Count(c => c.Clip == "add-freund") > klaenge));
+            Assert.False(u.Zeigt(T("ui.friendsTab") + "  1"), u.Bildschirm());
         }
 
         [Fact]
@@ -226,6 +233,12 @@ namespace Galsanix.Tests
             u.Klicke(T("ui.mail.deleteAll"));
             u.Klicke(T("ui.yes"));
             Zeigt(u, T("ui.mail.empty"));
+
+            // A click beside the mailbox closes it for good: the next letter only marks the menu.
+            u.Klicke(u.Klasse("inhalt"));
+            await s.Rufe("POST", "/api/messages", new { toDisplayName = "Mara", text = "Noch da?" }, await s.Anmelden("Lena", LenaPw));
+            Assert.True(u.Warte(() => u.Klasse("nav-postmarke") is Label { text: "1" }), u.Bildschirm());
+            Assert.False(u.Zeigt("Noch da?"), u.Bildschirm());
         }
     }
 }

@@ -165,7 +165,8 @@ namespace Galsanix.Tests
             Zeigt(u, T("ui.joinTitle"));
         }
 
-        /// <summary>A private table: create shows the code, copy, close makes it unknown; joining one with its code pairs both.</summary>
+        /// <summary>A private table: create shows the code, copy, close (or a click beside the window) makes it unknown;
+        /// joining one with its code pairs both.</summary>
         [Fact]
         public async Task TischAufmachenKopierenSchliessenUndBeitreten()
         {
@@ -180,6 +181,16 @@ namespace Galsanix.Tests
             Assert.Equal(code, GUIUtility.systemCopyBuffer);
             Zeigt(u, T("ui.table.copied"));
             KlickeKnopf(u, "ui.cancel");
+            Assert.False(u.Zeigt(code));
+            await Task.Delay(200);
+            await Sende(finn, "joinTable", code);
+            Assert.Equal("error.table.unknownCode", await finn.Fehler());
+            // A click on the empty overlay beside the window closes the table the same way.
+            KlickeKnopf(u, "ui.enterCode");
+            KlickeKnopf(u, "ui.table.create");
+            Assert.True(u.Warte(() => Text(u, "tisch-code") is { Length: 14 }), u.Bildschirm());
+            code = Text(u, "tisch-code");
+            u.Klicke(u.Klasse("inhalt"));
             Assert.False(u.Zeigt(code));
             await Task.Delay(200);
             await Sende(finn, "joinTable", code);
