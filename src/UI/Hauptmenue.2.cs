@@ -156,9 +156,8 @@ namespace Galsanix.UI
 
         private void SchliesseCodefenster()
         {
-            // Closing clears the running flag, so the next time the window opens it accepts input
-            // again.
-            _codeLaeuft = false;
+            // Closing leaves the running flag to the request, so a window reopened meanwhile
+            // cannot start the same import again.
             SchliesseUeberlagerung();
         }
 
