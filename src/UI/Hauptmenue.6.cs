@@ -345,6 +345,7 @@ namespace Galsanix.UI
             _postschritt = Postschritt.Uebersicht;
             _postPartner = 0;
             _postStand = Vector2.zero;
+            _postListe = null;
             _postOffen = true;
             // A reopened mailbox starts at the overview, at the top, with no partner selected.
             _postLaeuft = false;
@@ -492,6 +493,7 @@ namespace Galsanix.UI
             _postschritt = Postschritt.Uebersicht;
             _postPartner = 0;
             _postStand = Vector2.zero;
+            _postListe = null;
             ZeichnePost();
             StartCoroutine(HolePostNach(klingeln: false));
         }
