@@ -378,8 +378,8 @@ namespace Galsanix.UI
                 }
                 if (kontoId == 0) { MeldeProfil("error.network.serverError"); yield break; }
                 // The resolved id replaces zero so the check after loading compares against the
-                // real account.
-                _profilWen = kontoId;
+                // real account; a profile opened meanwhile keeps its own id.
+                if (_profilWen == 0) _profilWen = kontoId;
             }
 
             ApiErgebnis<ProfilAntwort> antwort = null;
