@@ -434,8 +434,14 @@ namespace Galsanix.UI
 
             // With an open connection the stored action runs at once; otherwise a new connection
             // is built and the action presumably waits for login, since only FuehreAus consumes
-            // it.
+            // it. One still connecting or dropped is unhooked and closed first.
             if (_verbindung is { Offen: true }) { FuehreAus(); return; }
+            if (_verbindung != null)
+            {
+                _verbindung.Nachricht -= BeiNachricht;
+                _verbindung.Getrennt -= BeiTrennung;
+                _verbindung.Dispose();
+            }
 
             _uebergeben = false;
             _verbindung = new PartieVerbindung();
