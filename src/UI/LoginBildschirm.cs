@@ -58,6 +58,8 @@ namespace Galsanix.UI
                 return;
             }
             wurzel.Clear();
+            // The cleared tree took an open settings overlay with it.
+            _einstellungen = null;
             if (stil != null)
             {
                 wurzel.styleSheets.Add(stil);
