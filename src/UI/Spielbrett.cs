@@ -477,8 +477,9 @@ namespace Galsanix.UI
 
         private void ZeigeEinstellungen()
         {
-            // The glow and ticker switches redraw the board at once when one is shown; the other
-            // settings take effect without a redraw.
+            // The glow and ticker switches redraw the board at once when one is shown, and the
+            // redraw's closed panel is opened again; the other settings take effect without a
+            // redraw.
             ZeigeUeberlagerung(Texte.Hole("ui.settings"), kasten =>
             {
                 void Regler(string schluessel, float wert, Action<float> setze)
@@ -513,14 +514,20 @@ namespace Galsanix.UI
                 {
                     Einstellungen.SchimmerAn = an;
                     if (_ansicht != null)
+                    {
                         ZeichneBrett();
+                        ZeigeEinstellungen();
+                    }
                 });
                 Erklaerung("ui.glowHintsHint");
                 Schalter("ui.historyTicker", Einstellungen.TickerAn, an =>
                 {
                     Einstellungen.TickerAn = an;
                     if (_ansicht != null)
+                    {
                         ZeichneBrett();
+                        ZeigeEinstellungen();
+                    }
                 });
                 Erklaerung("ui.historyTickerHint");
                 Schalter("ui.turnBanner", Einstellungen.ZugBannerAn, an => Einstellungen.ZugBannerAn = an);
