@@ -475,6 +475,19 @@ namespace Galsanix.UI
             return ecke;
         }
 
+        /// <summary>
+        /// Builds the corner again, so its skip button follows the show: there once a batch is
+        /// queued after the board was drawn, gone when the chain has run out.
+        /// </summary>
+        private void ErneuereEcke()
+        {
+            if (_buehne == null)
+                return;
+            foreach (var alt in _buehne.Query<VisualElement>(className: "ecke-oben").ToList())
+                alt.RemoveFromHierarchy();
+            _buehne.Add(BaueEcke());
+        }
+
         private void ZeigeEinstellungen()
         {
             // The glow and ticker switches redraw the board at once when one is shown, and the
@@ -1311,6 +1324,7 @@ namespace Galsanix.UI
             BaueTicker();
             SpieleTreffer();
             ZeigeGrosseKarten();
+            ErneuereEcke();
         }
 
         /// <summary>
@@ -1498,7 +1512,10 @@ namespace Galsanix.UI
             _grosseKarte = null;
             _schauTakt = null;
             if (_grosseKarten.Count == 0)
+            {
+                ErneuereEcke();
                 return;
+            }
             var flaeche = _wurzel.contentRect;
             // The queue is left untouched when the root has no size yet. The next call to
             // ZeigeGrosseKarten starts over because _schauTakt is null at this point.
@@ -1564,7 +1581,10 @@ namespace Galsanix.UI
         {
             _takt = null;
             if (_treffer.Count == 0)
+            {
+                ErneuereEcke();
                 return;
+            }
             var treffer = _treffer.Dequeue();
             long dauer = Getaktet(TrefferDauer, TrefferMinimum, _treffer.Count);
             ZeigeTreffer(treffer, dauer);
