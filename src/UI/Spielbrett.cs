@@ -1318,8 +1318,8 @@ namespace Galsanix.UI
                         break;
                 }
             }
-            // Announcements and the ticker are rebuilt directly, because the board was already drawn
-            // before these events were collected.
+            // Announcements, the ticker and the corner are rebuilt directly, because the board was
+            // already drawn before these events were collected.
             BaueAnsagen();
             BaueTicker();
             SpieleTreffer();
