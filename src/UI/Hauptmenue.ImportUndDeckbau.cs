@@ -420,7 +420,7 @@ namespace Galsanix.UI
 
         private void BaueWahlliste(float links)
         {
-            List<(string Text, System.Action Tat)> eintraege;
+            List<(string Text, Action Tat)> eintraege;
             float x, y, breite;
             (eintraege, x, y, breite) = _offenesWahlfeld switch
             {

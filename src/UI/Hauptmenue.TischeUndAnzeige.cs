@@ -371,7 +371,7 @@ namespace Galsanix.UI
         {
             _dokument = GetComponent<UIDocument>();
             _karten = BundledCards.Database;
-            _texte = BundledCards.Catalog(Netzwerk.Sitzung.Sprache);
+            _texte = BundledCards.Catalog(Sitzung.Sprache);
             Einstellungen.Anwenden();
             TitelMusik.An();
             BaueGeruest();
@@ -380,7 +380,7 @@ namespace Galsanix.UI
             StartCoroutine(HorcheAufAnfragen());
             // The connection is opened at once only for a session that is already signed in; other
             // paths open it on demand through StelleVerbindungSicher.
-            if (Netzwerk.Sitzung.IstAngemeldet) StelleVerbindungSicher(NachAnmeldung.Nichts);
+            if (Sitzung.IstAngemeldet) StelleVerbindungSicher(NachAnmeldung.Nichts);
         }
 
         /// <summary>

@@ -212,7 +212,7 @@ namespace Galsanix.UI
 
         private const float SucheListeHoehe = 576f;
 
-        private System.Nullable<Rune> _deckFilterRune;
+        private Rune? _deckFilterRune;
 
         private int _deckFilterArt;
 
@@ -222,7 +222,7 @@ namespace Galsanix.UI
 
         private bool _meisterWahlOffen;
 
-        private Hauptmenue.DeckbauFrage _deckbauFrage;
+        private DeckbauFrage _deckbauFrage;
 
         private Label _deckStatus;
 
@@ -402,7 +402,7 @@ namespace Galsanix.UI
 
         private int _freundeReiter;
 
-        private Galsanix.Netzwerk.FreundeAntwort _freundeDaten;
+        private FreundeAntwort _freundeDaten;
 
         private long _freundGewaehlt;
 
@@ -470,11 +470,11 @@ namespace Galsanix.UI
 
         private Label _wartemeldung;
 
-        private Galsanix.Netzwerk.PartieVerbindung _verbindung;
+        private PartieVerbindung _verbindung;
 
         private bool _wartet;
 
-        private Hauptmenue.NachAnmeldung _dannTun;
+        private NachAnmeldung _dannTun;
 
         private string _dannCode;
 
@@ -594,13 +594,13 @@ namespace Galsanix.UI
 
         private const float PostTextHoehe = 200f;
 
-        private Hauptmenue.Postschritt _postschritt;
+        private Postschritt _postschritt;
 
         private bool _postOffen;
 
-        private Galsanix.Netzwerk.PostfachAntwort _postfach;
+        private PostfachAntwort _postfach;
 
-        private Galsanix.Netzwerk.VerlaufAntwort _verlauf;
+        private VerlaufAntwort _verlauf;
 
         private long _postPartner;
 
@@ -622,7 +622,7 @@ namespace Galsanix.UI
 
         private (string Wer, Action Als)? _postRueckfrage;
 
-        private Galsanix.Netzwerk.SpielerAntwort _postEmpfaenger;
+        private SpielerAntwort _postEmpfaenger;
 
         private string _postEmpfaengerFehler;
 
@@ -680,7 +680,7 @@ namespace Galsanix.UI
 
         private bool _profilOffen;
 
-        private Galsanix.Netzwerk.ProfilAntwort _profil;
+        private ProfilAntwort _profil;
 
         private long _profilWen;
 
@@ -998,7 +998,7 @@ namespace Galsanix.UI
 
         private const float TischSanduhrGroesse = 84f;
 
-        private Hauptmenue.Tischschritt _tischschritt;
+        private Tischschritt _tischschritt;
 
         private bool _tischOffen;
 
@@ -1028,7 +1028,7 @@ namespace Galsanix.UI
 
         private const float InhaltHoehe = 725f;
 
-        private Hauptmenue.Seite _seite;
+        private Seite _seite;
 
         [SerializeField] private StyleSheet grundstil;
 
@@ -1044,13 +1044,13 @@ namespace Galsanix.UI
 
         private VisualElement _inhalt;
 
-        private Galsanix.Cards.CardDatabase _karten;
+        private CardDatabase _karten;
 
-        private Galsanix.Cards.Localization.CardTextCatalog _texte;
+        private CardTextCatalog _texte;
 
         private long? _gewaehltesDeck;
 
-        private Galsanix.Netzwerk.RanglistenEintrag _meinPlatz;
+        private RanglistenEintrag _meinPlatz;
 
         private bool _geladen;
 
