@@ -50,7 +50,7 @@ namespace Galsanix.UI
         }
         // ------------------- Spielen: Suche und freundliche Tische -------------------
 
-        // Vier Suchblöcke auf dem mittleren Sockel, alle gleich breit (SPEC §19.3.5).
+        // Vier Suchblöcke auf dem mittleren Sockel, alle gleich breit.
         private void BaueSpielersuche()
         {
             AufBuehne(Zierbild("rahmen-auswahl", SucheRahmenLinks, 250f, SucheRahmenBreite, 780f));
@@ -87,7 +87,7 @@ namespace Galsanix.UI
             block.Add(Schrift(Texte.Hole(titel), "block-titel", SuchTextLinks, 8, 300, 24));
             block.Add(Schrift(Texte.Hole(hinweis), "block-text", SuchTextLinks, 34, 300, 24));
 
-            // Was noch nicht geht, ist ausgeschaltet, nicht versteckt (§19.3 Dauerregel 8).
+            // Was noch nicht geht, ist ausgeschaltet, nicht versteckt.
             var knopf = Knopf(Texte.Hole(knopfText), ausgegrautWeil == null ? tat : null,
                 SuchTextLinks, 64f, 240f, "knopf-import", 62f);
             // A reason for greying out wins: the action is not attached at all. Without a reason,
@@ -110,7 +110,7 @@ namespace Galsanix.UI
 
         // -------------------------------- das Tischfenster -------------------------------
 
-        // Der freundliche Tisch (SPEC §14.7): einen aufmachen oder mit einem Code beitreten.
+        // Der freundliche Tisch: einen aufmachen oder mit einem Code beitreten.
         private void ZeigeTischfenster()
         {
             _tischschritt = Tischschritt.Wahl;
@@ -130,7 +130,7 @@ namespace Galsanix.UI
             ZeichneTischfenster();
         }
 
-        // Schließt das Fenster. Ein aufgemachter Tisch, der noch nicht gefüllt ist, geht ein (§14.7.5):
+        // Schließt das Fenster. Ein aufgemachter Tisch, der noch nicht gefüllt ist, geht ein:
         // der Code ist danach nutzlos. Jede andere Lage braucht nichts aufzuräumen.
         private void SchliesseTischfenster()
         {
@@ -330,7 +330,7 @@ namespace Galsanix.UI
             }
         }
 
-        // Der Tisch ist weg: Der Server hat ihn freigegeben (§8.13, E 35). Das Fenster fällt zurück.
+        // Der Tisch ist weg: Der Server hat ihn freigegeben. Das Fenster fällt zurück.
         private void TischWeg(string? grund)
         {
             // The code is cleared even when the window is closed, so a stale code cannot come back
@@ -352,7 +352,7 @@ namespace Galsanix.UI
         }
 
         // Eine Meldung des Servers, die den Tisch betrifft, ins Fenster statt in die Leiste
-        // darunter (§14.7, §19.7.2). Gibt an, ob sie genommen wurde.
+        // darunter. Gibt an, ob sie genommen wurde.
         private bool TischFehler(string? schluessel)
         {
             // Returns false when the window is closed or there is no key, so the caller shows the
@@ -495,7 +495,7 @@ namespace Galsanix.UI
                     BaueSpielen();
                     break;
                 case Seite.Decks:
-                    // Der Deckbau ist ein Fenster (§19.3.4) als Überlagerung auf der Decks-Seite.
+                    // Der Deckbau ist ein Fenster als Überlagerung auf der Decks-Seite.
                     if (_deckbauOffen) ZeichneDeckbau();
                     else BaueDeckSeite();
                     break;
@@ -564,7 +564,7 @@ namespace Galsanix.UI
             // replaces it, and a null list becomes empty.
             if (antwort != null && antwort.Erfolg) _decks = antwort.Daten ?? new List<DeckAntwort>();
 
-            // Das gemeinsame Deck (SPEC §14.6). Ein gewähltes Deck, das es nicht mehr gibt, fällt
+            // Das gemeinsame Deck. Ein gewähltes Deck, das es nicht mehr gibt, fällt
             // auf das erste zurück.
             if (_gewaehltesDeck is { } gewaehlt && _decks.All(d => d.Id != gewaehlt)) _gewaehltesDeck = null;
             _gewaehltesDeck ??= _decks.FirstOrDefault()?.Id;
@@ -596,12 +596,12 @@ namespace Galsanix.UI
         private int Besitz(string kartenId) => _besitz.TryGetValue(kartenId, out var n) ? n : 0;
 
         // Spielbar heißt geprüft, nicht versprochen: FehlendeKarten sagt, ob der Besitz reicht,
-        // der Validator sagt, ob die Liste die Regeln hält (SPEC §4, §7.2).
+        // der Validator sagt, ob die Liste die Regeln hält.
         private bool IstSpielbar(DeckAntwort deck)
             => deck != null && FehlendeKarten(deck.MeisterId, deck.KartenIds) == 0
                && DeckValidator.Validate(new DeckList(deck.Name, deck.MeisterId, deck.KartenIds), _karten).IsValid;
 
-        // Deckliste, Import und Deckbau sind Fenster über der Bühne (§19.3.4). Der Hintergrund
+        // Deckliste, Import und Deckbau sind Fenster über der Bühne. Der Hintergrund
         // bleibt sichtbar.
         private void OeffneUeberlagerung()
         {
@@ -662,7 +662,7 @@ namespace Galsanix.UI
         }
 
         // Ein Entwurfsbild als eigenständiges Element an abgenommener Position; fehlt es, bleibt
-        // der Platzhalter hohl (SPEC §19.3.3). Die Malmaße muss der Aufrufer mitgeben.
+        // der Platzhalter hohl. Die Malmaße muss der Aufrufer mitgeben.
         private static VisualElement Zierbild(string name, float links, float oben, float breite, float hoehe)
         {
             var element = new VisualElement();
