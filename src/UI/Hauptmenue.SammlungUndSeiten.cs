@@ -435,7 +435,7 @@ namespace Galsanix.UI
             var stufe = Schrift(Texte.Hole("ui.level", 1), "seiten-text", 835f, 494f, 300f, 30f);
             KommtNoch(stufe, "ui.soon.level");
             AufBuehne(stufe);
-            AufBuehne(Schrift(Texte.Hole("ui.version", "0.53.0"), "seiten-klein", 675f, 923f, 400f, 26f));
+            AufBuehne(Schrift(Texte.Hole("ui.version", Bauversion.Nummer), "seiten-klein", 675f, 923f, 400f, 26f));
 
             AufBuehne(Knopf(Texte.Hole("ui.profile.show"), () => ZeigeProfil(0), 675f, FreundeListeBreite, InhaltOben, "knopf-import", 62f));
             AufBuehne(Knopf(Texte.Hole("ui.settings"), ZeigeEinstellungen, 955f, FreundeListeBreite, InhaltOben, "knopf-import", 62f));

@@ -142,7 +142,7 @@ namespace Galsanix.UI
 
             // Die Version des Spiels steht von Anfang an da und wird ergänzt,
             // sobald die Gesundheitsprüfung des Servers antwortet.
-            var version = new Label(Texte.Hole("ui.version", "0.53.0"));
+            var version = new Label(Texte.Hole("ui.version", Bauversion.Nummer));
             version.AddToClassList("version");
             _tafel.Add(version);
             StartCoroutine(HoleServerVersion(version));
@@ -284,8 +284,8 @@ namespace Galsanix.UI
             {
                 yield break; // keine Verbindung: die Grundzeile steht schon
             }
-            ziel.text = Texte.Hole("ui.versionBoth", "0.53.0", antwort.Daten.Version);
-            if (antwort.Daten.Version != "0.53.0")
+            ziel.text = Texte.Hole("ui.versionBoth", Bauversion.Nummer, antwort.Daten.Version);
+            if (antwort.Daten.Version != Bauversion.Nummer)
             {
                 ziel.AddToClassList("version--abweichend");
             }
