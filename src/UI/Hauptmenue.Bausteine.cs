@@ -17,7 +17,7 @@ namespace Galsanix.UI
         /// <summary>Ein Knopf; Lage und Größe gelten für die Fläche innerhalb des Saums im Knopfbild.</summary>
         static Button Knopf(string beschriftung, Action tat,
                             float links, float oben, float breite,
-                            string grafik = "knopf-import", float hoehe = 62f)
+                            string grafik = "knopf-import", float hoehe = KnopfHoehe)
         {
             // The given left, top, width and height describe the visible face inside the image's
             // border, so the whole image is enlarged and shifted outward to match.
