@@ -33,7 +33,7 @@ namespace Galsanix.UI
                 yield break;
             }
             Sitzung.Avatar = antwort.Daten.Avatar;
-            Klaenge.Spiele("deck-save");
+            Klaenge.Spiele(Klaenge.Gespeichert);
             // The overlay is closed and the navigation is redrawn along with the page, so the new
             // Sitzung.Avatar appears everywhere it is drawn.
             SchliesseUeberlagerung();
@@ -54,26 +54,26 @@ namespace Galsanix.UI
             OeffneUeberlagerung();
             var wurzel = new VisualElement();
             wurzel.pickingMode = PickingMode.Ignore;
-            Setze(wurzel, 0, 0, BuehneBreite, 1080f);
+            Setze(wurzel, 0, 0, BuehneBreite, BuehneHoehe);
             _inhalt.Add(wurzel);
             wurzel.Add(Zierbild("fenster-klein",
                 555.43567f, 239.83945f, CodeRahmenBreite, CodeRahmenHoehe));
             var fenster = new VisualElement();
             fenster.AddToClassList("codefenster");
-            Setze(fenster, 570f, 255.5f,
-                780f, 569f);
+            Setze(fenster, CodeLinks, CodeOben,
+                CodeBreite, CodeHoehe);
             _inhalt.Add(fenster);
 
             // Kopf
             fenster.Add(Schrift(Texte.Hole("ui.importDeck"), "beitritt-titel",
-                0f, 34f, 780f, 44f));
+                0f, CodeTitelOben, CodeBreite, 44f));
             var schliessen = new VisualElement();
             schliessen.tooltip = Texte.Hole("ui.close");
-            Setze(schliessen, 707f, 35f, 34f, 34f);
+            Setze(schliessen, CodeSchliessenLinks, CodeSchliessenOben, CodeSchliessenGroesse, CodeSchliessenGroesse);
             schliessen.RegisterCallback<ClickEvent>(_ => SchliesseCodefenster());
             fenster.Add(schliessen);
-            fenster.Add(Zierbild("zierlinie", 28f, 79f,
-                724f, 28f));
+            fenster.Add(Zierbild("zierlinie", CodeLinieLinks, 79f,
+                CodeLinieBreite, CodeLinieHoehe));
 
             // Symbol und Erklaerung
             fenster.Add(Zierbild("spielkarten",
@@ -81,11 +81,11 @@ namespace Galsanix.UI
                 125.20861f, KartenKasten, KartenKasten));
             fenster.Add(Schrift(Texte.Hole("ui.importHint"), "code-text",
                 CodeTextLinks, CodeErklaerungOben,
-                340f, 80f));
+                CodeTextBreite, 80f));
 
             // Eingabefeld: der Rahmen bleibt als Bildflaeche stehen
             fenster.Add(Schrift(Texte.Hole("ui.importCode"), "beitritt-kopf",
-                CodeTextLinks, 250f, 340f, 24f));
+                CodeTextLinks, CodeLabelOben, CodeTextBreite, 24f));
             BaueCodefeld(fenster);
 
             BaueCodefuss(fenster);
@@ -100,11 +100,11 @@ namespace Galsanix.UI
             const float RahmenH = 116.161606f;
             fenster.Add(Zierbild("eingabefeld",
                 CodeTextLinks - CodeFeldSaumSeite * RahmenB,
-                286f - CodeFeldSaumOben * RahmenH, RahmenB, RahmenH));
+                CodeFeldOben - CodeFeldSaumOben * RahmenH, RahmenB, RahmenH));
             _codeFeld = new TextField { value = string.Empty };
             _codeFeld.AddToClassList("codefeld");
             Setze(_codeFeld, CodeTextLinks,
-                286f, 308f, CodeFeldHoehe);
+                CodeFeldOben, CodeFeldBreite, CodeFeldHoehe);
             fenster.Add(_codeFeld);
             _codeFeld.textEdition.placeholder = Texte.Hole("ui.importCodePlaceholder");
             _codeFeld.textEdition.hidePlaceholderOnFocus = false;
@@ -121,11 +121,11 @@ namespace Galsanix.UI
             hilfe.AddToClassList("codehilfe");
             hilfe.tooltip = Texte.Hole("ui.importCodeHelp");
             Setze(hilfe, CodeHilfeLinks,
-                301.5f, 38f, 38f);
+                301.5f, CodeHilfeGroesse, CodeHilfeGroesse);
             fenster.Add(hilfe);
             fenster.Add(Schrift(Texte.Hole("ui.importCodeExample", BeispielCode, ShareCodeLaenge),
                 "code-klein", CodeTextLinks, CodeBeispielOben,
-                340f, 24f));
+                CodeTextBreite, 24f));
         }
 
         /// <summary>
@@ -134,20 +134,20 @@ namespace Galsanix.UI
         private void BaueCodefuss(VisualElement fenster)
         {
             // Fuss: Linie, Meldung, Knopfzeile
-            fenster.Add(Zierbild("zierlinie", 28f, 429f,
-                724f, 28f));
+            fenster.Add(Zierbild("zierlinie", CodeLinieLinks, 429f,
+                CodeLinieBreite, CodeLinieHoehe));
             _codeMeldung = Schrift(string.Empty, "seiten-meldung",
                 40f, 446f, 700f,
                 26f);
             fenster.Add(_codeMeldung);
             var abbrechen = Knopf(Texte.Hole("ui.cancel"), SchliesseCodefenster,
-                84f, 470f,
-                CodeAbbrechenBreite, "knopf-leer", 62f);
+                CodeAbbrechenLinks, CodeKnopfOben,
+                CodeAbbrechenBreite, "knopf-leer", KnopfHoehe);
             fenster.Add(abbrechen);
             var uebernehmen = Knopf(Texte.Hole("ui.import"), UebernimmCode,
-                CodeImportLinks, 470f,
+                CodeImportLinks, CodeKnopfOben,
                 CodeImportBreite,
-                "knopf-voll", 62f);
+                "knopf-voll", KnopfHoehe);
             // While an import is running, the button is built disabled, so reopening the window
             // cannot start a second request through it.
             uebernehmen.SetEnabled(!_codeLaeuft);
@@ -186,7 +186,7 @@ namespace Galsanix.UI
                 _codeMeldung.AddToClassList("seiten-meldung--fehler");
                 yield break;
             }
-            Klaenge.Spiele("deck-save");
+            Klaenge.Spiele(Klaenge.Gespeichert);
             // The deck list is reloaded before the new id is selected, so the selection points
             // into a list that already holds the imported deck.
             yield return LadeDecks();
@@ -268,8 +268,8 @@ namespace Galsanix.UI
             BaueDeckbauKopf();
             BaueManakurve(1385f, _deckKarten);
             BaueSuchbanner(1385f);
-            BaueDeckZaehlerzeile(279f, _deckKarten);
-            BaueDeckGitter(279f, DeckNachNamen(_deckKarten),
+            BaueDeckZaehlerzeile(DeckGitterLinksX, _deckKarten);
+            BaueDeckGitter(DeckGitterLinksX, DeckNachNamen(_deckKarten),
                 EntferneKarte);
             BaueDeckbauStatus();
             BaueKartensuche();
@@ -305,11 +305,11 @@ namespace Galsanix.UI
 
         private void BaueDeckbauKopf()
         {
-            BaueDeckKopfMeister(279f, _meisterId,
+            BaueDeckKopfMeister(DeckGitterLinksX, _meisterId,
                 () => { _meisterWahlOffen = true; ZeichneDeckbau(); });
             var namensfeld = new TextField { value = _deckName };
             namensfeld.AddToClassList("deck-namensfeld");
-            Setze(namensfeld, 411f, 88f, BeiListeBreite, 46f);
+            Setze(namensfeld, 411f, DeckKopfNameOben, BeiListeBreite, DeckKopfNameHoehe);
             // Every keystroke updates the name and the status line, so the changed state shows at
             // once.
             namensfeld.RegisterValueChangedCallback(e => { _deckName = e.newValue; AktualisiereStatus(); });
@@ -327,12 +327,12 @@ namespace Galsanix.UI
             }
             _speichernKnopf = DeckKnopf(Texte.Hole("ui.save"),
                 () => StartCoroutine(SpeichereDeck()),
-                rechts - 240f, DeckKopfKnopfOben,
-                240f, 0, null, 26f);
+                rechts - DeckKopfKnopfBreite, DeckKopfKnopfOben,
+                DeckKopfKnopfBreite, 0, null, 26f);
             AufDeckflaeche(_speichernKnopf);
             AufDeckflaeche(DeckKnopf(Texte.Hole("ui.back"), VerlasseDeckbau,
                 rechts - CodeImportLinks - 14f,
-                DeckKopfKnopfOben, 240f, 0, null, 26f));
+                DeckKopfKnopfOben, DeckKopfKnopfBreite, 0, null, 26f));
             AktualisiereStatus();
         }
 
@@ -341,7 +341,7 @@ namespace Galsanix.UI
         /// </summary>
         private void BaueDeckbauStatus()
         {
-            _deckStatus = Schrift(string.Empty, "deck-status", 293f, DeckStatusOben, 1078f, 28f);
+            _deckStatus = Schrift(string.Empty, "deck-status", 293f, DeckStatusOben, 1078f, DeckStatusHoehe);
             AufDeckflaeche(_deckStatus);
             AktualisiereStatus();
         }
@@ -356,30 +356,30 @@ namespace Galsanix.UI
                 x, SucheTitelOben, TischBlockTextBreite, 34f));
             BaueSuchfeld(x);
             BaueWahlfeld(1, Texte.Hole("ui.filterRune"), RunenName(_deckFilterRune),
-                x, 212f, SucheFeldEinsOben, SucheWahlBreite);
+                x, SucheKopfEinsOben, SucheFeldEinsOben, SucheWahlBreite);
             BaueWahlfeld(2, Texte.Hole("ui.filterKind"), ArtName(_deckFilterArt),
-                x + SucheWahlBreite + 18f, 212f, SucheFeldEinsOben, SucheWahlBreite);
+                x + SucheWahlBreite + 18f, SucheKopfEinsOben, SucheFeldEinsOben, SucheWahlBreite);
             BaueWahlfeld(3, Texte.Hole("ui.filterCost"),
                 _deckFilterKosten == 0 ? Texte.Hole("ui.all") : _deckFilterKosten.ToString(),
-                x, SucheKopfZweiOben, 308f, SucheWahlBreite);
+                x, SucheKopfZweiOben, SucheFeldZweiOben, SucheWahlBreite);
             AufDeckflaeche(DeckKnopf(Texte.Hole("ui.reset"),
                 () => { _deckSuchtext = ""; _deckFilterRune = null; _deckFilterArt = 0;
                     // The reset clears the search and all three filters, closes any dropdown and
                     // scrolls the results back to the top.
                     _deckFilterKosten = 0; _offenesWahlfeld = 0; ZurueckAnDenAnfang(); ZeichneDeckbau(); },
-                x + SucheWahlBreite + 18f, 308f,
-                SucheWahlBreite, 41.40844f, null, 26f));
+                x + SucheWahlBreite + 18f, SucheFeldZweiOben,
+                SucheWahlBreite, SucheWahlHoehe, null, 26f));
             BaueSuchliste(x);
             if (_offenesWahlfeld != 0) { BaueWahlliste(x); }
         }
 
         private void BaueSuchfeld(float links)
         {
-            AufDeckflaeche(Bauteile.Bild("deck-suchfeld", links, 156f, SucheBreite, 41.40844f));
+            AufDeckflaeche(Bauteile.Bild("deck-suchfeld", links, SucheFeldOben, SucheBreite, SucheFeldHoehe));
             var feld = new TextField { value = _deckSuchtext };
             feld.AddToClassList("deck-suchtext");
-            Setze(feld, links + 44f, 156f,
-                316.64285f, 41.40844f);
+            Setze(feld, links + SucheFeldTextLinks, SucheFeldOben,
+                316.64285f, SucheFeldHoehe);
             _deckFlaeche.Add(feld);
             feld.textEdition.placeholder = Texte.Hole("ui.searchCards");
             feld.textEdition.hidePlaceholderOnFocus = false;
@@ -392,7 +392,7 @@ namespace Galsanix.UI
         {
             AufDeckflaeche(Schrift(beschriftung, "deck-wahl-kopf", links, kopfOben, breite, 24f));
             AufDeckflaeche(Bauteile.Bild("deck-dropdown", links, feldOben,
-                breite, 41.40844f));
+                breite, SucheWahlHoehe));
             var feld = new Button(() =>
             {
                 // Tapping the open field closes it. Tapping another field switches to that one,
@@ -403,7 +403,7 @@ namespace Galsanix.UI
             feld.text = wert;
             feld.AddToClassList("deck-wahl");
             if (_offenesWahlfeld == nummer) { feld.AddToClassList("deck-wahl--offen"); }
-            Setze(feld, links, feldOben, breite, 41.40844f);
+            Setze(feld, links, feldOben, breite, SucheWahlHoehe);
             AufDeckflaeche(feld);
         }
 
@@ -427,13 +427,13 @@ namespace Galsanix.UI
                 1 => (RunenEintraege(), links, SucheFeldEinsOben, SucheWahlBreite),
                 2 => (ArtEintraege(), links + SucheWahlBreite + 18f,
                     SucheFeldEinsOben, SucheWahlBreite),
-                _ => (KostenEintraege(), links, 308f, SucheWahlBreite),
+                _ => (KostenEintraege(), links, SucheFeldZweiOben, SucheWahlBreite),
             };
             var liste = new VisualElement();
             liste.AddToClassList("deck-wahlliste");
             // The list starts 4 px below its field. Its height is 34 px per row plus 4 px padding
             // above and below, so 4 kind rows give 4 * 34 + 8 = 144.
-            Setze(liste, x, y + 41.40844f + 4f, breite, eintraege.Count * 34f + 8f);
+            Setze(liste, x, y + SucheWahlHoehe + 4f, breite, eintraege.Count * 34f + 8f);
             _deckFlaeche.Add(liste);
             for (int i = 0; i < eintraege.Count; i++)
             {
