@@ -20,7 +20,7 @@ namespace Galsanix.UI
         {
             var zeile = new VisualElement();
             zeile.AddToClassList("deck-suchzeile");
-            zeile.style.height = 88f;
+            zeile.style.height = SucheZeileHoehe;
             zeile.style.marginBottom = 8f;
             var besitz = Besitz(karte.Id);
             // Uses the same cap as FuegeKarteHinzu, so a row marked full is exactly one whose
@@ -36,7 +36,7 @@ namespace Galsanix.UI
 
             var bild = new VisualElement();
             bild.AddToClassList("deck-suchbild");
-            Setze(bild, 56f, 2f, 56f, 84f);
+            Setze(bild, 56f, 2f, SucheBildBreite, SucheBildHoehe);
             var kartenbild = Kartenbilder.Lade(karte.Id);
             if (kartenbild != null)
             {
@@ -46,14 +46,14 @@ namespace Galsanix.UI
             bild.RegisterCallback<MouseEnterEvent>(_ => ZeigeKartenVorschau(bild, karte));
             bild.RegisterCallback<MouseLeaveEvent>(_ => SchliesseKartenVorschau());
             zeile.Add(bild);
-            var name = Schrift(_texte.NameOf(karte), "deck-suchname", 132f, 0f, 174.64285f, 88f);
+            var name = Schrift(_texte.NameOf(karte), "deck-suchname", 132f, 0f, 174.64285f, SucheZeileHoehe);
             if (karte is CreatureDefinition { Legendary: true })
             {
                 name.AddToClassList("deck-suchname--legendaer");
                 zeile.AddToClassList("deck-suchzeile--legendaer");
             }
             zeile.Add(name);
-            zeile.Add(Schrift($"{im}/{hoechstens}", "deck-suchanzahl", 300.64285f, 0f, 50f, 88f));
+            zeile.Add(Schrift($"{im}/{hoechstens}", "deck-suchanzahl", 300.64285f, 0f, 50f, SucheZeileHoehe));
             zeile.RegisterCallback<ClickEvent>(_ => FuegeKarteHinzu(karte));
             return zeile;
         }
@@ -77,7 +77,7 @@ namespace Galsanix.UI
             // instead.
             if (Resources.Load<Texture2D>($"Menue/deck-zahl-{wert}") != null)
             {
-                var ikon = Ikon($"deck-zahl-{wert}", links, oben, 40f, 40f);
+                var ikon = Ikon($"deck-zahl-{wert}", links, oben, SucheMedaillon, SucheMedaillon);
                 ikon.AddToClassList("deck-kosten");
                 return ikon;
             }
@@ -85,7 +85,7 @@ namespace Galsanix.UI
             var bruch = new Label(wert.ToString());
             bruch.AddToClassList("deck-kosten-gemalt");
             bruch.pickingMode = PickingMode.Ignore;
-            Setze(bruch, links, oben, 40f, 40f);
+            Setze(bruch, links, oben, SucheMedaillon, SucheMedaillon);
             return bruch;
         }
 
@@ -93,7 +93,7 @@ namespace Galsanix.UI
         {
             var grund = new VisualElement();
             grund.AddToClassList("deck-modal-grund");
-            Setze(grund, 0f, 0f, 1920f, 1080f);
+            Setze(grund, 0f, 0f, BuehneBreite, BuehneHoehe);
             grund.RegisterCallback<ClickEvent>(e =>
             {
                 // Only clicks on the dimmed background close the picker; clicks bubbling up from
@@ -231,7 +231,7 @@ namespace Galsanix.UI
             var löschen = _deckbauFrage == DeckbauFrage.Loeschen;
             var grund = new VisualElement();
             grund.AddToClassList("deck-modal-grund");
-            Setze(grund, 0f, 0f, 1920f, 1080f);
+            Setze(grund, 0f, 0f, BuehneBreite, BuehneHoehe);
             _inhalt.Add(grund);
             var frage = new VisualElement();
             frage.AddToClassList("deck-frage");
@@ -405,7 +405,7 @@ namespace Galsanix.UI
                 yield break;
             }
 
-            Klaenge.Spiele("deck-save");
+            Klaenge.Spiele(Klaenge.Gespeichert);
             // The deck list is reloaded before the saved id is selected, so the selection refers
             // to an entry in the fresh list.
             yield return LadeDecks();
@@ -435,13 +435,13 @@ namespace Galsanix.UI
         private void BaueDeckAussenrahmen() => AufDeckflaeche(Bauteile.Bild("deck-rahmen-breit", DeckFlaecheLinks, DeckFlaecheOben, DeckFlaecheBreite, DeckFlaecheHoehe));
 
         private void BaueDeckSpalte(float links, bool mitInnenrahmen)
-            => AufDeckflaeche(Bauteile.Bild(mitInnenrahmen ? "deck-rahmen-box" : "deck-rahmen-schmal", links, 57f, 450f, 942f));
+            => AufDeckflaeche(Bauteile.Bild(mitInnenrahmen ? "deck-rahmen-box" : "deck-rahmen-schmal", links, DeckSpalteOben, DeckSpalteBreite, DeckSpalteHoehe));
 
         private void BaueDeckKopfMeister(float bereichLinks, string meisterId, Action tat)
         {
             var portraet = new VisualElement();
             portraet.AddToClassList("deck-kopf-portraet");
-            Setze(portraet, bereichLinks + 14f, 84f, 96f, 96f);
+            Setze(portraet, bereichLinks + DeckKopfPortraetLinks, DeckKopfPortraetOben, DeckKopfPortraetGroesse, DeckKopfPortraetGroesse);
             var bild = string.IsNullOrEmpty(meisterId) ? null : Resources.Load<Texture2D>($"Brett/Meister/{meisterId}");
             if (bild != null)
             {
@@ -462,11 +462,11 @@ namespace Galsanix.UI
             AufDeckflaeche(portraet);
             var meister = Meisterzu(meisterId);
             var name = meister != null ? _texte.NameOf(meister) : Texte.Hole("ui.noRuneMaster");
-            AufDeckflaeche(Schrift(name, meister != null ? "deck-kopf-meister" : "deck-kopf-meister deck-kopf-meister--fehlt", bereichLinks + 132f, 138f, 420f, 28f));
+            AufDeckflaeche(Schrift(name, meister != null ? "deck-kopf-meister" : "deck-kopf-meister deck-kopf-meister--fehlt", bereichLinks + DeckKopfTextLinks, DeckKopfMeisterOben, 420f, 28f));
             if (meister != null)
             {
-                AufDeckflaeche(DeckRunenzeichen(meister.FirstRune, bereichLinks + 132f, 170f));
-                AufDeckflaeche(DeckRunenzeichen(meister.SecondRune, bereichLinks + 132f + 46f, 170f));
+                AufDeckflaeche(DeckRunenzeichen(meister.FirstRune, bereichLinks + DeckKopfTextLinks, DeckKopfRuneOben));
+                AufDeckflaeche(DeckRunenzeichen(meister.SecondRune, bereichLinks + DeckKopfTextLinks + DeckKopfRuneSchritt, DeckKopfRuneOben));
             }
         }
 
@@ -491,7 +491,7 @@ namespace Galsanix.UI
             {
                 zeichen.AddToClassList("deck-rune--leer");
                 zeichen.AddToClassList($"deck-rune--{rune.ToString().ToLowerInvariant()}");
-                Setze(zeichen, links, oben, 34f, 34f);
+                Setze(zeichen, links, oben, DeckKopfRuneGroesse, DeckKopfRuneGroesse);
             }
             return zeichen;
         }
@@ -527,8 +527,8 @@ namespace Galsanix.UI
             // The total turns into a warning style until the deck holds exactly thirty cards.
             var vollzaehlig = kartenIds.Count == 30;
             var links = bereichLinks + 14f;
-            AufDeckflaeche(Schrift(Texte.Hole("ui.cardsLabel"), "deck-zaehler-kopf", links, DeckZaehlerZeileOben, 130f, 32f));
-            AufDeckflaeche(Schrift($"{kartenIds.Count}/30", vollzaehlig ? "deck-zaehler-wert" : "deck-zaehler-wert deck-zaehler-wert--fehlt", links + 130f, DeckZaehlerZeileOben, 110f, 32f));
+            AufDeckflaeche(Schrift(Texte.Hole("ui.cardsLabel"), "deck-zaehler-kopf", links, DeckZaehlerZeileOben, 130f, DeckZaehlerZeileHoehe));
+            AufDeckflaeche(Schrift($"{kartenIds.Count}/30", vollzaehlig ? "deck-zaehler-wert" : "deck-zaehler-wert deck-zaehler-wert--fehlt", links + 130f, DeckZaehlerZeileOben, 110f, DeckZaehlerZeileHoehe));
             var arten = new[]
             {
                 (Texte.Hole("ui.kind.creatures"), lebewesen),
@@ -538,8 +538,8 @@ namespace Galsanix.UI
             var artLinks = links + 268f;
             foreach (var (text, anzahl) in arten)
             {
-                AufDeckflaeche(Schrift(text, "deck-zaehler-kopf deck-zaehler-kopf--klein", artLinks, DeckZaehlerZeileOben, 150f, 32f));
-                AufDeckflaeche(Schrift(anzahl.ToString(), "deck-zaehler-wert deck-zaehler-wert--klein", artLinks + 152f, DeckZaehlerZeileOben, 40f, 32f));
+                AufDeckflaeche(Schrift(text, "deck-zaehler-kopf deck-zaehler-kopf--klein", artLinks, DeckZaehlerZeileOben, 150f, DeckZaehlerZeileHoehe));
+                AufDeckflaeche(Schrift(anzahl.ToString(), "deck-zaehler-wert deck-zaehler-wert--klein", artLinks + 152f, DeckZaehlerZeileOben, 40f, DeckZaehlerZeileHoehe));
                 artLinks += 204f;
             }
         }
