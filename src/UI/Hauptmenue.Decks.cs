@@ -44,12 +44,12 @@ namespace Galsanix.UI
             // that case every bar gets height 0.
             int hoechste = Mathf.Max(1, anzahlJeKosten.Max());
             // The curve is 224 wide and ends 16 to the left of the right edge of the area.
-            float links = bereichRechts - 16f - 224f;
+            float links = bereichRechts - DeckKurveRand - DeckKurveBreite;
 
             VisualElement kurve = new VisualElement();
             kurve.AddToClassList("manakurve");
             kurve.tooltip = Texte.Hole("ui.manaCurveHint");
-            Setze(kurve, links, 100f, 224f, 132f);
+            Setze(kurve, links, DeckKurveOben, DeckKurveBreite, DeckKurveHoehe);
             AufDeckflaeche(kurve);
 
             // Seven steps of 32 fill the 224 width exactly. Each bar leaves an 8 gap to the next
@@ -128,19 +128,19 @@ namespace Galsanix.UI
             // Links liegt die laufende Zeit, rechts der Abbruch.
             VisualElement banner = new VisualElement();
             banner.AddToClassList("suchbanner");
-            Setze(banner, bereichRechts - 300f, 26f, 300f, 46f);
+            Setze(banner, bereichRechts - SuchbannerBreite, SuchbannerOben, SuchbannerBreite, SuchbannerHoehe);
             AufDeckflaeche(banner);
 
             banner.Add(Ikon("ikon-sanduhr", 12f, 10f, 26f, 26f));
             // The clock label is kept in a field so that the running time can be refreshed without
             // rebuilding the banner.
-            _bannerUhr = Schrift(UhrText(), "suchbanner-uhr", 48f, 0f, 84f, 46f);
+            _bannerUhr = Schrift(UhrText(), "suchbanner-uhr", 48f, 0f, 84f, SuchbannerHoehe);
             banner.Add(_bannerUhr);
 
             Button knopf = new Button(BrichSucheAb) { text = Texte.Hole("ui.cancel") };
             knopf.AddToClassList("plattenknopf");
             knopf.AddToClassList("plattenknopf--klein");
-            Setze(knopf, 154f, 6f, 134f, 34f);
+            Setze(knopf, 154f, 6f, 134f, Gestaltung.KnopfhoeheKlein);
             banner.Add(knopf);
         }
 
@@ -188,9 +188,9 @@ namespace Galsanix.UI
 
                 (DeckCardDefinition karte, int anzahl) = eintraege[nummer];
                 // Tiles fill rows of five. i % 5 gives the column and i / 5 gives the row.
-                VisualElement kachel = DeckKachel(karte, anzahl, zentrum + (i % 5) *
+                VisualElement kachel = DeckKachel(karte, anzahl, zentrum + (i % DeckGitterSpalten) *
                                                                   DeckKarteSchritt,
-                                                  DeckGitterOben + (i / 5) *
+                                                  DeckGitterOben + (i / DeckGitterSpalten) *
                                                                   DeckGitterZeilenSchritt, entfernen);
                 AufDeckflaeche(kachel);
             }
@@ -427,7 +427,7 @@ namespace Galsanix.UI
             _imDeckbau = false;
 
             BaueDeckAussenrahmen();
-            BaueDeckSpalte(279f, false);
+            BaueDeckSpalte(DeckSpalteLinksX, false);
             BaueDecklisteSpalte();
             BaueDeckSchau();
         }
@@ -435,7 +435,7 @@ namespace Galsanix.UI
         private void BaueDecklisteSpalte()
         {
             float inhaltLinks = 305f;
-            AufDeckflaeche(Schrift(Texte.Hole("ui.myDecks"), "deck-spalte-titel", inhaltLinks, 96f,
+            AufDeckflaeche(Schrift(Texte.Hole("ui.myDecks"), "deck-spalte-titel", inhaltLinks, DeckListeTitelOben,
                                    300f, 36f));
             // The counter shows the used and the allowed number of decks, for example 7/20.
             AufDeckflaeche(Schrift($"{_decks.Count}/{DeckGrenze}", "deck-spalte-zaehler",
@@ -447,7 +447,7 @@ namespace Galsanix.UI
             // When full, the button gets an action that does nothing and loses its plus symbol, so
             // a click cannot open the builder.
             Button neu = DeckKnopf(Texte.Hole("ui.newDeck"), voll ? () => { } : () => ZeigeDeckbau(null),
-                                   inhaltLinks, 156f, DeckSpalteInhaltBreite, 0f,
+                                   inhaltLinks, DeckListeKnopfOben, DeckSpalteInhaltBreite, 0f,
                                    voll ? null : "deck-plus", 26f);
             if (voll)
             {
@@ -464,7 +464,7 @@ namespace Galsanix.UI
                 verticalScrollerVisibility = ScrollerVisibility.Auto,
             };
             liste.AddToClassList("deckliste");
-            Setze(liste, inhaltLinks, 240f, DeckSpalteInhaltBreite, 733f);
+            Setze(liste, inhaltLinks, DeckListeOben2, DeckSpalteInhaltBreite, 733f);
             AufDeckflaeche(liste);
 
             // An empty list shows either a loading hint or a "no decks yet" hint, depending on
@@ -495,7 +495,7 @@ namespace Galsanix.UI
                 zeile.AddToClassList("deck-zeile--gewaehlt");
             }
 
-            zeile.style.height = 80f;
+            zeile.style.height = DeckListenZeileHoehe;
             zeile.style.marginBottom = 16f;
 
             zeile.RegisterCallback<ClickEvent>(_ =>
@@ -514,7 +514,7 @@ namespace Galsanix.UI
             // Runen des Meisters, ganz rechts der Favoriten-Stern, der noch kommt.
             VisualElement portraet = new VisualElement();
             portraet.AddToClassList("deck-zeile-portraet");
-            Setze(portraet, 8f, 10f, 60f, 60f);
+            Setze(portraet, 8f, 10f, DeckListenPortraet, DeckListenPortraet);
             // A missing portrait leaves the frame without an image and does not fail.
             Texture2D bild = Resources.Load<Texture2D>("Brett/Meister/" + deck.MeisterId);
             if (bild != null)
@@ -566,7 +566,7 @@ namespace Galsanix.UI
             }
 
             BaueDeckKopfMeister(DeckGitterRechtsX, gewaehlt.MeisterId, null);
-            AufDeckflaeche(Schrift(gewaehlt.Name, "deck-kopf-name", 873f, 88f, FensterLinks, 46f));
+            AufDeckflaeche(Schrift(gewaehlt.Name, "deck-kopf-name", 873f, DeckKopfNameOben, FensterLinks, DeckKopfNameHoehe));
 
             BaueDeckSchauKnoepfe(gewaehlt);
             BaueManakurve(DeckFlaecheRechts, gewaehlt.KartenIds);
@@ -595,8 +595,8 @@ namespace Galsanix.UI
             // apart.
             float bearbeitenRechts = rechts - 2f * DeckKopfQuadrat - 28f;
             AufDeckflaeche(DeckKnopf(Texte.Hole("ui.edit"), () => ZeigeDeckbau(deck),
-                                     bearbeitenRechts - 240f, DeckKopfKnopfOben,
-                                     240f, 0f, null, 26f));
+                                     bearbeitenRechts - DeckKopfKnopfBreite, DeckKopfKnopfOben,
+                                     DeckKopfKnopfBreite, 0f, null, 26f));
         }
 
         /// <summary>
@@ -737,7 +737,7 @@ namespace Galsanix.UI
         /// </summary>
         private IEnumerator HorcheAufAnfragen()
         {
-            yield return new WaitForSeconds(10f);
+            yield return new WaitForSeconds(AnfragenErstePruefung);
             // After the wait the session may already be over, and then nothing is fetched.
             if (!Sitzung.IstAngemeldet)
             {
@@ -785,7 +785,7 @@ namespace Galsanix.UI
                 // damit dieselbe Anfrage nicht nochmal klingelt.
                 if (_bekannteAnfragen < 0 || anfragen > _bekannteAnfragen)
                 {
-                    Klaenge.Spiele("add-freund");
+                    Klaenge.Spiele(Klaenge.Freundesanfrage);
                 }
             }
             // The count is stored even when ringing is off, so a later check compares against the
