@@ -50,15 +50,15 @@ namespace Galsanix.UI
             _freundeOffen = true;
 
             var fläche = new VisualElement { pickingMode = PickingMode.Ignore };
-            Setze(fläche, 0, 0, BuehneBreite, 1080);
+            Setze(fläche, 0, 0, BuehneBreite, BuehneHoehe);
             _inhalt.Add(fläche);
-            fläche.Add(Bauteile.Bild("fensterrahmen", 470, 190, 980, 700));
+            fläche.Add(Bauteile.Bild("fensterrahmen", FreundeLinks, FreundeOben, FreundeBreite, FreundeHoehe));
 
             var fenster = new VisualElement();
             fenster.AddToClassList("codefenster");
-            Setze(fenster, 470, 190, 980, 700);
+            Setze(fenster, FreundeLinks, FreundeOben, FreundeBreite, FreundeHoehe);
             _inhalt.Add(fenster);
-            fenster.Add(Schrift(Texte.Hole("ui.friends"), "beitritt-titel", 0, 30, 980, 44));
+            fenster.Add(Schrift(Texte.Hole("ui.friends"), "beitritt-titel", 0, FreundeTitelOben, FreundeBreite, 44));
 
             var schliessen = new Button(SchliesseFreunde) { text = "✕" };
             schliessen.AddToClassList("fenster-schliessen");
@@ -66,7 +66,7 @@ namespace Galsanix.UI
             fenster.Add(schliessen);
 
             BaueFreundeReiter(fenster);
-            fenster.Add(Bauteile.Bild("zierlinie", 40, 148, SeiteRahmenBreiteSichtbar, 4));
+            fenster.Add(Bauteile.Bild("zierlinie", 40, FreundeLinieOben, SeiteRahmenBreiteSichtbar, 4));
             BaueFreundeListe(fenster);
             BaueFreundeTafel(fenster);
             BaueFreundeFuss(fenster);
@@ -106,7 +106,7 @@ namespace Galsanix.UI
                 }) { text = beschriftung[i] };
                 reiter.AddToClassList("freunde-reiter");
                 if (_freundeReiter == i) reiter.AddToClassList("freunde-reiter--an");
-                Setze(reiter, 36 + i * breite, 96, breite - 10, 40);
+                Setze(reiter, 36 + i * breite, FreundeReiterOben, breite - 10, FreundeReiterHoehe);
                 fenster.Add(reiter);
             }
         }
@@ -121,7 +121,7 @@ namespace Galsanix.UI
                 verticalScrollerVisibility = ScrollerVisibility.Auto,
             };
             _freundeListe.AddToClassList("freunde-liste");
-            Setze(_freundeListe, 36, 176, FreundeListeBreite, 434);
+            Setze(_freundeListe, FreundeListeLinks, FreundeListeOben, FreundeListeBreite, 434);
             fenster.Add(_freundeListe);
 
             var eintraege = AktuelleEintraege();
@@ -185,7 +185,7 @@ namespace Galsanix.UI
             var zeile = new VisualElement();
             zeile.AddToClassList("freunde-zeile");
             if (eintrag.KontoId == _freundGewaehlt) zeile.AddToClassList("freunde-zeile--gewaehlt");
-            zeile.style.height = 62;
+            zeile.style.height = FreundeZeileHoehe;
             zeile.style.marginBottom = 8;
             zeile.RegisterCallback<ClickEvent>(_ =>
             {
@@ -197,7 +197,7 @@ namespace Galsanix.UI
             bild.AddToClassList("freunde-bild");
             var bildbogen = Resources.Load<Texture2D>("Brett/Meister/" + eintrag.Avatar);
             if (bildbogen != null) bild.style.backgroundImage = new StyleBackground(bildbogen);
-            Setze(bild, 8, 8, 46, 46);
+            Setze(bild, 8, 8, FreundeBildGroesse, FreundeBildGroesse);
             zeile.Add(bild);
 
             zeile.Add(Schrift(eintrag.Anzeigename, "freunde-name", 66, 10, 240, 26));
@@ -269,7 +269,7 @@ namespace Galsanix.UI
 
             var karte = new VisualElement();
             karte.AddToClassList("gegnerkasten");
-            Setze(karte, FreundeTafelLinks, 176, 288, 434);
+            Setze(karte, FreundeTafelLinks, 176, FreundeTafelBreite, 434);
             fenster.Add(karte);
 
             if (gewaehlt == null)
@@ -285,7 +285,7 @@ namespace Galsanix.UI
             Setze(bild, 79, 28, KartenOben, KartenOben);
             karte.Add(bild);
 
-            var name = Schrift(gewaehlt.Anzeigename, "freunde-name freunde-name--gross", 0, 176, 288, 32);
+            var name = Schrift(gewaehlt.Anzeigename, "freunde-name freunde-name--gross", 0, 176, FreundeTafelBreite, 32);
             karte.Add(name);
             var zustand = Zustandszeile(gewaehlt, 84, 212);
             karte.Add(zustand);
@@ -325,14 +325,14 @@ namespace Galsanix.UI
         void BaueFreundeFuss(VisualElement fenster)
         {
             fenster.Add(Bauteile.Bild("zierlinie", 40, 612, SeiteRahmenBreiteSichtbar, 4));
-            _freundeFeld = Bauteile.Feld("eingabefeld", Texte.Hole("ui.friendName"), 36, 626, 380, fenster,
+            _freundeFeld = Bauteile.Feld("eingabefeld", Texte.Hole("ui.friendName"), 36, FreundeFussOben, 380, fenster,
                 SucheLuft);
             _freundeFeld.RegisterCallback<KeyDownEvent>(e =>
             {
                 var taste = e.keyCode;
                 if (taste == KeyCode.Return || taste == KeyCode.KeypadEnter) FrageFreundAn();
             });
-            fenster.Add(Bauteile.Knopf(Texte.Hole("ui.addFriend"), FrageFreundAn, 436, 626, 226));
+            fenster.Add(Bauteile.Knopf(Texte.Hole("ui.addFriend"), FrageFreundAn, 436, FreundeFussOben, 226));
             _freundeMeldung = Schrift(string.Empty, "seiten-meldung", 36, 678, SeiteRahmenBreiteSichtbar, 24);
             fenster.Add(_freundeMeldung);
         }
@@ -420,7 +420,7 @@ namespace Galsanix.UI
         /// <summary>
         /// Same for y over the 941-high artwork, shifted up by 5 to match the panel drawn at -5.
         /// </summary>
-        static float TafelY(float imBild) => -5 + imBild / 941f * TafelHoehe;
+        static float TafelY(float imBild) => TafelOben + imBild / 941f * TafelHoehe;
 
         // ── Verbindung ──────────────────────────
 
@@ -483,8 +483,8 @@ namespace Galsanix.UI
             // The header is rebuilt from scratch on every redraw, so anything added earlier is
             // cleared first.
             _kopf.Clear();
-            _kopf.Add(Zierbild("logo", LogoLinks, LogoOben, 150, 150));
-            _kopf.Add(Zierbild("logo-schriftzug", SchriftzugLinks, 30,
+            _kopf.Add(Zierbild("logo", LogoLinks, LogoOben, LogoGroesse, LogoGroesse));
+            _kopf.Add(Zierbild("logo-schriftzug", SchriftzugLinks, SchriftzugOben,
                 SchriftzugBreite, SchriftzugHoehe));
             ZeichneWarteschlange();
             KopfZeigen();
@@ -499,7 +499,7 @@ namespace Galsanix.UI
 
         void ZeichneWarteschlange()
         {
-            _kopf.Add(Zierbild("rahmen-portrai", TafelLinks, -5,
+            _kopf.Add(Zierbild("rahmen-portrai", TafelLinks, TafelOben,
                 TafelBreite, TafelHoehe));
             _kopf.Add(Ikon("schwert-icon",
                 RingMitteX - 51.96786f, RingMitteY - 50.150803f,
@@ -509,12 +509,12 @@ namespace Galsanix.UI
                 TafelTextLinks, TafelTitelOben, 340, KarteLuft));
             var art = Schrift(
                 _warteGegenKi && _wartet ? Texte.Hole("ui.queue.practice") : Texte.Hole("ui.queue.mode"),
-                "tafel-zeile", TafelTextLinks, 114, SeiteInhaltOben, 32);
+                "tafel-zeile", TafelTextLinks, TafelZeileOben, SeiteInhaltOben, 32);
             if (!_warteGegenKi || !_wartet) KommtNoch(art, "ui.soon.queueMode");
             _kopf.Add(art);
 
             _uhr = Schrift(UhrText(), "tafel-uhr",
-                TafelUhrLinks, TafelPlatteOben + 2, 76,
+                TafelUhrLinks, TafelPlatteOben + 2, TafelUhrBreite,
                 TafelPlatteHoehe - 6);
             _kopf.Add(_uhr);
             var mittel = Schrift(Texte.Hole("ui.queue.average", "00:45"), "tafel-mittel",
