@@ -42,7 +42,7 @@ namespace Galsanix.UI
                     ZeichneKopf();
                     break;
                 case "matchFound":
-                    Klaenge.Spiele("spieler-gefunden-match");
+                    Klaenge.Spiele(Klaenge.GegnerGefunden);
                     // Ein eben noch angezeigter Tisch steht nicht zugleich mehr zur Wahl.
                     _tischOffen = false;
                     // The table code is dropped along with the open flag, so no stale code stays
@@ -185,7 +185,7 @@ namespace Galsanix.UI
         private void BaueNavigation()
         {
             _navigation = new VisualElement();
-            Setze(_navigation, 0f, 0f, NavKoerperRechts + 20f, 1080f);
+            Setze(_navigation, 0f, 0f, NavKoerperRechts + 20f, BuehneHoehe);
             _navigation.pickingMode = PickingMode.Ignore;
             _buehne.Add(_navigation);
         }
@@ -193,7 +193,7 @@ namespace Galsanix.UI
         private void ZeichneNavigation()
         {
             _navigation.Clear();
-            _navigation.Add(Zierbild("navigations-rand", NavBildLinks, 0f, NavBildBreite, 1080f));
+            _navigation.Add(Zierbild("navigations-rand", NavBildLinks, 0f, NavBildBreite, NavBildHoehe));
             // The cover is added before the marker. Later children draw on top, so the moving
             // marker stays visible over the cover.
             DeckeAufgedruckteMarkeZu();
@@ -233,7 +233,7 @@ namespace Galsanix.UI
             // Each nav item is 100 units apart and starts at 250. Item 0 is centred at 250 and
             // item 2 at 450. NavPunkt uses the same formula, so the marker stays aligned with its
             // item.
-            var mitte = 250f + nummer * 100f;
+            var mitte = NavErsterPunktY + nummer * NavPunktSchritt;
 
             var marke = new VisualElement();
             marke.AddToClassList("nav-marke");
@@ -241,13 +241,13 @@ namespace Galsanix.UI
             Setze(marke, NavBildLinks, mitte - NavMarkeHoehe / 2f, NavBildBreite, NavMarkeHoehe);
             _navigation.Add(marke);
 
-            var rand = Zierbild("navigations-rand", 0f, -NavMarkeOben, NavBildBreite, 1080f);
+            var rand = Zierbild("navigations-rand", 0f, -NavMarkeOben, NavBildBreite, NavBildHoehe);
             marke.Add(rand);
         }
 
         private VisualElement NavPunkt((string Bild, string Schluessel, Seite Seite) punkt, int nummer)
         {
-            var mitte = 250f + nummer * 100f;
+            var mitte = NavErsterPunktY + nummer * NavPunktSchritt;
             var e = new VisualElement();
             e.AddToClassList("nav-punkt");
             if (punkt.Seite == _seite)
@@ -256,12 +256,12 @@ namespace Galsanix.UI
             }
 
             // The 72-unit row is centred on the item's centre line (mitte - 36).
-            Setze(e, 0f, mitte - 36f, NavKoerperRechts, 72f);
+            Setze(e, 0f, mitte - 36f, NavKoerperRechts, NavPunktHoehe);
             e.RegisterCallback<ClickEvent>(_ => Wechsle(punkt.Seite));
 
-            var ikon = Ikon(punkt.Bild, 40f, 14f, 44f, 44f);
+            var ikon = Ikon(punkt.Bild, 40f, 14f, NavIkonGroesse, NavIkonGroesse);
             e.Add(ikon);
-            var schrift = Schrift(Texte.Hole(punkt.Schluessel), "nav-text", 100f, 0f, 117.86246f, 72f);
+            var schrift = Schrift(Texte.Hole(punkt.Schluessel), "nav-text", NavTextLinks, 0f, 117.86246f, NavPunktHoehe);
             e.Add(schrift);
             return e;
         }
@@ -278,7 +278,7 @@ namespace Galsanix.UI
                 avatar.style.backgroundImage = new StyleBackground(bild);
             }
 
-            Setze(avatar, 16f, NavAvatarOben, NavAvatarGroesse, NavAvatarGroesse);
+            Setze(avatar, NavAvatarLinks, NavAvatarOben, NavAvatarGroesse, NavAvatarGroesse);
             avatar.tooltip = Texte.Hole("ui.chooseAvatar");
             avatar.RegisterCallback<ClickEvent>(_ => ZeigeAvatarwahl());
             _navigation.Add(avatar);
@@ -288,7 +288,7 @@ namespace Galsanix.UI
             _navigation.Add(stufe);
             var balken = new VisualElement();
             balken.AddToClassList("nav-balken");
-            Setze(balken, NavNameLinks + 2f, NavBalkenOben, NavBalkenBreite, 8f);
+            Setze(balken, NavNameLinks + 2f, NavBalkenOben, NavBalkenBreite, NavBalkenHoehe);
             KommtNoch(balken, "ui.soon.level");
             _navigation.Add(balken);
 
@@ -323,7 +323,7 @@ namespace Galsanix.UI
             ikon.AddToClassList("nav-fussikon");
             ikon.tooltip = Texte.Hole(schluessel);
             // Subtracting 16, half the 32-unit width, centres the icon on its slot's x position.
-            Setze(ikon, NavFussIkonX[platz] - 16f, 990.4036f, 32f, 32f);
+            Setze(ikon, NavFussIkonX[platz] - 16f, 990.4036f, NavFussIkonGroesse, NavFussIkonGroesse);
             var bild = Resources.Load<Texture2D>("Menue/" + grafik);
             if (bild != null)
             {
@@ -449,16 +449,16 @@ namespace Galsanix.UI
             OeffneUeberlagerung();
             var abdunkler = new VisualElement();
             abdunkler.pickingMode = PickingMode.Ignore;
-            Setze(abdunkler, 0f, 0f, BuehneBreite, 1080f);
+            Setze(abdunkler, 0f, 0f, BuehneBreite, BuehneHoehe);
             _inhalt.Add(abdunkler);
-            abdunkler.Add(Bauteile.Bild("fensterrahmen", 470f, 190f, 980f, 700f));
+            abdunkler.Add(Bauteile.Bild("fensterrahmen", PostLinks, PostOben, PostBreite, PostHoehe));
             var fenster = new VisualElement();
             fenster.AddToClassList("codefenster");
-            Setze(fenster, 470f, 190f, 980f, 700f);
+            Setze(fenster, PostLinks, PostOben, PostBreite, PostHoehe);
             _inhalt.Add(fenster);
             fenster.Add(Schrift(
-                Texte.Hole(_postschritt == Postschritt.Neu ? "ui.mail.new" : "ui.mail"), "beitritt-titel", 0f, 30f,
-                980f, 44f));
+                Texte.Hole(_postschritt == Postschritt.Neu ? "ui.mail.new" : "ui.mail"), "beitritt-titel", 0f, PostTitelOben,
+                PostBreite, 44f));
             var schliessen = new Button(SchliessePost) { text = "✕" };
             schliessen.AddToClassList("fenster-schliessen");
             Setze(schliessen, 902f, 30f, 40f, 40f);
@@ -467,12 +467,12 @@ namespace Galsanix.UI
             {
                 var zurueck = new Button(ZurueckZurPost) { text = "← " + Texte.Hole("ui.back") };
                 zurueck.AddToClassList("freunde-knopf");
-                Setze(zurueck, 36f, 30f, 128f, 36f);
+                Setze(zurueck, PostRand, 30f, 128f, 36f);
                 fenster.Add(zurueck);
             }
 
-            fenster.Add(Bauteile.Bild("zierlinie", 40f, 148f, SeiteRahmenBreiteSichtbar, 4f));
-            _postMeldung = Schrift(string.Empty, "seiten-meldung", 36f, 596f, PostInhaltBreite, 24f);
+            fenster.Add(Bauteile.Bild("zierlinie", 40f, PostLinieOben, SeiteRahmenBreiteSichtbar, 4f));
+            _postMeldung = Schrift(string.Empty, "seiten-meldung", PostRand, 596f, PostInhaltBreite, 24f);
             fenster.Add(_postMeldung);
             switch (_postschritt)
             {
@@ -506,7 +506,7 @@ namespace Galsanix.UI
                 verticalScrollerVisibility = ScrollerVisibility.Auto,
             };
             _postListe.AddToClassList("freunde-liste");
-            Setze(_postListe, 36f, 176f, PostInhaltBreite, BeiSpalteHoehe);
+            Setze(_postListe, PostRand, PostListeOben, PostInhaltBreite, BeiSpalteHoehe);
             fenster.Add(_postListe);
             if (_postfach == null)
             {
@@ -553,7 +553,7 @@ namespace Galsanix.UI
                 bild.style.backgroundImage = new StyleBackground(meisterBild);
             }
 
-            Setze(bild, 12f, 11f, 46f, 46f);
+            Setze(bild, 12f, 11f, PostBildGroesse, PostBildGroesse);
             zeile.Add(bild);
             const float texte = 696f;
             zeile.Add(Schrift(u.Anzeigename, "freunde-name", 72f, 10f, texte, 24f));
@@ -594,7 +594,7 @@ namespace Galsanix.UI
             var hatPost = _postfach?.Unterhaltungen is { Count: > 0 };
             var gelesen = Bauteile.Knopf(Texte.Hole("ui.mail.markAllRead"),
                                          hatPost ? AllesGelesen : null,
-                                         36f, 626f, 250f, Bauteile.Knopfart.Leer, false, null);
+                                         PostRand, PostFussOben, 250f, Bauteile.Knopfart.Leer, false, null);
             if (!hatPost)
             {
                 gelesen.SetEnabled(false);
@@ -607,7 +607,7 @@ namespace Galsanix.UI
                                           hatPost
                                               ? () => FrageNach(Texte.Hole("ui.mail.deleteAllAsk"), AllesLoeschen)
                                               : null,
-                                          302f, 626f, 220f, Bauteile.Knopfart.Leer, false, null);
+                                          302f, PostFussOben, 220f, Bauteile.Knopfart.Leer, false, null);
             if (!hatPost)
             {
                 loeschen.SetEnabled(false);
@@ -623,14 +623,14 @@ namespace Galsanix.UI
                 _postEmpfaengerFehler = null;
                 _postGeprueft = null;
                 ZeichnePost();
-            }, 704f, 626f, 240f, Bauteile.Knopfart.Voll, false, null));
+            }, 704f, PostFussOben, 240f, Bauteile.Knopfart.Voll, false, null));
         }
 
         private void BaueRueckfrage(VisualElement fenster, (string Frage, System.Action Tat) frage)
         {
-            fenster.Add(Schrift(frage.Frage, "beitritt-kopf", 36f, 636f, 508f, 24f));
+            fenster.Add(Schrift(frage.Frage, "beitritt-kopf", PostRand, 636f, 508f, 24f));
             fenster.Add(Bauteile.Knopf(Texte.Hole("ui.cancel"), () => { _postRueckfrage = null; ZeichnePost(); },
-                                       544f, 626f, 180f, Bauteile.Knopfart.Leer, false, null));
+                                       544f, PostFussOben, 180f, Bauteile.Knopfart.Leer, false, null));
             var ja = Bauteile.Knopf(Texte.Hole("ui.yes"), () =>
             {
                 // The pending question is cleared before the action runs. If the action redraws
@@ -639,7 +639,7 @@ namespace Galsanix.UI
                 var (_, tat) = frage;
                 _postRueckfrage = null;
                 tat();
-            }, 744f, 626f, PostTextHoehe, Bauteile.Knopfart.Voll, false, null);
+            }, 744f, PostFussOben, PostTextHoehe, Bauteile.Knopfart.Voll, false, null);
             ja.AddToClassList("deck-knopf--warnung");
             fenster.Add(ja);
         }
@@ -705,7 +705,7 @@ namespace Galsanix.UI
                 verticalScrollerVisibility = ScrollerVisibility.Auto,
             };
             _postListe.AddToClassList("freunde-liste");
-            Setze(_postListe, 36f, 176f, PostInhaltBreite, 418f);
+            Setze(_postListe, PostRand, PostListeOben, PostInhaltBreite, 418f);
             fenster.Add(_postListe);
             if (_verlauf == null)
             {
