@@ -285,16 +285,14 @@ namespace Galsanix.UI
             Setze(bild, 79, 28, KartenOben, KartenOben);
             karte.Add(bild);
 
-            var name = Schrift(gewaehlt.Anzeigename, "freunde-name freunde-name--gross", 0, 176, FreundeTafelBreite, 32);
-            karte.Add(name);
-            var zustand = Zustandszeile(gewaehlt, 84, 212);
-            karte.Add(zustand);
+            karte.Add(Schrift(gewaehlt.Anzeigename, "freunde-name freunde-name--gross", 0, 176, FreundeTafelBreite, 32));
+            karte.Add(Zustandszeile(gewaehlt, 84, 212));
 
             // Challenging is offered only to friends whose presence string is exactly "online";
             // requests and blocked players get a disabled button.
             bool herausgefordert = eintrag.Art == Freundesart.Freund && gewaehlt.Zustand == "online";
             var fordern = Bauteile.Knopf(Texte.Hole("ui.challenge"),
-                herausgefordert ? () => Fordere(gewaehlt.KontoId) : (System.Action)null, 24, 268, 240);
+                herausgefordert ? () => Fordere(gewaehlt.KontoId) : null, 24, 268, 240);
             if (!herausgefordert) fordern.SetEnabled(false);
             karte.Add(fordern);
 

@@ -241,8 +241,7 @@ namespace Galsanix.UI
             Setze(marke, NavBildLinks, mitte - NavMarkeHoehe / 2f, NavBildBreite, NavMarkeHoehe);
             _navigation.Add(marke);
 
-            var rand = Zierbild("navigations-rand", 0f, -NavMarkeOben, NavBildBreite, NavBildHoehe);
-            marke.Add(rand);
+            marke.Add(Zierbild("navigations-rand", 0f, -NavMarkeOben, NavBildBreite, NavBildHoehe));
         }
 
         private VisualElement NavPunkt((string Bild, string Schluessel, Seite Seite) punkt, int nummer)
@@ -259,10 +258,8 @@ namespace Galsanix.UI
             Setze(e, 0f, mitte - 36f, NavKoerperRechts, NavPunktHoehe);
             e.RegisterCallback<ClickEvent>(_ => Wechsle(punkt.Seite));
 
-            var ikon = Ikon(punkt.Bild, 40f, 14f, NavIkonGroesse, NavIkonGroesse);
-            e.Add(ikon);
-            var schrift = Schrift(Texte.Hole(punkt.Schluessel), "nav-text", NavTextLinks, 0f, 117.86246f, NavPunktHoehe);
-            e.Add(schrift);
+            e.Add(Ikon(punkt.Bild, 40f, 14f, NavIkonGroesse, NavIkonGroesse));
+            e.Add(Schrift(Texte.Hole(punkt.Schluessel), "nav-text", NavTextLinks, 0f, 117.86246f, NavPunktHoehe));
             return e;
         }
 
