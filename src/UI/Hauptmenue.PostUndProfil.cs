@@ -16,17 +16,17 @@ namespace Galsanix.UI
             // A missing texture leaves the avatar without a background image instead of failing.
             Texture2D avatar = Resources.Load<Texture2D>($"Brett/Meister/{_verlauf.Avatar}");
             if (avatar != null) bild.style.backgroundImage = new StyleBackground(avatar);
-            Setze(bild, 40f, 100f, 44f, 44f);
+            Setze(bild, 40f, PostKopfOben, 44f, 44f);
             fenster.Add(bild);
 
             fenster.Add(Schrift(_verlauf.Anzeigename, "freunde-name",
-                PostInhaltBreite - 864f + 52f, 100f, 300f, 24f));
+                PostInhaltBreite - 864f + 52f, PostKopfOben, 300f, 24f));
             fenster.Add(Zustandszeile(
                 new FreundAntwort { Zustand = _verlauf.Zustand }, PostInhaltBreite - 864f + 52f, 124f));
 
             fenster.Add(Bauteile.Quadratknopf("deck-muell", () => FrageNach(
                 Texte.Hole("ui.mail.deleteThreadAsk", _verlauf.Anzeigename),
-                () => LoescheUnterhaltung(_postPartner)), SeiteRahmenBreiteSichtbar, 100f, Texte.Hole("ui.delete")));
+                () => LoescheUnterhaltung(_postPartner)), SeiteRahmenBreiteSichtbar, PostKopfOben, Texte.Hole("ui.delete")));
         }
 
         private VisualElement Sprechblase(NachrichtAntwort n)
@@ -66,14 +66,14 @@ namespace Galsanix.UI
         {
             float feldBreite = PostInhaltBreite - PostSendeBreite - 16f;
             _postAntwort = Bauteile.Feld("eingabefeld", Texte.Hole("ui.mail.write"),
-                36f, 610f, feldBreite, fenster, SucheLuft);
+                PostRand, PostEingabeOben, feldBreite, fenster, SucheLuft);
             _postAntwort.RegisterCallback<KeyDownEvent>(e =>
             {
                 KeyCode k = e.keyCode;
                 if (k == KeyCode.Return || k == KeyCode.KeypadEnter) Antworte();
             });
             Button senden = Bauteile.Knopf(Texte.Hole("ui.mail.send"), Antworte,
-                36f + feldBreite + 16f, 610f, PostSendeBreite, Bauteile.Knopfart.Voll);
+                PostRand + feldBreite + 16f, PostEingabeOben, PostSendeBreite, Bauteile.Knopfart.Voll);
             // The button is built disabled while a send is running, so a rebuilt window cannot
             // start a second one.
             senden.SetEnabled(!_postLaeuft);
@@ -96,9 +96,9 @@ namespace Galsanix.UI
             // An — Name, und sofort geprüft: „kann ich den so anschreiben" weiß der Schreibende,
             // bevor er den Text geschrieben hat.
             fenster.Add(Schrift(Texte.Hole("ui.mail.to"), "beitritt-kopf",
-                36f, 156f, PostInhaltBreite, 24f));
+                PostRand, 156f, PostInhaltBreite, 24f));
             _postAn = Bauteile.Feld("eingabefeld", Texte.Hole("ui.mail.toPlaceholder"),
-                36f, 190f, PostInhaltBreite, fenster, SucheLuft);
+                PostRand, PostFeldOben, PostInhaltBreite, fenster, SucheLuft);
             _postAn.RegisterCallback<FocusOutEvent>(_ => PruefeEmpfaenger());
             _postAn.RegisterCallback<KeyDownEvent>(e =>
             {
@@ -126,16 +126,16 @@ namespace Galsanix.UI
 
             // Betreff — optional.
             fenster.Add(Schrift(Texte.Hole("ui.mail.subject"), "beitritt-kopf",
-                36f, DeckRahmenOben, PostInhaltBreite, 24f));
+                PostRand, DeckRahmenOben, PostInhaltBreite, 24f));
             _postBetreff = Bauteile.Feld("eingabefeld", Texte.Hole("ui.mail.subjectPlaceholder"),
-                36f, 286f, PostInhaltBreite, fenster, SucheLuft);
+                PostRand, PostBetreffOben, PostInhaltBreite, fenster, SucheLuft);
 
             // Text — vielzeilig: mehrere Zeilen gehören in eine Nachricht.
             fenster.Add(Schrift(Texte.Hole("ui.mail.body"), "beitritt-kopf",
-                36f, 348f, PostInhaltBreite, 24f));
+                PostRand, 348f, PostInhaltBreite, 24f));
             _postText = new TextField { multiline = true, value = string.Empty };
             _postText.AddToClassList("post-textfeld");
-            Setze(_postText, 36f, PostTextOben, PostInhaltBreite, PostTextHoehe);
+            Setze(_postText, PostRand, PostTextOben, PostInhaltBreite, PostTextHoehe);
             _postText.textEdition.placeholder = Texte.Hole("ui.mail.bodyPlaceholder");
             // The placeholder stays visible on focus, since the field receives no focus at start
             // anyway.
@@ -145,9 +145,9 @@ namespace Galsanix.UI
             fenster.Add(Bauteile.Bild("zierlinie", 40f, 612f,
                 SeiteRahmenBreiteSichtbar, 4f));
             fenster.Add(Bauteile.Knopf(Texte.Hole("ui.cancel"), ZurueckZurPost,
-                36f, 626f, PostTextHoehe, Bauteile.Knopfart.Leer));
+                PostRand, PostFussOben, PostTextHoehe, Bauteile.Knopfart.Leer));
             Button senden = Bauteile.Knopf(Texte.Hole("ui.mail.send"), SchreibeNeue,
-                704f, 626f, 240f, Bauteile.Knopfart.Voll);
+                704f, PostFussOben, 240f, Bauteile.Knopfart.Voll);
             senden.SetEnabled(!_postLaeuft);
             fenster.Add(senden);
 
@@ -264,7 +264,7 @@ namespace Galsanix.UI
                 yield break;
             }
 
-            Klaenge.Spiele("deck-save");
+            Klaenge.Spiele(Klaenge.Gespeichert);
             // A reply reloads the thread so the new bubble appears; a new message returns to the
             // mailbox instead.
             if (imVerlauf) yield return LadeVerlauf(_postPartner);
@@ -403,25 +403,25 @@ namespace Galsanix.UI
             OeffneUeberlagerung();
 
             VisualElement rahmen = new VisualElement { pickingMode = PickingMode.Ignore };
-            Setze(rahmen, 0f, 0f, BuehneBreite, 1080f);
+            Setze(rahmen, 0f, 0f, BuehneBreite, BuehneHoehe);
             _inhalt.Add(rahmen);
-            rahmen.Add(Bauteile.Bild("fenster-klein", 570f, 255.5f, 780f, 569f));
+            rahmen.Add(Bauteile.Bild("fenster-klein", ProfilLinks, ProfilOben, ProfilBreite, ProfilHoehe));
 
             VisualElement fenster = new VisualElement();
             fenster.AddToClassList("codefenster");
-            Setze(fenster, 570f, 255.5f, 780f, 569f);
+            Setze(fenster, ProfilLinks, ProfilOben, ProfilBreite, ProfilHoehe);
             _inhalt.Add(fenster);
 
-            fenster.Add(Schrift(Texte.Hole("ui.nav.profile"), "beitritt-titel", 0f, 34f, 780f, 44f));
+            fenster.Add(Schrift(Texte.Hole("ui.nav.profile"), "beitritt-titel", 0f, ProfilTitelOben, ProfilBreite, 44f));
 
             VisualElement schliessen = new VisualElement();
             schliessen.tooltip = Texte.Hole("ui.close");
-            Setze(schliessen, 707f, 35f, 34f, 34f);
+            Setze(schliessen, ProfilSchliessenLinks, ProfilSchliessenOben, ProfilSchliessenGroesse, ProfilSchliessenGroesse);
             schliessen.RegisterCallback<ClickEvent>(_ => SchliesseProfil());
             fenster.Add(schliessen);
 
-            fenster.Add(Bauteile.Bild("zierlinie", 28f, 79f, 724f, 28f));
-            fenster.Add(Bauteile.Bild("zierlinie", 28f, 429f, 724f, 28f));
+            fenster.Add(Bauteile.Bild("zierlinie", ProfilLinieLinks, 79f, ProfilLinieBreite, ProfilLinieHoehe));
+            fenster.Add(Bauteile.Bild("zierlinie", ProfilLinieLinks, 429f, ProfilLinieBreite, ProfilLinieHoehe));
 
             _profilMeldung = Schrift(string.Empty, "seiten-meldung", 40f, 446f, 700f, 26f);
             fenster.Add(_profilMeldung);
@@ -446,7 +446,7 @@ namespace Galsanix.UI
             bild.AddToClassList("freunde-bild");
             Texture2D avatar = Resources.Load<Texture2D>($"Brett/Meister/{_profil.Avatar}");
             if (avatar != null) bild.style.backgroundImage = new StyleBackground(avatar);
-            Setze(bild, 62f, ProfilBildOben, 150f, 150f);
+            Setze(bild, ProfilBildLinks, ProfilBildOben, ProfilBildGroesse, ProfilBildGroesse);
             if (_profil.IchSelbst)
             {
                 bild.AddToClassList("profil-bild--eigen");
@@ -499,23 +499,23 @@ namespace Galsanix.UI
             if (_profil.IchSelbst)
             {
                 fenster.Add(Bauteile.Knopf(Texte.Hole("ui.chooseAvatar"),
-                    () => { _profilOffen = false; ZeigeAvatarwahl(); }, 28f, 470f, SucheFeldEinsOben, Bauteile.Knopfart.Voll));
+                    () => { _profilOffen = false; ZeigeAvatarwahl(); }, 28f, ProfilKnopfOben, SucheFeldEinsOben, Bauteile.Knopfart.Voll));
                 fenster.Add(Bauteile.Knopf(Texte.Hole("ui.settings"),
-                    () => { _profilOffen = false; ZeigeEinstellungen(); }, 278f, 470f, TischFeldLinks, Bauteile.Knopfart.Leer));
-                Button abmelden = Bauteile.Knopf(Texte.Hole("ui.logout"), Abmelden, 532f, 470f, TischFeldLinks, Bauteile.Knopfart.Leer);
+                    () => { _profilOffen = false; ZeigeEinstellungen(); }, 278f, ProfilKnopfOben, TischFeldLinks, Bauteile.Knopfart.Leer));
+                Button abmelden = Bauteile.Knopf(Texte.Hole("ui.logout"), Abmelden, 532f, ProfilKnopfOben, TischFeldLinks, Bauteile.Knopfart.Leer);
                 abmelden.AddToClassList("deck-knopf--warnung");
                 fenster.Add(abmelden);
             }
             else
             {
                 fenster.Add(Bauteile.Knopf(Texte.Hole("ui.profile.message"),
-                    () => { _profilOffen = false; SchreibeAn(_profil.Anzeigename); }, 28f, 470f, InhaltOben, Bauteile.Knopfart.Voll));
+                    () => { _profilOffen = false; SchreibeAn(_profil.Anzeigename); }, 28f, ProfilKnopfOben, InhaltOben, Bauteile.Knopfart.Voll));
                 // Challenging is offered only to players whose state is exactly "online";
                 // otherwise the button stays disabled and has no action.
                 bool frei = _profil.Zustand == "online";
                 Button fordern = Bauteile.Knopf(Texte.Hole("ui.challenge"),
                     frei ? () => { _profilOffen = false; Fordere(_profil.KontoId); } : (System.Action)null,
-                    492f, 470f, InhaltOben, Bauteile.Knopfart.Leer);
+                    492f, ProfilKnopfOben, InhaltOben, Bauteile.Knopfart.Leer);
                 if (!frei) fordern.SetEnabled(false);
                 fenster.Add(fordern);
             }
