@@ -18,12 +18,12 @@ namespace Galsanix.UI
             AufBuehne(Zierbild("uebersichtrahmen", rahmenLinks, rahmenOben, rahmenBreite, rahmenHoehe));
             float innenLinks = rahmenLinks + InnenLinks * rahmenBreite;
             float innenBreite = 0.94129837f * rahmenBreite;
-            _gitterOben = rahmenOben + InnenOben * rahmenHoehe + 8f;
+            _gitterOben = rahmenOben + InnenOben * rahmenHoehe + GitterLuft;
             _gitterHoehe = 0.67034996f * rahmenHoehe - 16f;
             _gitterSpalten = spalten;
             // Grid width is the cards (114 wide each) plus the gaps between them: 11 columns give
             // 11*114 + 10*KarteLuft, which is then centred in the inner frame width.
-            _gitterBreite = spalten * 114f + (spalten - 1) * KarteLuft;
+            _gitterBreite = spalten * KarteBreite + (spalten - 1) * KarteLuft;
             _gitterLinks = innenLinks + (innenBreite - _gitterBreite) / 2f;
             AufBuehne(Schrift(Texte.Hole("ui.collection"), "rahmen-titel", rahmenLinks + 0.019f * rahmenBreite + 24f, 286f, InhaltOben, 34f));
 
@@ -84,7 +84,7 @@ namespace Galsanix.UI
             // The grid layer covers the whole stage but ignores the mouse, so the controls beneath
             // it stay clickable outside the card boxes.
             _gitter.pickingMode = PickingMode.Ignore;
-            Setze(_gitter, 0f, 0f, BuehneBreite, 1080f);
+            Setze(_gitter, 0f, 0f, BuehneBreite, BuehneHoehe);
             AufBuehne(_gitter);
 
             BaueBlaettern(rahmenLinks, rahmenOben, rahmenBreite, rahmenHoehe, innenLinks);
@@ -217,7 +217,7 @@ namespace Galsanix.UI
         {
             VisualElement kasten = new VisualElement();
             kasten.AddToClassList("sammelkarte");
-            Setze(kasten, links, oben, 114f, KarteHoehe);
+            Setze(kasten, links, oben, KarteBreite, KarteHoehe);
             var bild = Kartenbilder.Lade(karte.Id);
             if (bild != null)
             {
@@ -241,7 +241,7 @@ namespace Galsanix.UI
                 var anzahlSchild = new Label(anzahl > 0 ? $"{anzahl}×" : "0");
                 anzahlSchild.AddToClassList("sammel-anzahl");
                 anzahlSchild.pickingMode = PickingMode.Ignore;
-                Setze(anzahlSchild, 0f, 145f, 114f, 24f);
+                Setze(anzahlSchild, 0f, 145f, KarteBreite, 24f);
                 kasten.Add(anzahlSchild);
             }
             kasten.RegisterCallback<MouseEnterEvent>(_ => ZeigeKartenVorschau(kasten, karte));
@@ -306,7 +306,7 @@ namespace Galsanix.UI
         private void BaueEinfachenRahmen(string titel)
         {
             AufBuehne(Zierbild("rahmengross", SeiteRahmenLinks, SeiteRahmenOben, SeiteRahmenBreite, SeiteRahmenHoehe));
-            AufBuehne(Schrift(titel, "rahmen-titel", 665f, 288f, 500f, 34f));
+            AufBuehne(Schrift(titel, "rahmen-titel", 665f, SeiteTitelOben, 500f, 34f));
             AufBuehne(Strich(665f, SeiteStrichOben, 840f));
         }
 
@@ -376,7 +376,7 @@ namespace Galsanix.UI
             AufBuehne(Schrift(Texte.Hole("ui.searchPlayerHint"), "seiten-text", 665f, SeiteInhaltOben, 840f, 40f));
             var suchfeld = new TextField { value = Sitzung.Anzeigename };
             suchfeld.AddToClassList("seiten-feld");
-            Setze(suchfeld, 785f, 416f, 600f, 64f);
+            Setze(suchfeld, 785f, 416f, 600f, FeldHoehe);
             AufBuehne(suchfeld);
             _sucheErgebnis = Schrift(string.Empty, "seiten-ergebnis", 665f, 550f, 840f, 40f);
             AufBuehne(_sucheErgebnis);
@@ -391,7 +391,7 @@ namespace Galsanix.UI
                     StartCoroutine(SucheSpieler(suchfeld.value));
                 }
             });
-            AufBuehne(Knopf(Texte.Hole("ui.nav.search"), () => StartCoroutine(SucheSpieler(suchfeld.value)), 955f, 486f, InhaltOben, "knopf-import", 62f));
+            AufBuehne(Knopf(Texte.Hole("ui.nav.search"), () => StartCoroutine(SucheSpieler(suchfeld.value)), 955f, 486f, InhaltOben, "knopf-import", KnopfHoehe));
         }
 
         private IEnumerator SucheSpieler(string name)
@@ -437,9 +437,9 @@ namespace Galsanix.UI
             AufBuehne(stufe);
             AufBuehne(Schrift(Texte.Hole("ui.version", Bauversion.Nummer), "seiten-klein", 675f, 923f, 400f, 26f));
 
-            AufBuehne(Knopf(Texte.Hole("ui.profile.show"), () => ZeigeProfil(0), 675f, FreundeListeBreite, InhaltOben, "knopf-import", 62f));
-            AufBuehne(Knopf(Texte.Hole("ui.settings"), ZeigeEinstellungen, 955f, FreundeListeBreite, InhaltOben, "knopf-import", 62f));
-            AufBuehne(Knopf(Texte.Hole("ui.logout"), Abmelden, 1235f, FreundeListeBreite, InhaltOben, "knopf-import", 62f));
+            AufBuehne(Knopf(Texte.Hole("ui.profile.show"), () => ZeigeProfil(0), 675f, FreundeListeBreite, InhaltOben, "knopf-import", KnopfHoehe));
+            AufBuehne(Knopf(Texte.Hole("ui.settings"), ZeigeEinstellungen, 955f, FreundeListeBreite, InhaltOben, "knopf-import", KnopfHoehe));
+            AufBuehne(Knopf(Texte.Hole("ui.logout"), Abmelden, 1235f, FreundeListeBreite, InhaltOben, "knopf-import", KnopfHoehe));
         }
     }
 }
