@@ -514,7 +514,7 @@ namespace Galsanix.UI
                 // otherwise the button stays disabled and has no action.
                 bool frei = _profil.Zustand == "online";
                 Button fordern = Bauteile.Knopf(Texte.Hole("ui.challenge"),
-                    frei ? () => { _profilOffen = false; Fordere(_profil.KontoId); } : (System.Action)null,
+                    frei ? () => { _profilOffen = false; Fordere(_profil.KontoId); } : null,
                     492f, ProfilKnopfOben, InhaltOben, Bauteile.Knopfart.Leer);
                 if (!frei) fordern.SetEnabled(false);
                 fenster.Add(fordern);
