@@ -108,7 +108,7 @@ namespace Galsanix.UI
 
         /// <summary>Wie viele Sekunden zum Einsteigen bleiben; -1, solange kein Gegner gefunden ist.</summary>
         private int Beitrittssekunden => _gegnerGefunden
-            ? Mathf.Max(0, Mathf.CeilToInt(60f - (Time.realtimeSinceStartup - _beitrittBeginn)))
+            ? Mathf.Max(0, Mathf.CeilToInt(BeitrittsFrist - (Time.realtimeSinceStartup - _beitrittBeginn)))
             : -1;
 
         /// <summary>Lässt die Zeit ablaufen und legt die Ziffer nur aus, wenn sie sich
@@ -180,7 +180,7 @@ namespace Galsanix.UI
             // The stage only carries the decorative frame. Ignoring picks lets clicks pass through
             // to the window and buttons.
             buehne.pickingMode = PickingMode.Ignore;
-            Setze(buehne, 0f, 0f, BuehneBreite, 1080f);
+            Setze(buehne, 0f, 0f, BuehneBreite, BuehneHoehe);
             _inhalt.Add(buehne);
 
             // Die Bühne selbst fängt keine Klicks ab.
@@ -188,14 +188,14 @@ namespace Galsanix.UI
 
             VisualElement fenster = new VisualElement();
             fenster.AddToClassList("beitritt");
-            Setze(fenster, FensterLinks, 190f, FensterBreite, 700f);
+            Setze(fenster, FensterLinks, FensterOben, FensterBreite, FensterHoehe);
 
             _inhalt.Add(fenster);
 
-            fenster.Add(Schrift(Texte.Hole("ui.joinTitle"), "beitritt-titel", 0f, 34f, FensterBreite, 44f));
-            fenster.Add(Schrift(Texte.Hole("ui.joinHint"), "beitritt-unter", 0f, 84f, FensterBreite, 26f));
+            fenster.Add(Schrift(Texte.Hole("ui.joinTitle"), "beitritt-titel", 0f, BeiTitelOben, FensterBreite, 44f));
+            fenster.Add(Schrift(Texte.Hole("ui.joinHint"), "beitritt-unter", 0f, BeiUntertitelOben, FensterBreite, 26f));
 
-            fenster.Add(Zierbild("zierlinie", 60f, BeiLinieOben, 760f, 26f));
+            fenster.Add(Zierbild("zierlinie", 60f, BeiLinieOben, 760f, BeiLinieHoehe));
 
             BaueBeitrittsliste(fenster);
             BaueGegnerkasten(fenster);
@@ -213,7 +213,7 @@ namespace Galsanix.UI
                 verticalScrollerVisibility = ScrollerVisibility.Auto
             };
             liste.AddToClassList("deckliste");
-            Setze(liste, 34f, BeiSpalteOben, BeiListeBreite, BeiSpalteHoehe);
+            Setze(liste, BeiListeLinks, BeiSpalteOben, BeiListeBreite, BeiSpalteHoehe);
             fenster.Add(liste);
 
             // Only playable decks are listed, so any row in this list can be reported.
@@ -240,7 +240,7 @@ namespace Galsanix.UI
             {
                 zeile.AddToClassList("deck-karte--gewaehlt");
             }
-            zeile.style.height = 62f;
+            zeile.style.height = BeiZeileHoehe;
             zeile.style.marginBottom = 8f;
             // Once a deck has been reported, rows get no click handler. The choice is then fixed
             // for this match.
@@ -332,13 +332,13 @@ namespace Galsanix.UI
             bool spielbar = IstSpielbar(deck);
 
             Button abbrechen = Knopf(Texte.Hole("ui.cancel"), BrichBeitrittAb,
-                BeiAbbrechenLinks, BeiKnopfOben, 224f, "knopf-import",
-                62f);
+                BeiAbbrechenLinks, BeiKnopfOben, BeiAbbrechenBreite, "knopf-import",
+                KnopfHoehe);
             fenster.Add(abbrechen);
 
             Button gehts = Knopf(Texte.Hole("ui.joinMatch"), MeldeDeck,
-                BeiBeitretenLinks, BeiKnopfOben, 300f, "knopf-breit",
-                62f);
+                BeiBeitretenLinks, BeiKnopfOben, BeiBeitretenBreite, "knopf-breit",
+                KnopfHoehe);
             gehts.AddToClassList("beitreten");
             // Joining needs a playable deck and must not have been reported already. This blocks a
             // second report from the button.
@@ -362,7 +362,7 @@ namespace Galsanix.UI
                 {
                     ZeigeDeckbau(deck);
                 }
-            }, 835f, 904f, 250f, "knopf-import", 62f);
+            }, 835f, 904f, BeiBearbeitenBreite, "knopf-import", KnopfHoehe);
             zumBau.SetEnabled(deck != null);
 
             // Added to the content root, not the window, so its coordinates are in stage space
@@ -424,7 +424,7 @@ namespace Galsanix.UI
         private void BaueDeckspalte()
         {
             AufBuehne(Zierbild("rahmengross", DeckRahmenLinks, DeckRahmenOben, DeckRahmenBreite, DeckRahmenHoehe));
-            AufBuehne(Schrift(Texte.Hole("ui.decks"), "rahmen-titel", DeckLinks, 288f, InhaltOben, 34f));
+            AufBuehne(Schrift(Texte.Hole("ui.decks"), "rahmen-titel", DeckLinks, DeckTitelOben, InhaltOben, 34f));
 
             // Neuer Deckbau: ohne Auswahl öffnet er leer.
             VisualElement plus = new VisualElement();
@@ -464,7 +464,7 @@ namespace Galsanix.UI
             }
 
             AufBuehne(Strich(309.5877f, DeckFussStrichOben, 380.3474f));
-            AufBuehne(Knopf(Texte.Hole("ui.importDeck"), ZeigeCodefenster, DeckKnopfLinks, DeckKnopfOben, DeckKnopfBreite, "knopf-import", 62f));
+            AufBuehne(Knopf(Texte.Hole("ui.importDeck"), ZeigeCodefenster, DeckKnopfLinks, DeckKnopfOben, DeckKnopfBreite, "knopf-import", KnopfHoehe));
         }
 
         /// <summary>
@@ -476,7 +476,7 @@ namespace Galsanix.UI
             VisualElement zeile = new VisualElement();
             zeile.AddToClassList("deck-karte");
             if (deck.Id == _gewaehltesDeck) zeile.AddToClassList("deck-karte--gewaehlt");
-            zeile.style.height = 80;
+            zeile.style.height = DeckZeileHoehe;
             zeile.style.marginBottom = AvatarBalken;
             // The first click only selects the deck and redraws the side column. A click on the
             // already selected deck opens it for editing.
@@ -491,7 +491,7 @@ namespace Galsanix.UI
             // Portrait des Meisters links, Titel rechts.
             VisualElement portraet = new VisualElement();
             portraet.AddToClassList("deck-portraet");
-            Setze(portraet, 2f, 2f, 138f, 76f);
+            Setze(portraet, 2f, 2f, DeckPortraetBreite, DeckPortraetHoehe);
             Texture2D chipBild = Resources.Load<Texture2D>("Brett/Meister/" + deck.MeisterId);
             if (chipBild != null)
             {
@@ -508,8 +508,8 @@ namespace Galsanix.UI
 
             if (_karten.TryGet(deck.MeisterId, out CardDefinition meister) && meister is RuneMasterDefinition rm)
             {
-                zeile.Add(RunenPunkt(rm.FirstRune, DeckRuneLinks, 46f));
-                zeile.Add(RunenPunkt(rm.SecondRune, 339f, 46f));
+                zeile.Add(RunenPunkt(rm.FirstRune, DeckRuneLinks, DeckRuneOben));
+                zeile.Add(RunenPunkt(rm.SecondRune, 339f, DeckRuneOben));
             }
 
             Label stern = Schrift("★", "deck-stern", DeckSternLinks, 24f, 32f, 32f);
