@@ -45,7 +45,7 @@ namespace Galsanix.UI
             punkt.AddToClassList("deck-rune--" + rune.ToString().ToLowerInvariant());
             // The fallback uses the unshifted design point and does not subtract the box offsets
             // above.
-            Setze(punkt, links, oben, 18, 18);
+            Setze(punkt, links, oben, DeckRuneGroesse, DeckRuneGroesse);
             return punkt;
         }
         // ------------------- Spielen: Suche und freundliche Tische -------------------
@@ -53,13 +53,13 @@ namespace Galsanix.UI
         // Vier Suchblöcke auf dem mittleren Sockel, alle gleich breit.
         private void BaueSpielersuche()
         {
-            AufBuehne(Zierbild("rahmen-auswahl", SucheRahmenLinks, 250f, SucheRahmenBreite, 780f));
+            AufBuehne(Zierbild("rahmen-auswahl", SucheRahmenLinks, SucheRahmenOben, SucheRahmenBreite, SucheRahmenHoehe));
             AufBuehne(Schrift(Texte.Hole("ui.playerSearch"), "rahmen-titel", 1494, 286, 340, 34));
 
             // Der Grund hinter den Suchblöcken.
             var grund = new VisualElement { pickingMode = PickingMode.Ignore };
             grund.AddToClassList("suchblock-grund");
-            Setze(grund, SuchGrundLinks, SuchGrundOben, SuchGrundBreite, 570f);
+            Setze(grund, SuchGrundLinks, SuchGrundOben, SuchGrundBreite, SuchGrundHoehe);
             AufBuehne(grund);
 
             BaueSuchblock(0, "raute-suche", "ui.quickMatch", "ui.quickMatchHint", "ui.startSearch",
@@ -83,13 +83,13 @@ namespace Galsanix.UI
             Setze(block, SuchBoxLinks, oben, SuchBoxBreite, SuchBoxHoehe);
             AufBuehne(block);
 
-            block.Add(Ikon(zeichen, 16f, 29.5f, 72f, 72f));
-            block.Add(Schrift(Texte.Hole(titel), "block-titel", SuchTextLinks, 8, 300, 24));
-            block.Add(Schrift(Texte.Hole(hinweis), "block-text", SuchTextLinks, 34, 300, 24));
+            block.Add(Ikon(zeichen, SuchRauteLinks, 29.5f, SuchRauteGroesse, SuchRauteGroesse));
+            block.Add(Schrift(Texte.Hole(titel), "block-titel", SuchTextLinks, SuchTitelOben, SuchTextBreite, 24));
+            block.Add(Schrift(Texte.Hole(hinweis), "block-text", SuchTextLinks, SuchErklaerungOben, SuchTextBreite, 24));
 
             // Was noch nicht geht, ist ausgeschaltet, nicht versteckt.
             var knopf = Knopf(Texte.Hole(knopfText), ausgegrautWeil == null ? tat : null,
-                SuchTextLinks, 64f, 240f, "knopf-import", 62f);
+                SuchTextLinks, SuchKnopfOben, SuchKnopfBreite, "knopf-import", KnopfHoehe);
             // A reason for greying out wins: the action is not attached at all. Without a reason,
             // the button is only disabled while _wartet is true, and only at build time.
             if (ausgegrautWeil != null) KommtNoch(knopf, ausgegrautWeil);
@@ -126,7 +126,7 @@ namespace Galsanix.UI
             _einladungCode = code;
             _tischschritt = Tischschritt.Einladung;
             _tischOffen = true;
-            Klaenge.Spiele("spieler-gefunden-match");
+            Klaenge.Spiele(Klaenge.GegnerGefunden);
             ZeichneTischfenster();
         }
 
@@ -160,25 +160,25 @@ namespace Galsanix.UI
             OeffneUeberlagerung();
 
             var gitter = new VisualElement { pickingMode = PickingMode.Ignore };
-            Setze(gitter, 0, 0, BuehneBreite, 1080);
+            Setze(gitter, 0, 0, BuehneBreite, BuehneHoehe);
             _inhalt.Add(gitter);
-            gitter.Add(Bauteile.Bild("fenster-klein", 570, 255.5f, 780f, 569));
+            gitter.Add(Bauteile.Bild("fenster-klein", TischLinks, TischOben, TischBreite, TischHoehe));
 
             var fenster = new VisualElement();
             fenster.AddToClassList("codefenster");
-            Setze(fenster, 570f, 255.5f, 780f, 569f);
+            Setze(fenster, TischLinks, TischOben, TischBreite, TischHoehe);
             _inhalt.Add(fenster);
 
-            fenster.Add(Schrift(Texte.Hole(TitelSchluessel()), "beitritt-titel", 0, 34, 780, 44));
+            fenster.Add(Schrift(Texte.Hole(TitelSchluessel()), "beitritt-titel", 0, TischTitelOben, TischBreite, 44));
 
             var schliessen = new VisualElement { tooltip = Texte.Hole("ui.close") };
-            Setze(schliessen, 707, 35, 34, 34);
+            Setze(schliessen, TischSchliessenLinks, TischSchliessenOben, TischSchliessenGroesse, TischSchliessenGroesse);
             schliessen.RegisterCallback<ClickEvent>(_ => SchliesseTischfenster());
             fenster.Add(schliessen);
 
             // Zwei Zierlinien: unter dem Titel und über dem Fußrand.
-            fenster.Add(Bauteile.Bild("zierlinie", 28, 79, 724, 28));
-            fenster.Add(Bauteile.Bild("zierlinie", 28, 429, 724, 28));
+            fenster.Add(Bauteile.Bild("zierlinie", TischLinieLinks, 79, TischLinieBreite, TischLinieHoehe));
+            fenster.Add(Bauteile.Bild("zierlinie", TischLinieLinks, 429, TischLinieBreite, TischLinieHoehe));
 
             // Each redraw creates a new message field; Melde writes to the newest one, so messages
             // from the step before are not carried over.
@@ -221,7 +221,7 @@ namespace Galsanix.UI
                     ZeichneTischfenster();
                 });
             fenster.Add(Bauteile.Knopf(Texte.Hole("ui.close"), SchliesseTischfenster, SucheKopfZweiOben,
-                470f, 212f, Bauteile.Knopfart.Leer));
+                TischKnopfOben, 212f, Bauteile.Knopfart.Leer));
         }
 
         // Ein Block des Tischfensters (780x118): Zeichen links, Titel und Erklärung daneben, dazu ein Knopf.
@@ -229,18 +229,18 @@ namespace Galsanix.UI
             string titel, string hinweis, string knopfText, Action tat)
         {
             // Slot 0 sits at 132 and slot 1 at 280, each 118 high, which leaves a 30-point gap.
-            float oben = 132f + platz * 148f;
+            float oben = TischBlockErsteOben + platz * TischBlockSchritt;
             var block = new VisualElement();
             block.AddToClassList("suchblock");
-            Setze(block, 0, oben, 780f, 118f);
+            Setze(block, 0, oben, TischBreite, TischBlockHoehe);
             fenster.Add(block);
 
-            block.Add(Bauteile.Ikon(zeichen, 56, 21, 76, 76));
-            block.Add(Schrift(Texte.Hole(titel), "block-titel", 156f, KarteLuft, TischBlockTextBreite, 24));
-            block.Add(Schrift(Texte.Hole(hinweis), "block-text", 156f, PostBlaseRand,
+            block.Add(Bauteile.Ikon(zeichen, TischRauteLinks, 21, TischRauteGroesse, TischRauteGroesse));
+            block.Add(Schrift(Texte.Hole(titel), "block-titel", TischBlockTextLinks, KarteLuft, TischBlockTextBreite, 24));
+            block.Add(Schrift(Texte.Hole(hinweis), "block-text", TischBlockTextLinks, PostBlaseRand,
                 TischBlockTextBreite, 44f));
             // Der Knopf ist 212 Punkte breit.
-            block.Add(Bauteile.Knopf(Texte.Hole(knopfText), tat, TischBlockKnopfLinks, 37, 212, Bauteile.Knopfart.Leer));
+            block.Add(Bauteile.Knopf(Texte.Hole(knopfText), tat, TischBlockKnopfLinks, 37, TischBlockKnopfBreite, Bauteile.Knopfart.Leer));
         }
 
         // Der Kopf „Tischcode:" steht auf 210, das Eingabefeld darunter auf 246.
@@ -248,8 +248,8 @@ namespace Galsanix.UI
         {
             fenster.Add(Schrift(Texte.Hole("ui.table.joinHint"), "code-text code-text--mittig",
                 PostZeileHoehe, 132, 644, 48f));
-            fenster.Add(Schrift(Texte.Hole("ui.table.code"), "beitritt-kopf", TischFeldLinks, 210f, 340f, 24f));
-            _tischFeld = Bauteile.Feld("eingabefeld", Texte.Hole("ui.table.codePlaceholder"), TischFeldLinks, 246f, 340f, fenster, SucheLuft);
+            fenster.Add(Schrift(Texte.Hole("ui.table.code"), "beitritt-kopf", TischFeldLinks, 210f, TischFeldBreite, 24f));
+            _tischFeld = Bauteile.Feld("eingabefeld", Texte.Hole("ui.table.codePlaceholder"), TischFeldLinks, 246f, TischFeldBreite, fenster, SucheLuft);
             _tischFeld.RegisterCallback<KeyDownEvent>(e =>
             {
                 // Both Enter keys submit, the same as the join button.
@@ -259,13 +259,13 @@ namespace Galsanix.UI
             // panel when it gets focus.
             _tischFeld.schedule.Execute(() => _tischFeld.Focus()).StartingIn(50);
             fenster.Add(Schrift(Texte.Hole("ui.importCodeExample", BeispielCode, ShareCodeLaenge),
-                "code-klein", TischFeldLinks, 316f, 340f, 24f));
+                "code-klein", TischFeldLinks, 316f, TischFeldBreite, 24f));
             fenster.Add(Bauteile.Knopf(Texte.Hole("ui.back"), () =>
             {
                 _tischschritt = Tischschritt.Wahl;
                 ZeichneTischfenster();
-            }, 84f, 470f, CodeAbbrechenBreite, Bauteile.Knopfart.Leer));
-            fenster.Add(Bauteile.Knopf(Texte.Hole("ui.table.join"), TritteTischBei, CodeImportLinks, 470f, CodeImportBreite));
+            }, CodeAbbrechenLinks, TischKnopfOben, CodeAbbrechenBreite, Bauteile.Knopfart.Leer));
+            fenster.Add(Bauteile.Knopf(Texte.Hole("ui.table.join"), TritteTischBei, CodeImportLinks, TischKnopfOben, CodeImportBreite));
         }
 
         // Formal prüfen, senden, die Antwort (oder die Anzeige über error.table.unknownCode)
@@ -286,18 +286,18 @@ namespace Galsanix.UI
         // Warten auf den Gegner: Zeichen, Code, Hinweise, Abbrechen und Kopieren.
         private void BaueTischwarten(VisualElement fenster)
         {
-            fenster.Add(Bauteile.Ikon("ikon-sanduhr", 348, 124, 84, 84));
+            fenster.Add(Bauteile.Ikon("ikon-sanduhr", 348, 124, TischSanduhrGroesse, TischSanduhrGroesse));
             fenster.Add(Schrift(_tischCode ?? "…", "tisch-code", 28f, CodeImportBreite, 724f, 44));
             fenster.Add(Schrift(Texte.Hole("ui.table.share"), "code-text code-text--mittig", 88, 296, 604, 48f));
             fenster.Add(Schrift(Texte.Hole("ui.table.waiting"), "code-klein code-text--mittig", 28, SuchBoxErsteOben, 724, 24f));
             fenster.Add(Bauteile.Knopf(Texte.Hole("ui.cancel"), SchliesseTischfenster,
-                84f, 470f, CodeAbbrechenBreite, Bauteile.Knopfart.Leer));
+                CodeAbbrechenLinks, TischKnopfOben, CodeAbbrechenBreite, Bauteile.Knopfart.Leer));
             // Erst mit der Antwort des Servers steht der Code; vorher ist dieser Knopf noch aus.
             var kopieren = Bauteile.Knopf(Texte.Hole("ui.table.copy"), () =>
             {
                 GUIUtility.systemCopyBuffer = _tischCode ?? string.Empty;
                 Melde("ui.table.copied");
-            }, CodeImportLinks, 470f, CodeImportBreite);
+            }, CodeImportLinks, TischKnopfOben, CodeImportBreite);
             // The button stays disabled until the server has delivered a code; a redraw from
             // TischSteht turns it on.
             kopieren.SetEnabled(_tischCode != null);
@@ -313,10 +313,10 @@ namespace Galsanix.UI
             fenster.Add(Schrift(Texte.Hole("ui.invite.hint"), "code-text code-text--mittig",
                 88, 300, 604, 48f));
             fenster.Add(Bauteile.Knopf(Texte.Hole("ui.invite.decline"), SchliesseTischfenster,
-                84f, 470f, CodeAbbrechenBreite, Bauteile.Knopfart.Leer));
+                CodeAbbrechenLinks, TischKnopfOben, CodeAbbrechenBreite, Bauteile.Knopfart.Leer));
             fenster.Add(Bauteile.Knopf(Texte.Hole("ui.invite.accept"),
                 () => StelleVerbindungSicher(NachAnmeldung.TischBeitreten, _einladungCode),
-                CodeImportLinks, 470f, CodeImportBreite));
+                CodeImportLinks, TischKnopfOben, CodeImportBreite));
         }
 
         private void TischSteht(string code)
@@ -429,7 +429,7 @@ namespace Galsanix.UI
             _buehne = new VisualElement();
             _buehne.AddToClassList("buehne");
             _buehne.style.width = BuehneBreite;
-            _buehne.style.height = 1080f;
+            _buehne.style.height = BuehneHoehe;
             mitte.Add(_buehne);
 
             // Die gemalte Fläche; Kopf, Navigation und Seiteninhalt liegen darüber.
@@ -437,11 +437,11 @@ namespace Galsanix.UI
             hintergrund.AddToClassList("menue-hintergrund");
             var bildFuerSeite = Resources.Load<Texture2D>("Menue/hintergrund");
             if (bildFuerSeite != null) hintergrund.style.backgroundImage = new StyleBackground(bildFuerSeite);
-            Setze(hintergrund, 0, 0, BuehneBreite, 1080f);
+            Setze(hintergrund, 0, 0, BuehneBreite, BuehneHoehe);
             _buehne.Add(hintergrund);
 
             _seitenflaeche = new VisualElement();
-            Setze(_seitenflaeche, 0, 0, BuehneBreite, 1080f);
+            Setze(_seitenflaeche, 0, 0, BuehneBreite, BuehneHoehe);
             // The page layer ignores the pointer itself, but its children can still be clicked.
             _seitenflaeche.pickingMode = PickingMode.Ignore;
             _buehne.Add(_seitenflaeche);
