@@ -498,13 +498,11 @@ namespace Galsanix.UI
                 portraet.style.backgroundImage = new StyleBackground(chipBild);
             }
             zeile.Add(portraet);
-            Label titel = Schrift(deck.Name, "deck-titel", CodeErklaerungOben, 8f, 212.34741f, 32f);
-            zeile.Add(titel);
+            zeile.Add(Schrift(deck.Name, "deck-titel", CodeErklaerungOben, 8f, 212.34741f, 32f));
 
             int fehlend = FehlendeKarten(deck.MeisterId, deck.KartenIds);
-            Label kennzahl = Schrift(fehlend == 0 ? Texte.Hole("ui.standard") : Texte.Hole("ui.missingCards", fehlend),
-                fehlend == 0 ? "deck-unter" : "deck-unter deck-unter--warnung", CodeErklaerungOben, 42f, 160f, 26f);
-            zeile.Add(kennzahl);
+            zeile.Add(Schrift(fehlend == 0 ? Texte.Hole("ui.standard") : Texte.Hole("ui.missingCards", fehlend),
+                fehlend == 0 ? "deck-unter" : "deck-unter deck-unter--warnung", CodeErklaerungOben, 42f, 160f, 26f));
 
             if (_karten.TryGet(deck.MeisterId, out CardDefinition meister) && meister is RuneMasterDefinition rm)
             {
