@@ -367,9 +367,9 @@ namespace Galsanix.UI
                 case "NourishDecision":
                     foreach (var rune in warten.UndecidedRunes)
                     {
-                        knoepfe.Add(Knopf(Texte.Hole("ui.nourishPay", new object[] { Texte.Hole("ui.rune." + rune) }),
+                        knoepfe.Add(Knopf(Texte.Hole("ui.nourishPay", Texte.Hole("ui.rune." + rune)),
                             () => Schicke(new ActionMessage { Kind = "nourish", Rune = rune.ToString(), Pay = true })));
-                        knoepfe.Add(Knopf(Texte.Hole("ui.nourishLet", new object[] { Texte.Hole("ui.rune." + rune) }),
+                        knoepfe.Add(Knopf(Texte.Hole("ui.nourishLet", Texte.Hole("ui.rune." + rune)),
                             () => Schicke(new ActionMessage { Kind = "nourish", Rune = rune.ToString(), Pay = false })));
                     }
                     break;
@@ -382,7 +382,7 @@ namespace Galsanix.UI
                     // Total attack of the attackers picked so far, shown next to their count.
                     int wucht = _ansicht.You.Creatures.Where(k => _auswahl.Contains(k.InstanceId)).Sum(k => k.Attack);
                     knoepfe.Add(Hinweis(kannAngreifen
-                        ? Texte.Hole("ui.attackersChosen", new object[] { _auswahl.Count, wucht })
+                        ? Texte.Hole("ui.attackersChosen", _auswahl.Count, wucht)
                         : Texte.Hole("ui.noAttackers")));
                     break;
                 }
@@ -393,14 +393,14 @@ namespace Galsanix.UI
                     if (kannBlocken)
                         knoepfe.Add(Hinweis("ui.blockHint"));
                     knoepfe.Add(Hinweis(kannBlocken
-                        ? Texte.Hole("ui.blocksChosen", new object[] { _bloecke.Count })
+                        ? Texte.Hole("ui.blocksChosen", _bloecke.Count)
                         : Texte.Hole("ui.noBlockers")));
                     break;
                 }
 
                 case "ChooseDecision":
                 {
-                    knoepfe.Add(Hinweis(Texte.Hole("ui.chooseCount", new object[] { _auswahl.Count, warten.Minimum, warten.Maximum })));
+                    knoepfe.Add(Hinweis(Texte.Hole("ui.chooseCount", _auswahl.Count, warten.Minimum, warten.Maximum)));
                     var bestaetigen = Knopf("ui.confirm", () => Schicke(new ActionMessage { Kind = "choose", ChosenIds = _auswahl.ToList() }));
                     // Confirm stays disabled until the minimum number of picks is reached.
                     bestaetigen.SetEnabled(_auswahl.Count >= warten.Minimum);
@@ -704,7 +704,7 @@ namespace Galsanix.UI
                 var eigener = _ansicht.You.Shards.FirstOrDefault(sp => sp.InstanceId == id);
                 var splitter = eigener ?? _ansicht.Opponent.Shards.FirstOrDefault(sp => sp.InstanceId == id);
                 if (splitter != null && _karten.TryGet(splitter.CardId, out var splitterKarte))
-                    return Texte.Hole(eigener != null ? "ui.ownShard" : "ui.enemyShard", new object[] { _texte.NameOf(splitterKarte) });
+                    return Texte.Hole(eigener != null ? "ui.ownShard" : "ui.enemyShard", _texte.NameOf(splitterKarte));
             }
             return "#" + id;
         }
@@ -1293,10 +1293,10 @@ namespace Galsanix.UI
                             _treffer.Enqueue(new Treffer { ZielId = ereignis.InstanceId, QuelleId = ereignis.SourceInstanceId, Menge = ereignis.Amount });
                         break;
                     case GameEventKind.PlayerDamaged:
-                        Melde("✖", Texte.Hole(fremd ? "ui.eventDamageToOpponent" : "ui.eventDamageToYou", new object[] { ereignis.Amount }), fremd, !fremd);
+                        Melde("✖", Texte.Hole(fremd ? "ui.eventDamageToOpponent" : "ui.eventDamageToYou", ereignis.Amount), fremd, !fremd);
                         break;
                     case GameEventKind.CreatureDied:
-                        Melde("☠", Texte.Hole("ui.eventCreatureDies", new object[] { NameVon(ereignis.CardId) }), fremd, !fremd);
+                        Melde("☠", Texte.Hole("ui.eventCreatureDies", NameVon(ereignis.CardId)), fremd, !fremd);
                         break;
                     case GameEventKind.BlockersDeclared:
                         // Detail is only set for a declined block. It forms the text key, so every
@@ -1305,16 +1305,16 @@ namespace Galsanix.UI
                             Melde("⛊", Texte.Hole("ui.eventNoBlock." + ereignis.Detail), false, true);
                         break;
                     case GameEventKind.MadnessDamage:
-                        Melde("☾", Texte.Hole("ui.eventMadness", new object[] { ereignis.Amount }), fremd, !fremd);
+                        Melde("☾", Texte.Hole("ui.eventMadness", ereignis.Amount), fremd, !fremd);
                         break;
                     case GameEventKind.RuneFaded:
-                        Melde("✧", Texte.Hole("ui.eventRuneFaded", new object[] { NameVon(ereignis.CardId) }), fremd, !fremd);
+                        Melde("✧", Texte.Hole("ui.eventRuneFaded", NameVon(ereignis.CardId)), fremd, !fremd);
                         break;
                     case GameEventKind.RuneForged:
-                        Melde("✹", Texte.Hole("ui.eventRuneForged", new object[] { NameVon(ereignis.CardId) }), fremd, false);
+                        Melde("✹", Texte.Hole("ui.eventRuneForged", NameVon(ereignis.CardId)), fremd, false);
                         break;
                     case GameEventKind.ManaStoneLaid:
-                        Melde("●", Texte.Hole("ui.eventManaStone", new object[] { ereignis.Amount }), fremd, false);
+                        Melde("●", Texte.Hole("ui.eventManaStone", ereignis.Amount), fremd, false);
                         break;
                 }
             }
@@ -1686,57 +1686,55 @@ namespace Galsanix.UI
             {
                 case GameEventKind.TurnStarted:
                     symbol = "◆";
-                    text = Texte.Hole("ui.historyTurn", new object[] { wer, e.Amount });
+                    text = Texte.Hole("ui.historyTurn", wer, e.Amount);
                     rundenanfang = true;
                     break;
                 case GameEventKind.CreaturePlayed:
                     symbol = "⚔";
-                    text = Texte.Hole("ui.historyPlayed", new object[] { wer, NameVon(e.CardId) });
+                    text = Texte.Hole("ui.historyPlayed", wer, NameVon(e.CardId));
                     break;
                 case GameEventKind.SpellCast:
                     symbol = "✦";
-                    text = Texte.Hole("ui.historyCast", new object[] { wer, NameVon(e.CardId) });
+                    text = Texte.Hole("ui.historyCast", wer, NameVon(e.CardId));
                     break;
                 case GameEventKind.ShardPlaced:
                     symbol = "◈";
-                    text = Texte.Hole("ui.historyShard", new object[] { wer, NameVon(e.CardId) });
+                    text = Texte.Hole("ui.historyShard", wer, NameVon(e.CardId));
                     break;
                 case GameEventKind.CardBorrowed:
                     symbol = "☙";
-                    text = Texte.Hole("ui.historyBorrowed", new object[] { wer, NameVon(e.CardId) });
+                    text = Texte.Hole("ui.historyBorrowed", wer, NameVon(e.CardId));
                     break;
                 case GameEventKind.CardReturned:
                     symbol = "❧";
-                    text = Texte.Hole("ui.historyReturned", new object[] { wer, NameVon(e.CardId) });
+                    text = Texte.Hole("ui.historyReturned", wer, NameVon(e.CardId));
                     break;
                 case GameEventKind.ManaStoneLaid:
                     symbol = "●";
-                    text = Texte.Hole("ui.historyManaStone", new object[] { wer, e.Amount });
+                    text = Texte.Hole("ui.historyManaStone", wer, e.Amount);
                     break;
                 case GameEventKind.RuneForged:
                     symbol = "✹";
-                    text = Texte.Hole("ui.historyForged", new object[] { wer, NameVon(e.CardId) });
+                    text = Texte.Hole("ui.historyForged", wer, NameVon(e.CardId));
                     break;
                 case GameEventKind.RuneFaded:
                     symbol = "✧";
-                    text = Texte.Hole("ui.historyFaded", new object[] { wer, NameVon(e.CardId) });
+                    text = Texte.Hole("ui.historyFaded", wer, NameVon(e.CardId));
                     break;
                 case GameEventKind.MadnessDamage:
                     symbol = "☾";
-                    text = Texte.Hole("ui.historyMadness", new object[] { wer, e.Amount });
+                    text = Texte.Hole("ui.historyMadness", wer, e.Amount);
                     break;
                 case GameEventKind.AttackersDeclared:
                     symbol = "⚔";
-                    text = Texte.Hole("ui.historyAttack", new object[] { wer, e.Amount });
+                    text = Texte.Hole("ui.historyAttack", wer, e.Amount);
                     break;
                 case GameEventKind.CreatureDamaged:
                     if (e.Amount > 0)
                     {
                         symbol = "✖";
-                        text = Texte.Hole("ui.historyCreatureDamage", new object[]
-                        {
-                            NameVonInstanz(ansicht, e.SourceInstanceId), NameVonInstanz(ansicht, e.InstanceId), e.Amount
-                        });
+                        text = Texte.Hole("ui.historyCreatureDamage",
+                            NameVonInstanz(ansicht, e.SourceInstanceId), NameVonInstanz(ansicht, e.InstanceId), e.Amount);
                     }
                     break;
                 case GameEventKind.BlockersDeclared:
@@ -1744,16 +1742,16 @@ namespace Galsanix.UI
                     // Detail set means the block was declined for that reason. Otherwise Amount is
                     // the number of blocks.
                     text = e.Detail != null
-                        ? Texte.Hole("ui.historyNoBlock." + e.Detail, new object[] { wer })
-                        : Texte.Hole("ui.historyBlocked", new object[] { wer, e.Amount });
+                        ? Texte.Hole("ui.historyNoBlock." + e.Detail, wer)
+                        : Texte.Hole("ui.historyBlocked", wer, e.Amount);
                     break;
                 case GameEventKind.PlayerDamaged:
                     symbol = "✖";
-                    text = Texte.Hole("ui.historyPlayerDamage", new object[] { wer, e.Amount });
+                    text = Texte.Hole("ui.historyPlayerDamage", wer, e.Amount);
                     break;
                 case GameEventKind.CreatureDied:
                     symbol = "☠";
-                    text = Texte.Hole("ui.historyDied", new object[] { NameVon(e.CardId) });
+                    text = Texte.Hole("ui.historyDied", NameVon(e.CardId));
                     break;
                 case GameEventKind.GameEnded:
                     symbol = "◉";
@@ -2277,7 +2275,7 @@ namespace Galsanix.UI
                 string name = Texte.Hole("ui.rune." + rune);
                 string text = aktiv == null
                     ? name
-                    : Texte.Hole(aktiv.NourishedThisPhase ? "ui.runeNourished" : "ui.runeActive", new object[] { name });
+                    : Texte.Hole(aktiv.NourishedThisPhase ? "ui.runeNourished" : "ui.runeActive", name);
                 var hoheRune = _karten.HighRuneOf(rune);
                 glanz.tooltip = hoheRune == null ? text : text + "\n\n" + _texte.TextOf(hoheRune);
                 if (hoheRune != null)
@@ -2313,7 +2311,7 @@ namespace Galsanix.UI
             var zahl = new Label("−" + wahnsinn);
             zahl.AddToClassList("wahnsinn-zahl");
             Setze(zahl, x - kreis / 2f, y - kreis / 2f, kreis, kreis);
-            zahl.tooltip = Texte.Hole("ui.madnessTooltip", new object[] { runen, wahnsinn });
+            zahl.tooltip = Texte.Hole("ui.madnessTooltip", runen, wahnsinn);
             tafel.Add(zahl);
         }
 
@@ -2417,7 +2415,7 @@ namespace Galsanix.UI
                     gemme.AddToClassList("gemme--schmiedbar");
                     Setze(gemme, x - breite / 2f, y - halb, breite, halb * 2f);
                     leiste.Add(gemme);
-                    gemme.tooltip = Texte.Hole("ui.forgeHint", new object[] { Texte.Hole("ui.rune." + rune) });
+                    gemme.tooltip = Texte.Hole("ui.forgeHint", Texte.Hole("ui.rune." + rune));
                     // The three shard ids are captured when drawing. A click sends the first three
                     // shards of that rune as listed in the view.
                     var drei = splitter.Take(3).Select(sp => sp.InstanceId).ToList();
@@ -2658,7 +2656,7 @@ namespace Galsanix.UI
                 Setze(manastein, ManasteinAnteilX[i] * ManaleisteBreite - stein / 2f, ManasteinAnteilY * ManaleisteHoehe - stein / 2f, stein, stein);
                 leiste.Add(manastein);
             }
-            leiste.tooltip = Texte.Hole("ui.manaTooltip", new object[] { spieler.AvailableMana, hoechstens, spieler.ManaStoneCount });
+            leiste.tooltip = Texte.Hole("ui.manaTooltip", spieler.AvailableMana, hoechstens, spieler.ManaStoneCount);
         }
 
         /// <summary>
@@ -2710,7 +2708,7 @@ namespace Galsanix.UI
             if (bild != null)
                 kreis.style.backgroundImage = new StyleBackground(bild);
             Setze(kreis, ZustandskreisX - ZustandskreisGroesse / 2f, ZustandskreisY - ZustandskreisGroesse / 2f, ZustandskreisGroesse, ZustandskreisGroesse);
-            kreis.tooltip = Texte.Hole("ui.roundNumber", new object[] { _ansicht.RoundCounter });
+            kreis.tooltip = Texte.Hole("ui.roundNumber", _ansicht.RoundCounter);
             _buehne.Add(kreis);
 
             // In your own main phase the circle pulses once nothing else can be done, hinting that
@@ -2738,7 +2736,7 @@ namespace Galsanix.UI
             if (bild != null)
                 stapel.style.backgroundImage = new StyleBackground(bild);
             Setze(stapel, mitteX - StapelBreite / 2f, mitteY - StapelHoehe / 2f, StapelBreite, StapelHoehe);
-            stapel.tooltip = Texte.Hole(titelSchluessel, new object[] { anzahl })
+            stapel.tooltip = Texte.Hole(titelSchluessel, anzahl)
                 + (hinweisSchluessel == null ? "" : "\n" + Texte.Hole(hinweisSchluessel));
             var zahl = new Label(anzahl.ToString());
             zahl.AddToClassList("stapel-zahl");
@@ -2761,7 +2759,7 @@ namespace Galsanix.UI
             if (bild != null)
                 hand.style.backgroundImage = new StyleBackground(bild);
             Setze(hand, 310f, 88f, 78f, 78f);
-            hand.tooltip = Texte.Hole("ui.opponentHand", new object[] { gegner.HandCount });
+            hand.tooltip = Texte.Hole("ui.opponentHand", gegner.HandCount);
             _buehne.Add(hand);
             var zahl = new Label(gegner.HandCount.ToString());
             zahl.AddToClassList("gegnerhand-zahl");
@@ -2801,10 +2799,10 @@ namespace Galsanix.UI
             float rechts = BuehneBreite / 2f + HandkarteSchritt * anzahl / 2f + 12f;
             float oben = hand.style.top.value.value + 58f;
             // The hand limit of 7 is fixed here. Above it the label gets its over-limit style.
-            var zahl = new Label(Texte.Hole("ui.handCount", new object[] { anzahl, 7 }));
+            var zahl = new Label(Texte.Hole("ui.handCount", anzahl, 7));
             zahl.AddToClassList("hand-zahl");
             zahl.pickingMode = PickingMode.Ignore;
-            zahl.tooltip = Texte.Hole("ui.yourHand", new object[] { anzahl, 7 });
+            zahl.tooltip = Texte.Hole("ui.yourHand", anzahl, 7);
             Setze(zahl, rechts - HandZahlBreite, oben - HandZahlAbstand - HandZahlHoehe, HandZahlBreite, HandZahlHoehe);
             if (anzahl > 7)
                 zahl.AddToClassList("hand-zahl--zuviel");
@@ -2893,7 +2891,7 @@ namespace Galsanix.UI
             // otherwise practice games get the no-rating note.
             if (_ende?.RatingBefore is int vorher && _ende?.RatingAfter is int nachher)
             {
-                var wertung = new Label(Texte.Hole("ui.ratingChange", new object[] { vorher, nachher, nachher - vorher }));
+                var wertung = new Label(Texte.Hole("ui.ratingChange", vorher, nachher, nachher - vorher));
                 wertung.AddToClassList("lage-text");
                 tafel.Add(wertung);
             }
