@@ -59,15 +59,15 @@ namespace Galsanix.UI
         private bool _verlaufOffen;
         private bool _menueOffen;
         private int _amZug = -1;
-        private readonly HashSet<string> _eingefaedelt = new HashSet<string>();
-        private readonly HashSet<string> _ausfaedelnd = new HashSet<string>();
+        private readonly HashSet<string> _eingeblendet = new HashSet<string>();
+        private readonly HashSet<string> _ausblendend = new HashSet<string>();
 
         private CardDatabase _karten;
         private CardTextCatalog _texte;
         private GameView _ansicht;
         private bool _beendet;
         private ServerMessage _ende;
-        private enum Fadenstand { Weg, Neu, Da, Geht }
+        private enum Blendstand { Weg, Neu, Da, Geht }
         private VisualElement _ueberlagerung;
         private VisualElement _zugBanner;
         private const long ZugBannerStehzeit = 1100;
@@ -137,7 +137,7 @@ namespace Galsanix.UI
         private const float SplitterMitteX = 0.4985f;
         private const float SplitterMitteY = 0.4725f;
         private const float SplitterVerhaeltnis = 0.6666667f;
-        private const long AusfadenDauer = 700L;
+        private const long AusblendDauer = 700L;
         private const float ManaleisteBreite = 260f;
         private const float ManaleisteHoehe = 100f;
         private const float ManasteinAnteilY = 0.475f;
@@ -1662,8 +1662,8 @@ namespace Galsanix.UI
             _verlauf.Clear();
             _zugBanner?.RemoveFromHierarchy();
             _zugBanner = null;
-            _eingefaedelt.Clear();
-            _ausfaedelnd.Clear();
+            _eingeblendet.Clear();
+            _ausblendend.Clear();
             SchliesseAnsagen();
         }
 
@@ -2259,8 +2259,8 @@ namespace Galsanix.UI
             {
                 var rune = RuneNames.All[i];
                 var aktiv = spieler.Runes.FirstOrDefault(r => r.Rune == rune);
-                var stand = Faden(RunenSchluessel(spieler.Index, rune), aktiv != null);
-                if (stand == Fadenstand.Weg)
+                var stand = Blende(RunenSchluessel(spieler.Index, rune), aktiv != null);
+                if (stand == Blendstand.Weg)
                     continue;
 
                 var glanz = new VisualElement();
@@ -2281,7 +2281,7 @@ namespace Galsanix.UI
                 if (hoheRune != null)
                     glanz.RegisterCallback<ClickEvent>(_ => ZeigeInfokarte(hoheRune));
                 tafel.Add(glanz);
-                Faedeln(glanz, stand, "rune-glanz");
+                SetzeBlende(glanz, stand, "rune-glanz");
             }
         }
 
@@ -2378,14 +2378,14 @@ namespace Galsanix.UI
                 var splitter = spieler.Shards
                     .Where(sp => _karten.TryGet(sp.CardId, out var d) && d is DeckCardDefinition karte && karte.Rune == rune)
                     .ToList();
-                var stand = Faden(SplitterSchluessel(spieler.Index, rune), splitter.Count > 0);
+                var stand = Blende(SplitterSchluessel(spieler.Index, rune), splitter.Count > 0);
                 // Forging needs at least three shards of a rune that is not already active. The
                 // same rule is used in KannNochHandeln.
                 bool schmiedbar = splitter.Count >= 3 && !aktiveRunen.Contains(rune);
                 float x = KristallX[i] * SplitterleisteBreite;
                 float y = KristallY * SplitterleisteHoehe;
 
-                if (stand != Fadenstand.Weg)
+                if (stand != Blendstand.Weg)
                 {
                     var kristall = new VisualElement();
                     kristall.AddToClassList("splitter-kristall");
@@ -2395,7 +2395,7 @@ namespace Galsanix.UI
                         kristall.style.backgroundImage = new StyleBackground(bild);
                     Setze(kristall, x - SplitterMitteX * breite, y - SplitterMitteY * hoehe, breite, hoehe);
                     leiste.Add(kristall);
-                    Faedeln(kristall, stand, "splitter-kristall");
+                    SetzeBlende(kristall, stand, "splitter-kristall");
                 }
 
                 if (splitter.Count > 0)
@@ -2924,32 +2924,32 @@ namespace Galsanix.UI
         /// <summary>
         /// Fade state machine for board pieces, which are rebuilt from scratch on every redraw. If
         /// the piece should show, the first call returns Neu and later calls return Da. Once it
-        /// should no longer show, it returns Geht for AusfadenDauer (700 ms), then Weg. A piece
+        /// should no longer show, it returns Geht for AusblendDauer (700 ms), then Weg. A piece
         /// that returns during its fade-out has the fade cancelled and is treated as present.
         /// </summary>
-        private Fadenstand Faden(string schluessel, bool soll)
+        private Blendstand Blende(string schluessel, bool soll)
         {
             if (soll)
             {
-                _ausfaedelnd.Remove(schluessel);
-                return _eingefaedelt.Add(schluessel) ? Fadenstand.Neu : Fadenstand.Da;
+                _ausblendend.Remove(schluessel);
+                return _eingeblendet.Add(schluessel) ? Blendstand.Neu : Blendstand.Da;
             }
-            if (_eingefaedelt.Remove(schluessel))
+            if (_eingeblendet.Remove(schluessel))
             {
-                _ausfaedelnd.Add(schluessel);
+                _ausblendend.Add(schluessel);
                 // After the fade time, redraw once so the piece is dropped as Weg. The redraw
                 // happens only if the key is still fading; a piece that came back in the meantime
-                // has already been removed from _ausfaedelnd and triggers nothing.
+                // has already been removed from _ausblendend and triggers nothing.
                 _wurzel.schedule.Execute(() =>
                 {
-                    if (_ausfaedelnd.Remove(schluessel))
+                    if (_ausblendend.Remove(schluessel))
                         ZeichneBrett();
-                }).StartingIn(AusfadenDauer);
-                return Fadenstand.Geht;
+                }).StartingIn(AusblendDauer);
+                return Blendstand.Geht;
             }
             // Redraws during the 700 ms keep returning Geht, so the element is rebuilt and stays
             // visible until the delayed redraw above.
-            return _ausfaedelnd.Contains(schluessel) ? Fadenstand.Geht : Fadenstand.Weg;
+            return _ausblendend.Contains(schluessel) ? Blendstand.Geht : Blendstand.Weg;
         }
 
         /// <summary>
@@ -2957,15 +2957,15 @@ namespace Galsanix.UI
         /// style is applied before the class change and the transition actually plays on a freshly
         /// created element. Da needs no class at all.
         /// </summary>
-        private static void Faedeln(VisualElement element, Fadenstand stand, string klasse)
+        private static void SetzeBlende(VisualElement element, Blendstand stand, string klasse)
         {
             switch (stand)
             {
-                case Fadenstand.Neu:
+                case Blendstand.Neu:
                     element.AddToClassList(klasse + "--auftritt");
                     element.schedule.Execute(() => element.RemoveFromClassList(klasse + "--auftritt")).StartingIn(16L);
                     break;
-                case Fadenstand.Geht:
+                case Blendstand.Geht:
                     element.schedule.Execute(() => element.AddToClassList(klasse + "--abgang")).StartingIn(16L);
                     break;
             }
