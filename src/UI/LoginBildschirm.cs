@@ -153,7 +153,7 @@ namespace Galsanix.UI
             _passwort.RegisterCallback<KeyDownEvent>(BeiTaste);
 
             VisualElement zielFeld = string.IsNullOrEmpty(_konto.value)
-                ? (VisualElement)_konto
+                ? _konto
                 : string.IsNullOrEmpty(_passwort.value)
                     ? _passwort
                     : _anmeldeKnopf;

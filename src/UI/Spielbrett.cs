@@ -998,7 +998,7 @@ namespace Galsanix.UI
                         if (_blockerZiel is int blocker)
                             PaareZu(id, blocker);
                         else
-                            _blockZiel = _blockZiel == id ? (int?)null : id;
+                            _blockZiel = _blockZiel == id ? null : id;
                         ZeichneBrett();
                     });
                     return;
@@ -1025,7 +1025,7 @@ namespace Galsanix.UI
                         if (_blockZiel is int angreifer)
                             PaareZu(angreifer, id);
                         else
-                            _blockerZiel = _blockerZiel == id ? (int?)null : id;
+                            _blockerZiel = _blockerZiel == id ? null : id;
                         ZeichneBrett();
                     });
                 }
