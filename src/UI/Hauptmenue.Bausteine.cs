@@ -49,8 +49,8 @@ namespace Galsanix.UI
         /// The deck header button is placed so that its lower edge ends at 232.
         /// </summary>
         static readonly float DeckKopfKnopfOben =
-            232f - DeckKnopfHoehe(240f);
-        static readonly float DeckKopfQuadrat = DeckKnopfHoehe(240f);
+            232f - DeckKnopfHoehe(DeckKopfKnopfBreite);
+        static readonly float DeckKopfQuadrat = DeckKnopfHoehe(DeckKopfKnopfBreite);
 
         /// <summary>
         /// The table positions are derived once from coordinates in the table image.
