@@ -29,11 +29,11 @@ namespace Galsanix.UI
             var (randLinks, randRechts, randOben, randUnten) = KnopfSaum(grafik);
             // The border fractions are shares of the full image. Example: width 300 with borders
             // 0.1 each side gives an image width of 300 / 0.8 = 375.
-            var quadratBreite = breite / (1f - randLinks - randRechts);
-            var quadratHoehe = hoehe / (1f - randOben - randUnten);
+            var bildBreite = breite / (1f - randLinks - randRechts);
+            var bildHoehe = hoehe / (1f - randOben - randUnten);
             Setze(knopf,
-                links - randLinks * quadratBreite, oben - randOben * quadratHoehe,
-                quadratBreite, quadratHoehe);
+                links - randLinks * bildBreite, oben - randOben * bildHoehe,
+                bildBreite, bildHoehe);
             // Vertical centre of the visible face as a fraction of the image height; above 0.5
             // when the top border is wider than the bottom one.
             var mitte = randOben + (1f - randOben - randUnten) / 2f;
@@ -41,7 +41,7 @@ namespace Galsanix.UI
             // mitte 0.4 at image height 100 gives 20; a face sitting low gives 0, never negative
             // padding.
             knopf.style.paddingBottom = new StyleLength(
-                Mathf.Max(0f, 2f * (0.5f - mitte) * quadratHoehe));
+                Mathf.Max(0f, 2f * (0.5f - mitte) * bildHoehe));
             return knopf;
         }
 
