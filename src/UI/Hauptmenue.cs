@@ -620,7 +620,7 @@ namespace Galsanix.UI
 
         private bool _postLaeuft;
 
-        private (string Wer, Action Als)? _postRueckfrage;
+        private (string Frage, Action Tat)? _postRueckfrage;
 
         private SpielerAntwort _postEmpfaenger;
 
