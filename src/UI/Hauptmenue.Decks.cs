@@ -56,7 +56,7 @@ namespace Galsanix.UI
             // one.
             float schritt = 32f;
             float balkenBreite = schritt - 8f;
-            float volleHoehe = TafelTitelOben;
+            float volleHoehe = 90f;
             for (int kosten = 1; kosten <= 7; kosten++)
             {
                 float x = (kosten - 1) * schritt + 4f;
@@ -74,15 +74,15 @@ namespace Galsanix.UI
                     zahl.pickingMode = PickingMode.Ignore;
                     // The count label ends exactly where the bar's top begins, so it sits directly
                     // above the bar. It is 8 wider than the bar so that two-digit numbers fit.
-                    Setze(zahl, x - 4f, SucheLuft + volleHoehe - hoehe - SucheLuft, balkenBreite + 8f, SucheLuft);
+                    Setze(zahl, x - 4f, 20f + volleHoehe - hoehe - 20f, balkenBreite + 8f, 20f);
                     kurve.Add(zahl);
                 }
 
                 VisualElement balken = new VisualElement();
                 balken.AddToClassList("kurve-balken");
                 balken.pickingMode = PickingMode.Ignore;
-                // Bars grow upward from a common baseline at SucheLuft + volleHoehe.
-                Setze(balken, x, SucheLuft + volleHoehe - hoehe, balkenBreite, hoehe);
+                // Bars grow upward from a common baseline at 20 + volleHoehe.
+                Setze(balken, x, 20f + volleHoehe - hoehe, balkenBreite, hoehe);
                 kurve.Add(balken);
 
                 // Die Zauber liegen als unterer Teil im Balken.
@@ -106,7 +106,7 @@ namespace Galsanix.UI
                 achse.pickingMode = PickingMode.Ignore;
                 // The axis numbers share one fixed row under all bars, whatever the bar heights
                 // are.
-                Setze(achse, x - 4f, 110f, balkenBreite + 8f, KarteLuft);
+                Setze(achse, x - 4f, 110f, balkenBreite + 8f, 22f);
                 kurve.Add(achse);
             }
         }
@@ -174,7 +174,7 @@ namespace Galsanix.UI
             // later page was shown.
             _deckGitterSeite = Mathf.Clamp(_deckGitterSeite, 0, seiten - 1);
 
-            float zentrum = bereichLinks + NavAvatarGroesse;
+            float zentrum = bereichLinks + 58f;
 
             for (int i = 0; i < DeckProSeite; i++)
             {
@@ -244,7 +244,7 @@ namespace Galsanix.UI
                 Label zahl = new Label("×" + anzahl);
                 zahl.AddToClassList("deck-kachel-anzahl");
                 zahl.pickingMode = PickingMode.Ignore;
-                Setze(zahl, 0f, DeckFlaecheLinks, DeckKarteBreite, 30f);
+                Setze(zahl, 0f, 239f, DeckKarteBreite, 30f);
                 kachel.Add(zahl);
             }
 
@@ -297,7 +297,7 @@ namespace Galsanix.UI
             for (int seite = 0; seite < seiten; seite++)
             {
                 VisualElement strich = Ikon("deck-raute", anfang + seite * schritt,
-                                                961f, KarteLuft, KarteLuft);
+                                                961f, 22f, 22f);
                 if (seite != _deckGitterSeite)
                 {
                     strich.AddToClassList("deck-raute--blass");
@@ -523,14 +523,14 @@ namespace Galsanix.UI
             }
             zeile.Add(portraet);
 
-            zeile.Add(Schrift(deck.Name, "deck-zeile-name", 82f, 12f, TischFeldLinks, 30f));
+            zeile.Add(Schrift(deck.Name, "deck-zeile-name", 82f, 12f, 220f, 30f));
 
             // When no card is missing, the row shows the deck size. Otherwise it shows the missing
             // count with a warning style.
             int fehlend = FehlendeKarten(deck.MeisterId, deck.KartenIds);
             zeile.Add(Schrift(fehlend == 0 ? Texte.Hole("ui.deckSize", deck.KartenIds.Count) : Texte.Hole("ui.missingCards", fehlend),
                               fehlend == 0 ? "deck-zeile-unter" : "deck-zeile-unter deck-zeile-unter--warnung",
-                              82f, 44f, TischFeldLinks, 26f));
+                              82f, 44f, 220f, 26f));
 
             // Rune dots appear only when the master id resolves to a rune master.
             if (_karten.TryGet(deck.MeisterId, out CardDefinition karte)
@@ -540,7 +540,7 @@ namespace Galsanix.UI
                 zeile.Add(RunenPunkt(meister.SecondRune, 318f, 31f));
             }
 
-            VisualElement stern = Ikon("deck-stern", SuchGrundOben, 12f, 24f, 24f);
+            VisualElement stern = Ikon("deck-stern", 358f, 12f, 24f, 24f);
             KommtNoch(stern, "ui.soon.favourite");
             zeile.Add(stern);
             return zeile;
@@ -561,12 +561,12 @@ namespace Galsanix.UI
             if (gewaehlt == null)
             {
                 AufDeckflaeche(Schrift(Texte.Hole(_geladen ? "ui.noDeckSelected" : "ui.loading"), "deck-leer",
-                                       DeckGitterRechtsX, BeiListeBreite, DeckGitterFlaeche, 40f));
+                                       DeckGitterRechtsX, 420f, DeckGitterFlaeche, 40f));
                 return;
             }
 
             BaueDeckKopfMeister(DeckGitterRechtsX, gewaehlt.MeisterId, null);
-            AufDeckflaeche(Schrift(gewaehlt.Name, "deck-kopf-name", 873f, DeckKopfNameOben, FensterLinks, DeckKopfNameHoehe));
+            AufDeckflaeche(Schrift(gewaehlt.Name, "deck-kopf-name", 873f, DeckKopfNameOben, 520f, DeckKopfNameHoehe));
 
             BaueDeckSchauKnoepfe(gewaehlt);
             BaueManakurve(DeckFlaecheRechts, gewaehlt.KartenIds);
@@ -643,7 +643,7 @@ namespace Galsanix.UI
                 verdoppeln.SetEnabled(false);
                 verdoppeln.tooltip = Texte.Hole("ui.deckLimitReached", DeckGrenze);
             }
-            Setze(verdoppeln, 12f, NavBalkenBreite, 276f,
+            Setze(verdoppeln, 12f, 108f, 276f,
                                46f);
             fenster.Add(verdoppeln);
         }
@@ -682,14 +682,14 @@ namespace Galsanix.UI
 
             VisualElement fenster = new VisualElement();
             fenster.AddToClassList("deck-frage");
-            Setze(fenster, 650f, 390f, BeiKnopfOben, 300f);
+            Setze(fenster, 650f, 390f, 620f, 300f);
             _inhalt.Add(fenster);
 
-            fenster.Add(Schrift(Texte.Hole("ui.deleteDeckTitle"), "deck-frage-titel", 0f, 34f, BeiKnopfOben, 40f));
+            fenster.Add(Schrift(Texte.Hole("ui.deleteDeckTitle"), "deck-frage-titel", 0f, 34f, 620f, 40f));
             fenster.Add(Schrift(Texte.Hole("ui.deleteDeckHint", deck.Name), "deck-frage-text", 40f, 96f,
                                 NavBildBreite, 60f));
 
-            Button nein = DeckKnopf(Texte.Hole("ui.cancel"), SchliesseUeberlagerung, 70f, 190f, TischFeldLinks, 0f, null, 26f);
+            Button nein = DeckKnopf(Texte.Hole("ui.cancel"), SchliesseUeberlagerung, 70f, 190f, 220f, 0f, null, 26f);
             fenster.Add(nein);
 
             Button ja = DeckKnopf(Texte.Hole("ui.delete"), () =>
@@ -698,7 +698,7 @@ namespace Galsanix.UI
                 // The id is passed and not the deck object, because the list is reloaded
                 // afterwards.
                 StartCoroutine(LoescheDeckSeite(deck.Id));
-            }, 330f, 190f, TischFeldLinks, 0f, null, 26f);
+            }, 330f, 190f, 220f, 0f, null, 26f);
             ja.AddToClassList("deck-knopf--warnung");
             fenster.Add(ja);
         }
