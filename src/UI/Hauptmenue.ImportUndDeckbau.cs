@@ -331,7 +331,7 @@ namespace Galsanix.UI
                 DeckKopfKnopfBreite, 0, null, 26f);
             AufDeckflaeche(_speichernKnopf);
             AufDeckflaeche(DeckKnopf(Texte.Hole("ui.back"), VerlasseDeckbau,
-                rechts - CodeImportLinks - 14f,
+                rechts - 480f - 14f,
                 DeckKopfKnopfOben, DeckKopfKnopfBreite, 0, null, 26f));
             AktualisiereStatus();
         }
