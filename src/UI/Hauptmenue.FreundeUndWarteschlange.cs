@@ -88,7 +88,7 @@ namespace Galsanix.UI
                 anfragen > 0 ? $"{Texte.Hole("ui.friendsTab")}  {anfragen}" : Texte.Hole("ui.friendsTab"),
                 Texte.Hole("ui.blockedTab"),
             };
-            float breite = TischFeldLinks;
+            float breite = 220;
             for (int i = 0; i < beschriftung.Length; i++)
             {
                 int nummer = i;
@@ -210,7 +210,7 @@ namespace Galsanix.UI
         VisualElement Zustandszeile(FreundAntwort eintrag, float links, float oben)
         {
             var reihe = new VisualElement { pickingMode = PickingMode.Ignore };
-            Setze(reihe, links, oben, 240, KarteLuft);
+            Setze(reihe, links, oben, 240, 22);
             var punkt = new VisualElement();
             punkt.AddToClassList("freunde-punkt");
             // A missing presence string falls back to "offline" for both the style class and the
@@ -219,7 +219,7 @@ namespace Galsanix.UI
             Setze(punkt, 0, 7, 8, 8);
             reihe.Add(punkt);
             reihe.Add(Schrift(Texte.Hole("ui.presence." + (eintrag.Zustand ?? "offline")),
-                "freunde-zustand", 16, 0, PostTextHoehe, KarteLuft));
+                "freunde-zustand", 16, 0, 200, 22));
             return reihe;
         }
 
@@ -282,7 +282,7 @@ namespace Galsanix.UI
             bild.AddToClassList("freunde-bild");
             var bildbogen = Resources.Load<Texture2D>("Brett/Meister/" + gewaehlt.Avatar);
             if (bildbogen != null) bild.style.backgroundImage = new StyleBackground(bildbogen);
-            Setze(bild, 79, 28, KartenOben, KartenOben);
+            Setze(bild, 79, 28, 130, 130);
             karte.Add(bild);
 
             karte.Add(Schrift(gewaehlt.Anzeigename, "freunde-name freunde-name--gross", 0, 176, FreundeTafelBreite, 32));
@@ -504,10 +504,10 @@ namespace Galsanix.UI
                 TafelIkonKasten, TafelIkonKasten));
 
             _kopf.Add(Schrift(Texte.Hole("ui.queue.title"), "tafel-titel",
-                TafelTextLinks, TafelTitelOben, 340, KarteLuft));
+                TafelTextLinks, TafelTitelOben, 340, 22));
             var art = Schrift(
                 _warteGegenKi && _wartet ? Texte.Hole("ui.queue.practice") : Texte.Hole("ui.queue.mode"),
-                "tafel-zeile", TafelTextLinks, TafelZeileOben, SeiteInhaltOben, 32);
+                "tafel-zeile", TafelTextLinks, TafelZeileOben, 360, 32);
             if (!_warteGegenKi || !_wartet) KommtNoch(art, "ui.soon.queueMode");
             _kopf.Add(art);
 
