@@ -636,7 +636,7 @@ namespace Galsanix.UI
                 var (_, tat) = frage;
                 _postRueckfrage = null;
                 tat();
-            }, 744f, PostFussOben, PostTextHoehe, Bauteile.Knopfart.Voll, false, null);
+            }, 744f, PostFussOben, 200f, Bauteile.Knopfart.Voll, false, null);
             ja.AddToClassList("deck-knopf--warnung");
             fenster.Add(ja);
         }
