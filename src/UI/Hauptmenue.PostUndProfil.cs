@@ -26,7 +26,7 @@ namespace Galsanix.UI
 
             fenster.Add(Bauteile.Quadratknopf("deck-muell", () => FrageNach(
                 Texte.Hole("ui.mail.deleteThreadAsk", _verlauf.Anzeigename),
-                () => LoescheUnterhaltung(_postPartner)), SeiteRahmenBreiteSichtbar, PostKopfOben, Texte.Hole("ui.delete")));
+                () => LoescheUnterhaltung(_postPartner)), 900f, PostKopfOben, Texte.Hole("ui.delete")));
         }
 
         private VisualElement Sprechblase(NachrichtAntwort n)
@@ -120,7 +120,7 @@ namespace Galsanix.UI
 
             // Leer von Anfang an: die Zeile wartet auf die Prüfung.
             _postEmpfaengerZeile = Schrift(string.Empty, "post-empfaenger",
-                40f, 240f, SeiteRahmenBreiteSichtbar, KarteLuft);
+                40f, 240f, SeiteRahmenBreiteSichtbar, 22f);
             fenster.Add(_postEmpfaengerZeile);
             ZeigeEmpfaengerZeile();
 
@@ -145,7 +145,7 @@ namespace Galsanix.UI
             fenster.Add(Bauteile.Bild("zierlinie", 40f, 612f,
                 SeiteRahmenBreiteSichtbar, 4f));
             fenster.Add(Bauteile.Knopf(Texte.Hole("ui.cancel"), ZurueckZurPost,
-                PostRand, PostFussOben, PostTextHoehe, Bauteile.Knopfart.Leer));
+                PostRand, PostFussOben, 200f, Bauteile.Knopfart.Leer));
             Button senden = Bauteile.Knopf(Texte.Hole("ui.mail.send"), SchreibeNeue,
                 704f, PostFussOben, 240f, Bauteile.Knopfart.Voll);
             senden.SetEnabled(!_postLaeuft);
@@ -499,23 +499,23 @@ namespace Galsanix.UI
             if (_profil.IchSelbst)
             {
                 fenster.Add(Bauteile.Knopf(Texte.Hole("ui.chooseAvatar"),
-                    () => { _profilOffen = false; ZeigeAvatarwahl(); }, 28f, ProfilKnopfOben, SucheFeldEinsOben, Bauteile.Knopfart.Voll));
+                    () => { _profilOffen = false; ZeigeAvatarwahl(); }, 28f, ProfilKnopfOben, 236f, Bauteile.Knopfart.Voll));
                 fenster.Add(Bauteile.Knopf(Texte.Hole("ui.settings"),
-                    () => { _profilOffen = false; ZeigeEinstellungen(); }, 278f, ProfilKnopfOben, TischFeldLinks, Bauteile.Knopfart.Leer));
-                Button abmelden = Bauteile.Knopf(Texte.Hole("ui.logout"), Abmelden, 532f, ProfilKnopfOben, TischFeldLinks, Bauteile.Knopfart.Leer);
+                    () => { _profilOffen = false; ZeigeEinstellungen(); }, 278f, ProfilKnopfOben, 220f, Bauteile.Knopfart.Leer));
+                Button abmelden = Bauteile.Knopf(Texte.Hole("ui.logout"), Abmelden, 532f, ProfilKnopfOben, 220f, Bauteile.Knopfart.Leer);
                 abmelden.AddToClassList("deck-knopf--warnung");
                 fenster.Add(abmelden);
             }
             else
             {
                 fenster.Add(Bauteile.Knopf(Texte.Hole("ui.profile.message"),
-                    () => { _profilOffen = false; SchreibeAn(_profil.Anzeigename); }, 28f, ProfilKnopfOben, InhaltOben, Bauteile.Knopfart.Voll));
+                    () => { _profilOffen = false; SchreibeAn(_profil.Anzeigename); }, 28f, ProfilKnopfOben, 260f, Bauteile.Knopfart.Voll));
                 // Challenging is offered only to players whose state is exactly "online";
                 // otherwise the button stays disabled and has no action.
                 bool frei = _profil.Zustand == "online";
                 Button fordern = Bauteile.Knopf(Texte.Hole("ui.challenge"),
                     frei ? () => { _profilOffen = false; Fordere(_profil.KontoId); } : null,
-                    492f, ProfilKnopfOben, InhaltOben, Bauteile.Knopfart.Leer);
+                    492f, ProfilKnopfOben, 260f, Bauteile.Knopfart.Leer);
                 if (!frei) fordern.SetEnabled(false);
                 fenster.Add(fordern);
             }
