@@ -25,7 +25,7 @@ namespace Galsanix.UI
             // 11*114 + 10*KarteLuft, which is then centred in the inner frame width.
             _gitterBreite = spalten * KarteBreite + (spalten - 1) * KarteLuft;
             _gitterLinks = innenLinks + (innenBreite - _gitterBreite) / 2f;
-            AufBuehne(Schrift(Texte.Hole("ui.collection"), "rahmen-titel", rahmenLinks + 0.019f * rahmenBreite + 24f, 286f, InhaltOben, 34f));
+            AufBuehne(Schrift(Texte.Hole("ui.collection"), "rahmen-titel", rahmenLinks + 0.019f * rahmenBreite + 24f, 286f, 260f, 34f));
 
             float streifenOben = rahmenOben + DruckStreifenY * rahmenHoehe;
             float streifenHoehe = DruckStreifenHoehe * rahmenHoehe;
@@ -114,7 +114,7 @@ namespace Galsanix.UI
             vor.RegisterCallback<ClickEvent>(_ => Blaettere(+1));
             AufBuehne(vor);
 
-            _blaetterAnzeige = Schrift(string.Empty, "blaetter-anzeige", innenLinks + 16f, blaetterOben + 4f, TischFeldLinks, 28f);
+            _blaetterAnzeige = Schrift(string.Empty, "blaetter-anzeige", innenLinks + 16f, blaetterOben + 4f, 220f, 28f);
             AufBuehne(_blaetterAnzeige);
         }
 
@@ -292,7 +292,7 @@ namespace Galsanix.UI
                 {
                     knopf.AddToClassList("filterknopf--an");
                 }
-                Setze(knopf, 12f + (i % 2) * 114f, PostTextHoehe + (i / 2) * 32f, 110f, 28f);
+                Setze(knopf, 12f + (i % 2) * 114f, 200f + (i / 2) * 32f, 110f, 28f);
                 feld.Add(knopf);
             }
             var wegKnopf = new Button(() => { _filterOffen = false; ZeichneSeite(); }) { text = Texte.Hole("ui.close") };
@@ -391,7 +391,7 @@ namespace Galsanix.UI
                     StartCoroutine(SucheSpieler(suchfeld.value));
                 }
             });
-            AufBuehne(Knopf(Texte.Hole("ui.nav.search"), () => StartCoroutine(SucheSpieler(suchfeld.value)), 955f, 486f, InhaltOben, "knopf-import", KnopfHoehe));
+            AufBuehne(Knopf(Texte.Hole("ui.nav.search"), () => StartCoroutine(SucheSpieler(suchfeld.value)), 955f, 486f, 260f, "knopf-import", KnopfHoehe));
         }
 
         private IEnumerator SucheSpieler(string name)
@@ -423,23 +423,23 @@ namespace Galsanix.UI
             {
                 eigen.style.backgroundImage = new StyleBackground(bild);
             }
-            Setze(eigen, 675f, SeiteInhaltOben, KartenOben, KartenOben);
+            Setze(eigen, 675f, SeiteInhaltOben, 130f, 130f);
             eigen.RegisterCallback<ClickEvent>(_ => ZeigeAvatarwahl());
             AufBuehne(eigen);
 
             AufBuehne(Schrift(Spielername, "profil-name", 835f, 380f, 500f, 44f));
             AufBuehne(Schrift(_meinPlatz != null
                 ? Texte.Hole("ui.rank", _meinPlatz.Platz, _meinPlatz.Wertung, _meinPlatz.Siege, _meinPlatz.Niederlagen)
-                : Texte.Hole("ui.noRankYet"), "seiten-text", 835f, BeiSpalteHoehe, 600f, 30f));
+                : Texte.Hole("ui.noRankYet"), "seiten-text", 835f, 430f, 600f, 30f));
             AufBuehne(Schrift(Texte.Hole("ui.collectionSize", _besitz.Count, _karten.Count), "seiten-text", 835f, 462f, 600f, 30f));
             var stufe = Schrift(Texte.Hole("ui.level", 1), "seiten-text", 835f, 494f, 300f, 30f);
             KommtNoch(stufe, "ui.soon.level");
             AufBuehne(stufe);
             AufBuehne(Schrift(Texte.Hole("ui.version", Bauversion.Nummer), "seiten-klein", 675f, 923f, 400f, 26f));
 
-            AufBuehne(Knopf(Texte.Hole("ui.profile.show"), () => ZeigeProfil(0), 675f, FreundeListeBreite, InhaltOben, "knopf-import", KnopfHoehe));
-            AufBuehne(Knopf(Texte.Hole("ui.settings"), ZeigeEinstellungen, 955f, FreundeListeBreite, InhaltOben, "knopf-import", KnopfHoehe));
-            AufBuehne(Knopf(Texte.Hole("ui.logout"), Abmelden, 1235f, FreundeListeBreite, InhaltOben, "knopf-import", KnopfHoehe));
+            AufBuehne(Knopf(Texte.Hole("ui.profile.show"), () => ZeigeProfil(0), 675f, 590f, 260f, "knopf-import", KnopfHoehe));
+            AufBuehne(Knopf(Texte.Hole("ui.settings"), ZeigeEinstellungen, 955f, 590f, 260f, "knopf-import", KnopfHoehe));
+            AufBuehne(Knopf(Texte.Hole("ui.logout"), Abmelden, 1235f, 590f, 260f, "knopf-import", KnopfHoehe));
         }
     }
 }
