@@ -129,7 +129,7 @@ namespace Galsanix.UI
                 return;
             }
             _beitrittsUhr.text = Texte.Hole("ui.joinCountdown", sekunden);
-            _beitrittsUhr.EnableInClassList("gegner-klein--eilig", sekunden <= DeckProSeite);
+            _beitrittsUhr.EnableInClassList("gegner-klein--eilig", sekunden <= 10);
         }
 
         /// <summary>Sobald ein Gegner gefunden ist, erscheint die Möglichkeit, einzusteigen.</summary>
@@ -205,7 +205,7 @@ namespace Galsanix.UI
         private void BaueBeitrittsliste(VisualElement fenster)
         {
             fenster.Add(Schrift(Texte.Hole("ui.yourDecks"), "beitritt-kopf", 40f,
-                BeiKopfOben, BeiListeBreite, KarteLuft));
+                BeiKopfOben, BeiListeBreite, 22f));
 
             ScrollView liste = new ScrollView
             {
@@ -256,28 +256,28 @@ namespace Galsanix.UI
             // Portrait des Meisters links, Titel rechts.
             VisualElement portraet = new VisualElement();
             portraet.AddToClassList("deck-portraet");
-            Setze(portraet, 2f, 2f, BeiLinieOben, NavAvatarGroesse);
+            Setze(portraet, 2f, 2f, 112f, NavAvatarGroesse);
             Texture2D chipBild = Resources.Load<Texture2D>("Brett/Meister/" + deck.MeisterId);
             if (chipBild != null)
             {
                 portraet.style.backgroundImage = new StyleBackground(chipBild);
             }
             zeile.Add(portraet);
-            zeile.Add(Schrift(deck.Name, "deck-titel", ProfilBildOben, 6f, 190f, 28f));
+            zeile.Add(Schrift(deck.Name, "deck-titel", 126f, 6f, 190f, 28f));
 
             // With zero missing cards the row shows the standard label. Otherwise it shows the
             // count with a warning style.
             int fehlend = FehlendeKarten(deck.MeisterId, deck.KartenIds);
             zeile.Add(Schrift(fehlend == 0 ? Texte.Hole("ui.standard") : Texte.Hole("ui.missingCards", fehlend),
-                fehlend == 0 ? "deck-unter" : "deck-unter deck-unter--warnung", ProfilBildOben,
+                fehlend == 0 ? "deck-unter" : "deck-unter deck-unter--warnung", 126f,
                 34f, 190f, 24f));
 
             // The rune dots appear only when the master id resolves to a rune master in the card
             // table. Otherwise the row has no dots.
             if (_karten.TryGet(deck.MeisterId, out CardDefinition meister) && meister is RuneMasterDefinition rm)
             {
-                zeile.Add(RunenPunkt(rm.FirstRune, 322f, KarteLuft));
-                zeile.Add(RunenPunkt(rm.SecondRune, BeiGegnerBreite, KarteLuft));
+                zeile.Add(RunenPunkt(rm.FirstRune, 322f, 22f));
+                zeile.Add(RunenPunkt(rm.SecondRune, 350f, 22f));
             }
             return zeile;
         }
@@ -285,23 +285,23 @@ namespace Galsanix.UI
         private void BaueGegnerkasten(VisualElement fenster)
         {
             fenster.Add(Schrift(Texte.Hole("ui.opponentFound"), "beitritt-kopf beitritt-kopf--mittig",
-                BeiGegnerLinks, BeiKopfOben, BeiGegnerBreite, KarteLuft));
+                BeiGegnerLinks, BeiKopfOben, BeiGegnerBreite, 22f));
 
             VisualElement kasten = new VisualElement();
             kasten.AddToClassList("gegnerkasten");
             Setze(kasten, BeiGegnerLinks, BeiSpalteOben, BeiGegnerBreite, BeiSpalteHoehe);
             fenster.Add(kasten);
 
-            kasten.Add(Ikon("ikon-schwerter", 123f, 28f, SuchTextLinks, SuchTextLinks));
-            kasten.Add(Schrift(_gegnerName, "gegner-name", 12f, 148f, DeckGitterZeilenSchritt,
+            kasten.Add(Ikon("ikon-schwerter", 123f, 28f, 104f, 104f));
+            kasten.Add(Schrift(_gegnerName, "gegner-name", 12f, 148f, 326f,
                 38f));
             kasten.Add(Schrift(_warteGegenKi ? Texte.Hole("ui.queue.practice") : Texte.Hole("ui.queue.mode"), "gegner-modus",
-                12f, 190f, DeckGitterZeilenSchritt, 28f));
+                12f, 190f, 326f, 28f));
 
             // Region und Ping stehen noch fest.
             Label ping = Schrift(Texte.Hole("ui.regionLabel") + " " + Texte.Hole("ui.region") + "   ·   " +
                                  Texte.Hole("ui.ping", 28), "gegner-klein",
-                12f, 222f, DeckGitterZeilenSchritt, 24f);
+                12f, 222f, 326f, 24f);
             KommtNoch(ping, "ui.soon.region");
             kasten.Add(ping);
 
@@ -314,12 +314,12 @@ namespace Galsanix.UI
             // The text switches once the own deck is reported. From then on the wait is for the
             // opponent's choice.
             kasten.Add(Schrift(_deckGemeldet ? Texte.Hole("ui.waitingForOpponentDeck") : Texte.Hole("ui.matchPreparing"),
-                "gegner-klein", 12f, 280f, DeckGitterZeilenSchritt, 26f));
+                "gegner-klein", 12f, 280f, 326f, 26f));
             kasten.Add(Ikon("ikon-sanduhr", 139f, 314f, 72f, 72f));
             // Kept in a field so TickeBeitritt can update only the digits, without rebuilding the
             // box.
             _beitrittsUhr = Schrift(Texte.Hole("ui.joinCountdown", Beitrittssekunden), "gegner-uhr",
-                12f, 394f, DeckGitterZeilenSchritt, 28f);
+                12f, 394f, 326f, 28f);
             kasten.Add(_beitrittsUhr);
         }
 
@@ -424,7 +424,7 @@ namespace Galsanix.UI
         private void BaueDeckspalte()
         {
             AufBuehne(Zierbild("rahmengross", DeckRahmenLinks, DeckRahmenOben, DeckRahmenBreite, DeckRahmenHoehe));
-            AufBuehne(Schrift(Texte.Hole("ui.decks"), "rahmen-titel", DeckLinks, DeckTitelOben, InhaltOben, 34f));
+            AufBuehne(Schrift(Texte.Hole("ui.decks"), "rahmen-titel", DeckLinks, DeckTitelOben, 260f, 34f));
 
             // Neuer Deckbau: ohne Auswahl öffnet er leer.
             VisualElement plus = new VisualElement();
@@ -477,7 +477,7 @@ namespace Galsanix.UI
             zeile.AddToClassList("deck-karte");
             if (deck.Id == _gewaehltesDeck) zeile.AddToClassList("deck-karte--gewaehlt");
             zeile.style.height = DeckZeileHoehe;
-            zeile.style.marginBottom = AvatarBalken;
+            zeile.style.marginBottom = 15f;
             // The first click only selects the deck and redraws the side column. A click on the
             // already selected deck opens it for editing.
             zeile.RegisterCallback<ClickEvent>((_) =>
@@ -498,11 +498,11 @@ namespace Galsanix.UI
                 portraet.style.backgroundImage = new StyleBackground(chipBild);
             }
             zeile.Add(portraet);
-            zeile.Add(Schrift(deck.Name, "deck-titel", CodeErklaerungOben, 8f, 212.34741f, 32f));
+            zeile.Add(Schrift(deck.Name, "deck-titel", 152f, 8f, 212.34741f, 32f));
 
             int fehlend = FehlendeKarten(deck.MeisterId, deck.KartenIds);
             zeile.Add(Schrift(fehlend == 0 ? Texte.Hole("ui.standard") : Texte.Hole("ui.missingCards", fehlend),
-                fehlend == 0 ? "deck-unter" : "deck-unter deck-unter--warnung", CodeErklaerungOben, 42f, 160f, 26f));
+                fehlend == 0 ? "deck-unter" : "deck-unter deck-unter--warnung", 152f, 42f, 160f, 26f));
 
             if (_karten.TryGet(deck.MeisterId, out CardDefinition meister) && meister is RuneMasterDefinition rm)
             {
