@@ -220,7 +220,7 @@ namespace Galsanix.UI
                     _tischschritt = Tischschritt.Beitreten;
                     ZeichneTischfenster();
                 });
-            fenster.Add(Bauteile.Knopf(Texte.Hole("ui.close"), SchliesseTischfenster, SucheKopfZweiOben,
+            fenster.Add(Bauteile.Knopf(Texte.Hole("ui.close"), SchliesseTischfenster, 284f,
                 TischKnopfOben, 212f, Bauteile.Knopfart.Leer));
         }
 
@@ -236,8 +236,8 @@ namespace Galsanix.UI
             fenster.Add(block);
 
             block.Add(Bauteile.Ikon(zeichen, TischRauteLinks, 21, TischRauteGroesse, TischRauteGroesse));
-            block.Add(Schrift(Texte.Hole(titel), "block-titel", TischBlockTextLinks, KarteLuft, TischBlockTextBreite, 24));
-            block.Add(Schrift(Texte.Hole(hinweis), "block-text", TischBlockTextLinks, PostBlaseRand,
+            block.Add(Schrift(Texte.Hole(titel), "block-titel", TischBlockTextLinks, 22, TischBlockTextBreite, 24));
+            block.Add(Schrift(Texte.Hole(hinweis), "block-text", TischBlockTextLinks, 54f,
                 TischBlockTextBreite, 44f));
             // Der Knopf ist 212 Punkte breit.
             block.Add(Bauteile.Knopf(Texte.Hole(knopfText), tat, TischBlockKnopfLinks, 37, TischBlockKnopfBreite, Bauteile.Knopfart.Leer));
@@ -247,7 +247,7 @@ namespace Galsanix.UI
         private void BaueTischbeitritt(VisualElement fenster)
         {
             fenster.Add(Schrift(Texte.Hole("ui.table.joinHint"), "code-text code-text--mittig",
-                PostZeileHoehe, 132, 644, 48f));
+                68, 132, 644, 48f));
             fenster.Add(Schrift(Texte.Hole("ui.table.code"), "beitritt-kopf", TischFeldLinks, 210f, TischFeldBreite, 24f));
             _tischFeld = Bauteile.Feld("eingabefeld", Texte.Hole("ui.table.codePlaceholder"), TischFeldLinks, 246f, TischFeldBreite, fenster, SucheLuft);
             _tischFeld.RegisterCallback<KeyDownEvent>(e =>
@@ -287,7 +287,7 @@ namespace Galsanix.UI
         private void BaueTischwarten(VisualElement fenster)
         {
             fenster.Add(Bauteile.Ikon("ikon-sanduhr", 348, 124, TischSanduhrGroesse, TischSanduhrGroesse));
-            fenster.Add(Schrift(_tischCode ?? "…", "tisch-code", 28f, CodeImportBreite, 724f, 44));
+            fenster.Add(Schrift(_tischCode ?? "…", "tisch-code", 28f, 232f, 724f, 44));
             fenster.Add(Schrift(Texte.Hole("ui.table.share"), "code-text code-text--mittig", 88, 296, 604, 48f));
             fenster.Add(Schrift(Texte.Hole("ui.table.waiting"), "code-klein code-text--mittig", 28, SuchBoxErsteOben, 724, 24f));
             fenster.Add(Bauteile.Knopf(Texte.Hole("ui.cancel"), SchliesseTischfenster,
