@@ -464,7 +464,7 @@ namespace Galsanix.UI
                 verticalScrollerVisibility = ScrollerVisibility.Auto,
             };
             liste.AddToClassList("deckliste");
-            Setze(liste, inhaltLinks, DeckListeOben2, DeckSpalteInhaltBreite, 733f);
+            Setze(liste, inhaltLinks, DeckListeZeilenOben, DeckSpalteInhaltBreite, 733f);
             AufDeckflaeche(liste);
 
             // An empty list shows either a loading hint or a "no decks yet" hint, depending on

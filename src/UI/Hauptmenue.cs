@@ -356,7 +356,7 @@ namespace Galsanix.UI
 
         private const float DeckListeKnopfOben = 156f;
 
-        private const float DeckListeOben2 = 240f;
+        private const float DeckListeZeilenOben = 240f;
 
         private const float DeckListenZeileHoehe = 80f;
 
