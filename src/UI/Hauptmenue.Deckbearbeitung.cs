@@ -197,7 +197,7 @@ namespace Galsanix.UI
             return zeichen;
         }
 
-        private RuneMasterDefinition Meister => Meisterzu(_meisterId);
+        private RuneMasterDefinition Meister => MeisterZu(_meisterId);
 
         private void WaehleMeister(RuneMasterDefinition neuer)
         {
@@ -460,7 +460,7 @@ namespace Galsanix.UI
             }
 
             AufDeckflaeche(portraet);
-            var meister = Meisterzu(meisterId);
+            var meister = MeisterZu(meisterId);
             var name = meister != null ? _texte.NameOf(meister) : Texte.Hole("ui.noRuneMaster");
             AufDeckflaeche(Schrift(name, meister != null ? "deck-kopf-meister" : "deck-kopf-meister deck-kopf-meister--fehlt", bereichLinks + DeckKopfTextLinks, DeckKopfMeisterOben, 420f, 28f));
             if (meister != null)
@@ -470,7 +470,7 @@ namespace Galsanix.UI
             }
         }
 
-        private RuneMasterDefinition Meisterzu(string id)
+        private RuneMasterDefinition MeisterZu(string id)
             => !string.IsNullOrEmpty(id) && _karten.TryGet(id, out var uebrig) && uebrig is RuneMasterDefinition eigen ? eigen : null;
 
         private static VisualElement DeckRunenzeichen(Rune rune, float links, float oben)
