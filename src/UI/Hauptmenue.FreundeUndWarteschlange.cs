@@ -290,10 +290,10 @@ namespace Galsanix.UI
 
             // Challenging is offered only to friends whose presence string is exactly "online";
             // requests and blocked players get a disabled button.
-            bool herausgefordert = eintrag.Art == Freundesart.Freund && gewaehlt.Zustand == "online";
+            bool herausforderbar = eintrag.Art == Freundesart.Freund && gewaehlt.Zustand == "online";
             var fordern = Bauteile.Knopf(Texte.Hole("ui.challenge"),
-                herausgefordert ? () => Fordere(gewaehlt.KontoId) : null, 24, 268, 240);
-            if (!herausgefordert) fordern.SetEnabled(false);
+                herausforderbar ? () => Fordere(gewaehlt.KontoId) : null, 24, 268, 240);
+            if (!herausforderbar) fordern.SetEnabled(false);
             karte.Add(fordern);
 
             var profil = Bauteile.Knopf(Texte.Hole("ui.viewProfile"),
