@@ -280,13 +280,13 @@ namespace Galsanix.UI
                 feld.Add(knopf);
             }
             feld.Add(Schrift(Texte.Hole("ui.filterKind"), "filter-kopf", 12f, BeiSpalteOben, 226f, 24f));
-            var kinde = new[] { Texte.Hole("ui.all"), Texte.Hole("ui.kind.creatures"), Texte.Hole("ui.kind.spells"), Texte.Hole("ui.kind.shards"), Texte.Hole("ui.kind.masters"), Texte.Hole("ui.kind.highRunes") };
-            for (int i = 0; i < kinde.Length; i++)
+            var arten = new[] { Texte.Hole("ui.all"), Texte.Hole("ui.kind.creatures"), Texte.Hole("ui.kind.spells"), Texte.Hole("ui.kind.shards"), Texte.Hole("ui.kind.masters"), Texte.Hole("ui.kind.highRunes") };
+            for (int i = 0; i < arten.Length; i++)
             {
                 // Copying the loop counter gives each closure its own index; capturing i directly
                 // would leave every button with the final value of i.
                 int wert = i;
-                var knopf = new Button(() => { _filterArt = wert; _sammlungSeite = 0; ZeichneSeite(); }) { text = kinde[i] };
+                var knopf = new Button(() => { _filterArt = wert; _sammlungSeite = 0; ZeichneSeite(); }) { text = arten[i] };
                 knopf.AddToClassList("filterknopf");
                 if (_filterArt == i)
                 {
