@@ -99,7 +99,7 @@ namespace Galsanix.UI
 
         private void AufBuehne(VisualElement element) => _seitenflaeche.Add(element);
 
-        // Ein feiner Zierstrich für das offene Tischfenster.
+        // Ein feiner Zierstrich.
         private static VisualElement Strich(float links, float oben, float breite)
         {
             var strich = new VisualElement { pickingMode = PickingMode.Ignore };
@@ -159,10 +159,10 @@ namespace Galsanix.UI
             // instead of stacking elements.
             OeffneUeberlagerung();
 
-            var gitter = new VisualElement { pickingMode = PickingMode.Ignore };
-            Setze(gitter, 0, 0, BuehneBreite, BuehneHoehe);
-            _inhalt.Add(gitter);
-            gitter.Add(Bauteile.Bild("fenster-klein", TischLinks, TischOben, TischBreite, TischHoehe));
+            var rahmen = new VisualElement { pickingMode = PickingMode.Ignore };
+            Setze(rahmen, 0, 0, BuehneBreite, BuehneHoehe);
+            _inhalt.Add(rahmen);
+            rahmen.Add(Bauteile.Bild("fenster-klein", TischLinks, TischOben, TischBreite, TischHoehe));
 
             var fenster = new VisualElement();
             fenster.AddToClassList("codefenster");
