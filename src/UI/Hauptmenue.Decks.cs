@@ -382,7 +382,7 @@ namespace Galsanix.UI
         /// Gibt die Höhe eines Deck-Knopfes der gegebenen Breite zurück.
         /// </summary>
         private static float DeckKnopfHoehe(float breite) =>
-            Bauteile.Knopfhoehe(Bauteile.Knopfart.Deck, breite, false);
+            Bauteile.Knopfhoehe(Bauteile.Knopfart.Deck, breite);
 
         /// <summary>
         /// Baut einen Textknopf im Deck-Stil, wahlweise mit Symbol.
@@ -596,7 +596,7 @@ namespace Galsanix.UI
             float bearbeitenRechts = rechts - 2f * DeckKopfQuadrat - 28f;
             AufDeckflaeche(DeckKnopf(Texte.Hole("ui.edit"), () => ZeigeDeckbau(deck),
                                      bearbeitenRechts - DeckKopfKnopfBreite, DeckKopfKnopfOben,
-                                     DeckKopfKnopfBreite, 0f, null, 26f));
+                                     DeckKopfKnopfBreite));
         }
 
         /// <summary>
@@ -689,7 +689,7 @@ namespace Galsanix.UI
             fenster.Add(Schrift(Texte.Hole("ui.deleteDeckHint", deck.Name), "deck-frage-text", 40f, 96f,
                                 NavBildBreite, 60f));
 
-            Button nein = DeckKnopf(Texte.Hole("ui.cancel"), SchliesseUeberlagerung, 70f, 190f, 220f, 0f, null, 26f);
+            Button nein = DeckKnopf(Texte.Hole("ui.cancel"), SchliesseUeberlagerung, 70f, 190f, 220f);
             fenster.Add(nein);
 
             Button ja = DeckKnopf(Texte.Hole("ui.delete"), () =>
@@ -698,7 +698,7 @@ namespace Galsanix.UI
                 // The id is passed and not the deck object, because the list is reloaded
                 // afterwards.
                 StartCoroutine(LoescheDeckSeite(deck.Id));
-            }, 330f, 190f, 220f, 0f, null, 26f);
+            }, 330f, 190f, 220f);
             ja.AddToClassList("deck-knopf--warnung");
             fenster.Add(ja);
         }

@@ -328,11 +328,11 @@ namespace Galsanix.UI
             _speichernKnopf = DeckKnopf(Texte.Hole("ui.save"),
                 () => StartCoroutine(SpeichereDeck()),
                 rechts - DeckKopfKnopfBreite, DeckKopfKnopfOben,
-                DeckKopfKnopfBreite, 0, null, 26f);
+                DeckKopfKnopfBreite);
             AufDeckflaeche(_speichernKnopf);
             AufDeckflaeche(DeckKnopf(Texte.Hole("ui.back"), VerlasseDeckbau,
                 rechts - 480f - 14f,
-                DeckKopfKnopfOben, DeckKopfKnopfBreite, 0, null, 26f));
+                DeckKopfKnopfOben, DeckKopfKnopfBreite));
             AktualisiereStatus();
         }
 
@@ -368,7 +368,7 @@ namespace Galsanix.UI
                     // scrolls the results back to the top.
                     _deckFilterKosten = 0; _offenesWahlfeld = 0; ZurueckAnDenAnfang(); ZeichneDeckbau(); },
                 x + SucheWahlBreite + 18f, SucheFeldZweiOben,
-                SucheWahlBreite, SucheWahlHoehe, null, 26f));
+                SucheWahlBreite, SucheWahlHoehe));
             BaueSuchliste(x);
             if (_offenesWahlfeld != 0) { BaueWahlliste(x); }
         }

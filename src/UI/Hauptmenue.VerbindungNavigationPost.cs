@@ -591,7 +591,7 @@ namespace Galsanix.UI
             var hatPost = _postfach?.Unterhaltungen is { Count: > 0 };
             var gelesen = Bauteile.Knopf(Texte.Hole("ui.mail.markAllRead"),
                                          hatPost ? AllesGelesen : null,
-                                         PostRand, PostFussOben, 250f, Bauteile.Knopfart.Leer, false, null);
+                                         PostRand, PostFussOben, 250f, Bauteile.Knopfart.Leer);
             if (!hatPost)
             {
                 gelesen.SetEnabled(false);
@@ -604,7 +604,7 @@ namespace Galsanix.UI
                                           hatPost
                                               ? () => FrageNach(Texte.Hole("ui.mail.deleteAllAsk"), AllesLoeschen)
                                               : null,
-                                          302f, PostFussOben, 220f, Bauteile.Knopfart.Leer, false, null);
+                                          302f, PostFussOben, 220f, Bauteile.Knopfart.Leer);
             if (!hatPost)
             {
                 loeschen.SetEnabled(false);
@@ -620,14 +620,14 @@ namespace Galsanix.UI
                 _postEmpfaengerFehler = null;
                 _postGeprueft = null;
                 ZeichnePost();
-            }, 704f, PostFussOben, 240f, Bauteile.Knopfart.Voll, false, null));
+            }, 704f, PostFussOben, 240f, Bauteile.Knopfart.Voll));
         }
 
         private void BaueRueckfrage(VisualElement fenster, (string Frage, System.Action Tat) frage)
         {
             fenster.Add(Schrift(frage.Frage, "beitritt-kopf", PostRand, 636f, 508f, 24f));
             fenster.Add(Bauteile.Knopf(Texte.Hole("ui.cancel"), () => { _postRueckfrage = null; ZeichnePost(); },
-                                       544f, PostFussOben, 180f, Bauteile.Knopfart.Leer, false, null));
+                                       544f, PostFussOben, 180f, Bauteile.Knopfart.Leer));
             var ja = Bauteile.Knopf(Texte.Hole("ui.yes"), () =>
             {
                 // The pending question is cleared before the action runs. If the action redraws
@@ -636,7 +636,7 @@ namespace Galsanix.UI
                 var (_, tat) = frage;
                 _postRueckfrage = null;
                 tat();
-            }, 744f, PostFussOben, 200f, Bauteile.Knopfart.Voll, false, null);
+            }, 744f, PostFussOben, 200f, Bauteile.Knopfart.Voll);
             ja.AddToClassList("deck-knopf--warnung");
             fenster.Add(ja);
         }

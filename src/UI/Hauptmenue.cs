@@ -1225,11 +1225,11 @@ namespace Galsanix.UI
 
             // The cancel button closes the overlay without touching the session, so a portrait
             // that was only clicked and not saved is dropped.
-            fenster.Add(Bauteile.Knopf(Texte.Hole("ui.cancel"), SchliesseUeberlagerung, CodeAbbrechenLinks, AvatarKnopfOben, CodeAbbrechenBreite, Bauteile.Knopfart.Leer, false, null, 0f));
+            fenster.Add(Bauteile.Knopf(Texte.Hole("ui.cancel"), SchliesseUeberlagerung, CodeAbbrechenLinks, AvatarKnopfOben, CodeAbbrechenBreite, Bauteile.Knopfart.Leer));
 
             // The save runs as a coroutine started on this component. It therefore stops if the
             // component is disabled or destroyed while it is still running.
-            Button speichern = Bauteile.Knopf(Texte.Hole("ui.save"), () => StartCoroutine(SpeichereAvatar()), CodeImportLinks, AvatarKnopfOben, CodeImportBreite, Bauteile.Knopfart.Voll, false, null, 0f);
+            Button speichern = Bauteile.Knopf(Texte.Hole("ui.save"), () => StartCoroutine(SpeichereAvatar()), CodeImportLinks, AvatarKnopfOben, CodeImportBreite, Bauteile.Knopfart.Voll);
             // Saving is enabled only while no save is running and the pending choice differs from
             // the avatar already in the session. Picking the current avatar again leaves the
             // button disabled, so an unchanged save is never sent.
