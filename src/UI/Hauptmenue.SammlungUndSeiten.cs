@@ -301,7 +301,7 @@ namespace Galsanix.UI
             feld.Add(wegKnopf);
         }
 
-        // ------------------------------------------------------------------ Einfacher Buchseite
+        // ------------------------------------------------------------------ Einfache Buchseite
 
         private void BaueEinfachenRahmen(string titel)
         {
