@@ -1088,13 +1088,13 @@ namespace Galsanix.UI
             // This layer covers the whole 1920 by 1080 stage but ignores picking. It only carries
             // the window background image, so clicks pass through to the interactive window placed
             // above it.
-            var sperre = new VisualElement { pickingMode = PickingMode.Ignore };
-            Setze(sperre, 0f, 0f, BuehneBreite, BuehneHoehe);
-            _inhalt.Add(sperre);
+            var rahmen = new VisualElement { pickingMode = PickingMode.Ignore };
+            Setze(rahmen, 0f, 0f, BuehneBreite, BuehneHoehe);
+            _inhalt.Add(rahmen);
             // The background image uses the same rectangle as the interactive window, 780 by 569
             // at (570, 255.5), which centres it on the stage: (1920 - 780) / 2 = 570 and (1080 -
             // 569) / 2 = 255.5.
-            sperre.Add(Bauteile.Bild("fenster-klein", AvatarFensterLinks, AvatarFensterOben, AvatarFensterBreite, AvatarFensterHoehe));
+            rahmen.Add(Bauteile.Bild("fenster-klein", AvatarFensterLinks, AvatarFensterOben, AvatarFensterBreite, AvatarFensterHoehe));
 
             var fenster = new VisualElement();
             // The class is shared with the table-code dialog, which has the same window size and
